@@ -1,0 +1,9 @@
+namespace MelleVel;
+
+public interface ITrailInputEffect : ITrailEffect2
+{
+    /// <summary>
+    /// Overload that also takes click, drag and wheel events.
+    /// </summary>
+    void Update(TrailInput2 input, double dtSeconds);
+}
