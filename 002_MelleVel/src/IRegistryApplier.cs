@@ -2,8 +2,6 @@ using System;
 
 namespace MelleVel;
 
-public enum RegValueKind { String, ExpandString, DWord }
-
 /// <summary>One registry value: name, kind and data.</summary>
 public sealed class RegValue
 {

@@ -6,6 +6,8 @@ namespace System.Runtime.CompilerServices
         AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.ReturnValue, AllowMultiple = false, Inherited = false)]
     internal sealed partial class NullableAttribute : Attribute
     {
+        public readonly byte[] NullableFlags;
+
         public NullableAttribute(byte flag)
         {
             // A single flag is wrapped in a one-element array, so both constructors produce the
