@@ -364,12 +364,12 @@ namespace MelleVel.Core.Scheme
                 // CursorBaseSize is held to the same 32..256 step 16 rule as a request, e.g. 48
                 // passes and 40 fails; its other values must also be DWORDs.
                 if (CursorRegistryPaths.SameName(name, "CursorBaseSize")
-                    && (written.Kind != RegValueKind.Dword
+                    && (written.Kind != RegValueKind.DWord
                         || written.Number < 32
                         || written.Number > 256
                         || written.Number % 16 != 0
-                        || (previous != null && previous.Kind != RegValueKind.Dword)
-                        || (supersededWritten != null && supersededWritten.Kind != RegValueKind.Dword)))
+                        || (previous != null && previous.Kind != RegValueKind.DWord)
+                        || (supersededWritten != null && supersededWritten.Kind != RegValueKind.DWord)))
                 {
                     error = "invalid cursor base size journal value";
                     return false;

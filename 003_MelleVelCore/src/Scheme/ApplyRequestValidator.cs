@@ -13,8 +13,8 @@ namespace MelleVel.Core.Scheme
         /// </summary>
         public static readonly IReadOnlyList<CursorRole> SupportedRoles = new[]
         {
-            CursorRole.Normal,
-            CursorRole.Link,
+            CursorRole.Arrow,
+            CursorRole.Hand,
         };
 
         /// <summary>

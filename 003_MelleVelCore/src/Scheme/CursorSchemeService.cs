@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
-using MelleVel.Core.Cursor;
 using MelleVel.Core.Library;
-using MelleVel.Core.Pngs;
 
 namespace MelleVel.Core.Scheme
 {
@@ -788,7 +786,7 @@ namespace MelleVel.Core.Scheme
         {
             if (text == null) return null;
             string slot = text.Trim();
-            if (kind == RegValueKind.Sz && slot.IndexOf('%') >= 0)
+            if (kind == RegValueKind.String && slot.IndexOf('%') >= 0)
                 slot = Expand(slot) ?? slot;
             if (slot.IndexOf(',') >= 0 || slot.Length > 1024 || matcher.IsInside(slot))
                 return null;
@@ -954,7 +952,7 @@ namespace MelleVel.Core.Scheme
             string problem;
             var loaded = LoadJournal(out store, out journal, out problem);
             // A missing journal is not a failure. There is only a possible owed reload to pay.
-            if (loaded == JournalLoadStatus.NoJournal)
+            if (loaded == JournalLoadStatus.Missing)
             {
                 // Nothing to replay, but an earlier action may still owe Windows
                 // a reload of the cursors it wrote back.
@@ -1232,7 +1230,7 @@ namespace MelleVel.Core.Scheme
             // wrote.
             bool changed = journal.Values.Any(v => v.IsOurs(state.Get(v.SubKey, v.Name)));
             // Interrupted = an apply began and has not been declared finished.
-            if (journal.State == JournalApplyState.Interrupted)
+            if (journal.State == JournalState.Pending)
                 return new SchemeStatus
                 {
                     State = SchemeState.Interrupted,

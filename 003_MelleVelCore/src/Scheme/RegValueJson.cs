@@ -19,7 +19,7 @@ namespace MelleVel.Core.Scheme
         /// <summary>The longest raw binary value.</summary>
         public const int MaxBinaryBytes = 65536;
 
-        /// <summary>The most lines a <see cref="RegValueKind.MultiSz"/> value will carry.</summary>
+        /// <summary>The most lines a <see cref="RegValueKind.MultiString"/> value will carry.</summary>
         public const int MaxLines = 1024;
 
         /// <summary>One registry value as a JSON object with a stable, readable shape.</summary>
@@ -29,14 +29,14 @@ namespace MelleVel.Core.Scheme
             writer.WriteString("kind", KindName(value.Kind));
             switch (value.Kind)
             {
-                case RegValueKind.Sz:
-                case RegValueKind.ExpandSz:
+                case RegValueKind.String:
+                case RegValueKind.ExpandString:
                     // A null text is written as an empty string; TryRead accepts that back as a
                     // real empty value.
                     writer.WriteString("text", value.Text ?? "");
                     break;
-                case RegValueKind.Dword:
-                case RegValueKind.Qword:
+                case RegValueKind.DWord:
+                case RegValueKind.QWord:
                     // A null number is written as 0, so a value without one reads back as a
                     // present zero rather than failing the entry.
                     writer.WriteNumber("number", value.Number ?? 0L);
@@ -44,7 +44,7 @@ namespace MelleVel.Core.Scheme
                 case RegValueKind.Binary:
                     writer.WriteString("base64", Convert.ToBase64String(value.Bytes ?? new byte[0]));
                     break;
-                case RegValueKind.MultiSz:
+                case RegValueKind.MultiString:
                     writer.WriteStartArray("lines");
                     foreach (var line in value.Lines ?? new string[0])
                     {
@@ -82,8 +82,8 @@ namespace MelleVel.Core.Scheme
             var result = new RegValue { Name = name, Kind = kind };
             switch (kind)
             {
-                case RegValueKind.Sz:
-                case RegValueKind.ExpandSz:
+                case RegValueKind.String:
+                case RegValueKind.ExpandString:
                     var text = Api.JsonRead.GetString(element, "text");
                     if (text == null || text.Length > MaxTextLength)
                     {
@@ -92,7 +92,7 @@ namespace MelleVel.Core.Scheme
                     }
                     result.Text = text;
                     break;
-                case RegValueKind.Dword:
+                case RegValueKind.DWord:
                 {
                     long number;
                     // A DWORD is kept in a long, so the check allows 0 to 0xFFFFFFFF (4294967295)
@@ -105,7 +105,7 @@ namespace MelleVel.Core.Scheme
                     result.Number = number;
                     break;
                 }
-                case RegValueKind.Qword:
+                case RegValueKind.QWord:
                 {
                     long number;
                     // A QWORD accepts any integer that fits a long, so values above long.MaxValue
@@ -153,11 +153,11 @@ namespace MelleVel.Core.Scheme
         {
             switch (kind)
             {
-                case RegValueKind.Sz: return "sz";
-                case RegValueKind.ExpandSz: return "expand_sz";
-                case RegValueKind.Dword: return "dword";
-                case RegValueKind.MultiSz: return "multi_sz";
-                case RegValueKind.Qword: return "qword";
+                case RegValueKind.String: return "sz";
+                case RegValueKind.ExpandString: return "expand_sz";
+                case RegValueKind.DWord: return "dword";
+                case RegValueKind.MultiString: return "multi_sz";
+                case RegValueKind.QWord: return "qword";
                 case RegValueKind.Binary: return "binary";
                 default:
                     throw new ArgumentOutOfRangeException(nameof(kind),
@@ -169,12 +169,12 @@ namespace MelleVel.Core.Scheme
         {
             switch (name)
             {
-                case "sz": kind = RegValueKind.Sz; return true;
-                case "expand_sz": kind = RegValueKind.ExpandSz; return true;
+                case "sz": kind = RegValueKind.String; return true;
+                case "expand_sz": kind = RegValueKind.ExpandString; return true;
                 case "binary": kind = RegValueKind.Binary; return true;
-                case "dword": kind = RegValueKind.Dword; return true;
-                case "multi_sz": kind = RegValueKind.MultiSz; return true;
-                case "qword": kind = RegValueKind.Qword; return true;
+                case "dword": kind = RegValueKind.DWord; return true;
+                case "multi_sz": kind = RegValueKind.MultiString; return true;
+                case "qword": kind = RegValueKind.QWord; return true;
                 default:
                     kind = default(RegValueKind);
                     return false;

@@ -24,18 +24,18 @@ namespace MelleVel.Core.Scheme
             }
             switch (a.Kind)
             {
-                case RegValueKind.Sz:
-                case RegValueKind.ExpandSz:
+                case RegValueKind.String:
+                case RegValueKind.ExpandString:
                     // A null text and an empty text compare equal, which matches Write storing
                     // null as "".
                     return string.Equals(a.Text ?? "", b.Text ?? "", StringComparison.Ordinal);
-                case RegValueKind.Dword:
-                case RegValueKind.Qword:
+                case RegValueKind.DWord:
+                case RegValueKind.QWord:
                     // A missing number counts as 0, the same value Write stores for it.
                     return a.Number.GetValueOrDefault() == b.Number.GetValueOrDefault();
                 case RegValueKind.Binary:
                     return BytesEqual(a.Bytes, b.Bytes);
-                case RegValueKind.MultiSz:
+                case RegValueKind.MultiString:
                     return LinesEqual(a.Lines, b.Lines);
                 default:
                     return false;
@@ -60,7 +60,7 @@ namespace MelleVel.Core.Scheme
 
         public static bool IsText(RegValue value)
         {
-            return value != null && (value.Kind == RegValueKind.Sz || value.Kind == RegValueKind.ExpandSz);
+            return value != null && (value.Kind == RegValueKind.String || value.Kind == RegValueKind.ExpandString);
         }
 
         /// <summary>The text of a string value, or null for anything else.</summary>

@@ -37,22 +37,22 @@ namespace MelleVel.Core.Scheme
         {
             var files = new Dictionary<CursorRole, string>
             {
-                { CursorRole.Normal, "aero_arrow.cur" },
+                { CursorRole.Arrow, "aero_arrow.cur" },
                 { CursorRole.Help, "aero_helpsel.cur" },
                 { CursorRole.AppStarting, "aero_working.ani" },
-                { CursorRole.Busy, "aero_busy.ani" },
-                { CursorRole.Precision, "" },
-                { CursorRole.Text, "" },
-                { CursorRole.Handwriting, "aero_pen.cur" },
-                { CursorRole.NotAllowed, "aero_unavail.cur" },
-                { CursorRole.Vertical, "aero_ns.cur" },
-                { CursorRole.Horizontal, "aero_ew.cur" },
-                { CursorRole.NWSE, "aero_nwse.cur" },
-                { CursorRole.NESW, "aero_nesw.cur" },
-                { CursorRole.AllMove, "aero_move.cur" },
-                { CursorRole.Alternate, "aero_up.cur" },
-                { CursorRole.Link, "aero_link.cur" },
-                { CursorRole.Location, "aero_pin.cur" },
+                { CursorRole.Wait, "aero_busy.ani" },
+                { CursorRole.Crosshair, "" },
+                { CursorRole.IBeam, "" },
+                { CursorRole.NWPen, "aero_pen.cur" },
+                { CursorRole.No, "aero_unavail.cur" },
+                { CursorRole.SizeNS, "aero_ns.cur" },
+                { CursorRole.SizeWE, "aero_ew.cur" },
+                { CursorRole.SizeNWSE, "aero_nwse.cur" },
+                { CursorRole.SizeNESW, "aero_nesw.cur" },
+                { CursorRole.SizeAll, "aero_move.cur" },
+                { CursorRole.UpArrow, "aero_up.cur" },
+                { CursorRole.Hand, "aero_link.cur" },
+                { CursorRole.Pin, "aero_pin.cur" },
                 { CursorRole.Person, "aero_person.cur" },
             };
             var values = new Dictionary<CursorRole, RegValue>();
@@ -100,7 +100,7 @@ namespace MelleVel.Core.Scheme
             }
             var parts = SchemeString.Split(text);
             // An empty first slot means there is no usable scheme here.
-            if (parts[CursorRole.Normal].Length == 0)
+            if (parts[CursorRole.Arrow].Length == 0)
             {
                 return BuiltIn();
             }

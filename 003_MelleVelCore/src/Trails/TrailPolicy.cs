@@ -112,7 +112,7 @@ namespace MelleVel.Core.Trails
                 refusals |= TrailRefusals.TrailsDisabledByPolicy;
             }
             // Only a start from an apply link is subject to the apply-link policy.
-            if (origin == TrailStartOrigin.ApplyLink && !policies.AreApplyLinksAllowed)
+            if (origin == TrailStartOrigin.Link && !policies.AreApplyLinksAllowed)
             {
                 refusals |= TrailRefusals.LinkApplyDisabledByPolicy;
             }

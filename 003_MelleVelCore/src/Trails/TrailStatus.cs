@@ -3,38 +3,6 @@ using System;
 namespace MelleVel.Core.Trails
 {
     /// <summary>
-    /// Why a live trail is paused. <see cref="Unknown"/> marks an unrecognized
-    /// value read from disk and is never written back.
-    /// </summary>
-    public enum TrailPauseReason
-    {
-        None,
-        UserPaused,
-        UserNotPresent,
-        AppClosed,
-        NoSession,
-        Unobservable,
-
-        /// <summary>The file carried an unrecognized value. Status is read-only.</summary>
-        Unknown,
-    }
-
-    /// <summary>Why a trail that stopped did so. Same read-only <see cref="Unknown"/> convention.</summary>
-    public enum TrailExitReason
-    {
-        None,
-        Expired,
-        SignedOut,
-        ProtocolMismatch,
-        ArtUnavailable,
-        ApplyBusy,
-        ApplyFailed,
-
-        /// <summary>The file carried an unrecognized value. Status is read-only.</summary>
-        Unknown,
-    }
-
-    /// <summary>
     /// What the trail worker reported. Advisory only: liveness is resolved
     /// through the pid and start instant, never through <see cref="UpdatedAt"/>.
     /// </summary>
