@@ -1,0 +1,31 @@
+// Stands in for the WPF-UI library (Wpf.Ui): icons drawn from the Windows symbol font.
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace Wpf.Ui.Controls;
+
+/// <summary>The base of the icons a <see cref="Button"/> shows.</summary>
+public abstract class IconElement : TextBlock
+{
+}
+
+/// <summary>The symbols MelleVel uses.</summary>
+public enum SymbolRegular
+{
+    Checkmark24
+}
+
+/// <summary>One symbol as a glyph of the Segoe MDL2 Assets font that Windows ships.</summary>
+public class SymbolIcon : IconElement
+{
+    public SymbolIcon(SymbolRegular symbol, double fontSize = 14, bool filled = false)
+    {
+        FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets");
+        FontSize = fontSize;
+        FontWeight = filled ? FontWeights.Bold : FontWeights.Normal;
+        VerticalAlignment = VerticalAlignment.Center;
+        // CheckMark, for Checkmark24, the only symbol in use.
+        Text = "\uE73E";
+    }
+}
