@@ -1,0 +1,63 @@
+namespace MelleVel.App.Logic;
+
+/// <summary>A language the interface can show, in the order of UiLanguages' list; English first.</summary>
+public enum UiLanguage
+{
+    English,
+    Amharic,
+    Arabic,
+    Bulgarian,
+    Bengali,
+    Catalan,
+    Czech,
+    Danish,
+    German,
+    Greek,
+    Spanish,
+    Estonian,
+    Persian,
+    Finnish,
+    Filipino,
+    French,
+    Gujarati,
+    Hebrew,
+    Hindi,
+    Croatian,
+    Hungarian,
+    Indonesian,
+    Italian,
+    Japanese,
+    Kannada,
+    Korean,
+    Lithuanian,
+    Latvian,
+    Malayalam,
+    Marathi,
+    Malay,
+    Dutch,
+    Norwegian,
+    Polish,
+    Portuguese,
+    Romanian,
+    Russian,
+    Slovak,
+    Slovenian,
+    Serbian,
+    Swedish,
+    Swahili,
+    Tamil,
+    Telugu,
+    Thai,
+    Turkish,
+    Ukrainian,
+    Vietnamese,
+    Chinese,
+}
+
+/// <summary>The language picked in the app: follow the system, or one of the two fixed choices.</summary>
+public enum LanguageChoice
+{
+    System,
+    English,
+    Ukrainian,
+}
