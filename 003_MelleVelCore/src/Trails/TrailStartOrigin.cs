@@ -10,6 +10,8 @@ namespace MelleVel.Core.Trails
         /// <summary>Started from the desktop app.</summary>
         App,
         /// <summary>Started by the host.</summary>
-        Host
+        Host,
+        /// <summary>Turned on again by the desktop app, as the saved desired state asks.</summary>
+        StartupRestore
     }
 }
