@@ -496,8 +496,8 @@ internal sealed class AppSession : IDisposable, ICardHost
                     _home!,
                     _viewModel!,
                     _dialogs,
-                    startMinimized: false,
-                    requested: _dev.ScreenshotView).Start();
+                    expectDialog: false,
+                    view: _dev.ScreenshotView).Start();
             }
         }
     }
@@ -550,12 +550,12 @@ internal sealed class AppSession : IDisposable, ICardHost
         {
             Thread.Sleep(_dev.TestLinkLagMs);
         }
-        // accept runs first and counts the link in _linksInFlight. commit does the work later and
+        // accept runs first and counts the link in _linksInFlight. handle does the work later and
         // gives the count back. In between, CanExit is false, so an exit cannot start between the
         // answer and the work.
         var answer = _handoff.Offer(
             accept: AcceptForwardedLink,
-            commit: () => HandleForwardedLink(link));
+            handle: () => HandleForwardedLink(link));
         InstanceTrace.Write("app.link.answer", answer.ToString());
         // The forwarding launch gets true only when the handoff accepted the link.
         return answer == HandoffResult.Accepted;

@@ -123,7 +123,7 @@ internal sealed class TrailController : ITrailControl, IDisposable
         {
             // A malformed or out-of-range id is reported as an invalid response rather than
             // thrown.
-            return TrailFetch.Failed(ApiStatus.InvalidResponse, e.Message);
+            return TrailFetch.Failed(ApiStatus.ProtocolError, e.Message);
         }
 
         // The desktop cache holds exactly what was downloaded and nothing else (no built-in
@@ -137,7 +137,7 @@ internal sealed class TrailController : ITrailControl, IDisposable
             // library as stored.
             return custom is null
                 ? builtIn
-                : TrailFetch.Found(custom, TrailFetchOrigin.Library);
+                : TrailFetch.Found(custom, TrailFetchOrigin.Cached);
         }
 
         // The library lookup touches disk, so it runs off the UI thread; ConfigureAwait(true)
@@ -147,7 +147,7 @@ internal sealed class TrailController : ITrailControl, IDisposable
             return _library.TryGet(id, out TrailLibraryEntry entry) ? entry.Manifest : null;
         }, token).ConfigureAwait(true);
         if (cached != null)
-            return TrailFetch.Found(cached, TrailFetchOrigin.Library);
+            return TrailFetch.Found(cached, TrailFetchOrigin.Cached);
 
         ApiResult<TrailManifest> fetched;
         try
@@ -160,7 +160,7 @@ internal sealed class TrailController : ITrailControl, IDisposable
         {
             // The download failed: fall back to the built-in catalog or report the exception.
             return BuiltIn(id)
-                ?? TrailFetch.Failed(ApiStatus.Throttled,
+                ?? TrailFetch.Failed(ApiStatus.Unavailable,
                     e.GetType().Name + ": " + e.Message);
         }
         if (fetched.IsOk && fetched.Value is { } manifest)
@@ -168,11 +168,11 @@ internal sealed class TrailController : ITrailControl, IDisposable
             // A downloaded manifest is cached before it is returned, so the next lookup for this
             // id answers from the library.
             await Task.Run(() => _library.Commit(manifest), token).ConfigureAwait(true);
-            return TrailFetch.Found(manifest, TrailFetchOrigin.Server);
+            return TrailFetch.Found(manifest, TrailFetchOrigin.Remote);
         }
         // Not found and invalid responses are answers, not outages. Any other failure falls
         // back to the catalog.
-        if (fetched.Status != ApiStatus.NotFound && fetched.Status != ApiStatus.InvalidResponse
+        if (fetched.Status != ApiStatus.NotFound && fetched.Status != ApiStatus.ProtocolError
             && BuiltIn(id) is { } fallback)
             return fallback;
         return TrailFetch.Failed(fetched.Status, fetched.Message);
@@ -385,7 +385,7 @@ internal sealed class TrailController : ITrailControl, IDisposable
         bool pausedByDesired = snapshot.Desired.IsPausedAt(_services.Clock.UtcNow);
         bool paused = pausedByDesired || snapshot.Status.IsPaused;
         // A user pause is reported ahead of whatever reason the helper gives.
-        TrailPauseReason reason = pausedByDesired ? TrailPauseReason.PausedByUser : snapshot.Status.PausedReason;
+        TrailPauseReason reason = pausedByDesired ? TrailPauseReason.User : snapshot.Status.PausedReason;
         return TrailUiState.Running(label, name, paused, reason);
     }
 

@@ -89,18 +89,18 @@ public static class RoleSelection
 public static class SiteLinks
 {
     /// <summary>The website's home page.</summary>
-    public const string Home = "https://pointer-site.example/";
+    public const string Home = "https://pointer-gallery.example/";
 
     /// <summary>
     /// The home page with the Windows destination in its fragment — the one address with a
     /// fragment that is admitted.
     /// </summary>
-    public const string HomeWithWindowsDestination = "https://pointer-site.example/#mellevel=windows";
+    public const string HomeWithWindowsDestination = "https://pointer-gallery.example/#mellevel=windows";
 
     /// <summary>The Windows download page.</summary>
-    public const string DownloadPage = "https://pointer-site.example/windows";
+    public const string DownloadPage = "https://pointer-gallery.example/windows";
 
-    private const string SiteHost = "pointer-site.example";
+    private const string SiteHost = "pointer-gallery.example";
     private const int MaxLength = 2048;
 
     /// <summary>

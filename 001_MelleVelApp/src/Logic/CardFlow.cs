@@ -35,7 +35,7 @@ namespace MelleVel.App.Logic
     public sealed class MessageContent
     {
         public MessageContent(Tone tone, string title, string body,
-            string technicalDetails = null, bool offerRestorePrevious = false)
+            string technicalDetails = null, bool offerRestorePrevious = false, bool retrySensible = false)
         {
             Tone = tone;
             Title = title ?? "";
@@ -43,6 +43,7 @@ namespace MelleVel.App.Logic
             // Whitespace-only detail becomes null, so HasDetails on the card stays false for it.
             TechnicalDetails = string.IsNullOrWhiteSpace(technicalDetails) ? null : technicalDetails;
             OfferRestorePrevious = offerRestorePrevious;
+            RetrySensible = retrySensible;
         }
 
         public Tone Tone { get; }
@@ -57,6 +58,9 @@ namespace MelleVel.App.Logic
 
         /// <summary>Whether the previous cursors are still there to go back to.</summary>
         public bool OfferRestorePrevious { get; }
+
+        /// <summary>Whether trying the same thing again may well work.</summary>
+        public bool RetrySensible { get; }
     }
 
     /// <summary>

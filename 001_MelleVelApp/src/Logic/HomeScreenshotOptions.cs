@@ -157,7 +157,7 @@ namespace MelleVel.App.Logic
                 case "none":
                     return new SchemeStatus
                     {
-                        State = SchemeState.None,
+                        State = SchemeState.NotApplied,
                         CanRestorePrevious = false
                     };
 
@@ -195,7 +195,7 @@ namespace MelleVel.App.Logic
 
                     // Missing: both roles are ours but their files are gone, which StatusCard
                     // shows as FilesMissing.
-                    return Status(SchemeState.Damaged, pairId, true, false);
+                    return Status(SchemeState.FilesMissing, pairId, true, false);
 
                 default:
                     return null;

@@ -71,7 +71,7 @@ namespace MelleVel.App.Logic
                 throw new ArgumentNullException("status");
             }
 
-            return status.State != ProtocolRegistrationState.Registered ||
+            return status.State != ProtocolRegistrationState.RegisteredForThisExe ||
                    status.NeedsRepair;
         }
 

@@ -40,17 +40,17 @@ namespace MelleVel.App.Logic
 
             switch (link.Kind)
             {
-                case MelleVelLinkKind.Home:
+                case MelleVelLinkKind.Open:
                     return Debounced(link.Kind, OpenDebounce, now) ? LinkRoute.Ignore : LinkRoute.ShowHome;
                 case MelleVelLinkKind.Restore:
                     return Debounced(link.Kind, SafeActionDebounce, now) ? LinkRoute.Ignore : LinkRoute.Restore;
                 case MelleVelLinkKind.TrailOff:
                     return Debounced(link.Kind, SafeActionDebounce, now) ? LinkRoute.Ignore : LinkRoute.TrailOff;
-                case MelleVelLinkKind.SavePair:
+                case MelleVelLinkKind.AddPair:
                     // Re-offers the in-hand pair, so it carries the link clock too rather than
                     // playing the success animation on top of an already finished save.
                     return Debounced(link.Kind, OpenDebounce, now) ? LinkRoute.Ignore : LinkRoute.SavePair;
-                case MelleVelLinkKind.Apply:
+                case MelleVelLinkKind.ApplyPair:
                     // With apply links disabled, an apply link falls back to opening home instead
                     // of being dropped.
                     if (!applyLinksAllowed) return LinkRoute.ShowHome;
@@ -64,7 +64,7 @@ namespace MelleVel.App.Logic
                     // the throttle; the throttle never applies to the explicit kinds above.
                     if (link.IsApply && !applyLinksAllowed) return LinkRoute.ShowHome;
                     if (IsThrottled(now)) return LinkRoute.Ignore;
-                    return link.Kind == MelleVelLinkKind.Trail ? LinkRoute.ConfirmTrail : LinkRoute.NewerVersion;
+                    return link.Kind == MelleVelLinkKind.ApplyTrail ? LinkRoute.ConfirmTrail : LinkRoute.NewerVersion;
             }
         }
 

@@ -210,27 +210,27 @@ public static class StatusPresenter
 
         switch (status.State)
         {
-            case SchemeState.Applied:
+            case SchemeState.Ours:
                 return new Banner(
                     Tone.Success,
                     s.Format(s.StatusAppliedFormat, DescribeApplied(status.Roles, s)),
                     s.StatusAppliedDetail, BannerAction.None, "");
 
-            case SchemeState.ForeignOverwrote:
+            case SchemeState.Replaced:
                 return new Banner(Tone.Warning, s.StatusReplacedTitle, s.StatusReplacedDetail,
                     ReapplyAction(canReapply), ReapplyText(canReapply, s));
 
-            case SchemeState.PartiallyOverwritten:
+            case SchemeState.PartiallyReplaced:
                 return new Banner(Tone.Warning, s.StatusPartiallyReplacedTitle, s.StatusReplacedDetail,
                     ReapplyAction(canReapply), ReapplyText(canReapply, s));
 
-            case SchemeState.Missing:
+            case SchemeState.FilesMissing:
                 return new Banner(Tone.Warning, s.StatusFilesMissingTitle, s.StatusFilesMissingDetail,
                     ReapplyAction(canReapply), ReapplyText(canReapply, s));
 
             // A recommended rollback always offers restoring the previous cursors and never a
             // reapply.
-            case SchemeState.RollbackRecommended:
+            case SchemeState.Interrupted:
                 return new Banner(Tone.Error, s.StatusInterruptedTitle, s.StatusInterruptedDetail,
                     BannerAction.RestorePrevious, s.ActionRestorePrevious);
 
@@ -279,7 +279,7 @@ public static class StatusPresenter
         var ids = new HashSet<long>();
         // Empty on purpose while a rollback is recommended, so nothing reads as applied in the
         // middle of an interrupted change.
-        if (status.State == SchemeState.RollbackRecommended) return ids;
+        if (status.State == SchemeState.Interrupted) return ids;
 
         foreach (RoleStatus? role in status.Roles)
         {
@@ -301,9 +301,9 @@ public static class StatusPresenter
         if (status == null) throw new ArgumentNullException(nameof(status));
 
         // Only the replaced and missing states have anything to repair.
-        if (status.State != SchemeState.ForeignOverwrote
-            && status.State != SchemeState.PartiallyOverwritten
-            && status.State != SchemeState.Missing)
+        if (status.State != SchemeState.Replaced
+            && status.State != SchemeState.PartiallyReplaced
+            && status.State != SchemeState.FilesMissing)
             return Array.Empty<ReapplyStep>();
 
         var steps = new List<ReapplyStep>();

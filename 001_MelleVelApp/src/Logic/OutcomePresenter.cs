@@ -25,7 +25,7 @@ namespace MelleVel.App.Logic
             {
                 // A successful apply shows no message.
                 case ApplyStatus.Applied: return null;
-                case ApplyStatus.Invalid: return new MessageContent(Tone.Error, s.ApplyFailedTitle, s.ApplyInvalid, details, false);
+                case ApplyStatus.InvalidRequest: return new MessageContent(Tone.Error, s.ApplyFailedTitle, s.ApplyInvalid, details, false);
                 case ApplyStatus.SourceError: return new MessageContent(Tone.Error, s.ApplyFailedTitle, s.ApplySourceError, details, false);
                 case ApplyStatus.VerificationFailed:
                     return new MessageContent(Tone.Error, s.ApplyFailedTitle, s.ApplyVerificationFailed,
@@ -47,7 +47,7 @@ namespace MelleVel.App.Logic
                 case RestoreStatus.Restored:
                     return new MessageContent(Tone.Success, s.RestoreDoneTitle, s.RestoreDoneBody, null, false);
                 // The registry moved, so this says "done" too; the detail still names what failed.
-                case RestoreStatus.RestoredWithWarning:
+                case RestoreStatus.PartiallyRestored:
                     return new MessageContent(Tone.Success, s.RestoreDoneTitle, s.RestorePartialBody, details, false);
                 case RestoreStatus.NothingToRestore:
                     // Info tone, not an error.
@@ -82,8 +82,8 @@ namespace MelleVel.App.Logic
             switch (origin)
             {
                 // Only these two origins produce a notice; every other origin gives null.
-                case PairOrigin.DownloadedOffline: return s.NoticeOffline;
-                case PairOrigin.RemovedOnline: return s.NoticeRemovedOnline;
+                case PairOrigin.LibraryOffline: return s.NoticeOffline;
+                case PairOrigin.LibraryRemovedOnline: return s.NoticeRemovedOnline;
                 default: return null;
             }
         }
@@ -130,11 +130,11 @@ namespace MelleVel.App.Logic
             switch (apiStatus)
             {
                 case ApiStatus.NotFound: return s.FetchNotFound;
-                case ApiStatus.InvalidContact: return s.FetchInvalid;
+                case ApiStatus.Invalid: return s.FetchInvalid;
                 case ApiStatus.RateLimited: return s.FetchRateLimited;
-                case ApiStatus.ServerError: return s.FetchUnavailable;
-                case ApiStatus.Network: return s.FetchOffline;
-                case ApiStatus.InvalidResponse:
+                case ApiStatus.Unavailable: return s.FetchUnavailable;
+                case ApiStatus.Offline: return s.FetchOffline;
+                case ApiStatus.ProtocolError:
                     return s.FetchDamaged;
             }
             if (downloadStatus.HasValue)
@@ -142,8 +142,8 @@ namespace MelleVel.App.Logic
                 switch (downloadStatus.GetValueOrDefault())
                 {
                     // A download that is unavailable reads the same as being offline.
-                    case PairDownloadStatus.DownloadUnavailable: return s.FetchOffline;
-                    case PairDownloadStatus.StorageFailed: return s.FetchStorage;
+                    case PairDownloadStatus.NetworkError: return s.FetchOffline;
+                    case PairDownloadStatus.StorageError: return s.FetchStorage;
                 }
             }
             // Anything not recognised is reported as damaged data.

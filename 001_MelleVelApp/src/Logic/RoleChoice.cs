@@ -105,12 +105,12 @@ namespace MelleVel.App.Logic
             {
                 if (this.Arrow && this.Hand)
                 {
-                    return ApplyMode.All;
+                    return ApplyMode.Both;
                 }
 
                 // Only reached when at most one box is checked; with neither checked it answers
-                // HandOnly, so callers test CanApply first.
-                return this.Arrow ? ApplyMode.ArrowOnly : ApplyMode.HandOnly;
+                // Hand, so callers test CanApply first.
+                return this.Arrow ? ApplyMode.Arrow : ApplyMode.Hand;
             }
         }
     }

@@ -48,14 +48,14 @@ namespace MelleVel.App.Logic
             }
 
             Banner banner = StatusPresenter.Present(status, s);
-            // Mixed shares the Replaced card; only Damaged maps to FilesMissing.
+            // PartiallyReplaced shares the Replaced card; only FilesMissing has its own.
             switch (status.State)
             {
-                case SchemeState.Mixed:
+                case SchemeState.PartiallyReplaced:
                 case SchemeState.Replaced:
-                case SchemeState.Damaged:
+                case SchemeState.FilesMissing:
                     return new StatusCard(
-                        status.State == SchemeState.Damaged
+                        status.State == SchemeState.FilesMissing
                             ? StatusCardKind.FilesMissing
                             : StatusCardKind.Replaced,
                         banner.Action,
@@ -141,7 +141,7 @@ namespace MelleVel.App.Logic
         public string ButtonText { get; }
 
         /// <summary>
-        /// Replaced and Damaged get the "Now:" / "Yours:" rows; Interrupted
+        /// Replaced and FilesMissing get the "Now:" / "Yours:" rows; Interrupted
         /// does not.
         /// </summary>
         public bool ShowsNowAndYours
@@ -158,7 +158,7 @@ namespace MelleVel.App.Logic
         public string Detail { get; }
 
         /// <summary>
-        /// The arrow pair recorded for a Replaced or Damaged card: the
+        /// The arrow pair recorded for a Replaced or FilesMissing card: the
         /// pair the Library must be able to show and restore. Absent on a
         /// non-positive id.
         /// </summary>

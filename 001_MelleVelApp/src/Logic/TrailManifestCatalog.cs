@@ -13,6 +13,9 @@ public enum TrailFetchOrigin
 
     /// <summary>A disk-cached manifest was served.</summary>
     Cached,
+
+    /// <summary>A built-in preset answered from the app's own catalog.</summary>
+    BuiltIn,
 }
 
 /// <summary>
@@ -52,7 +55,7 @@ public sealed class TrailFetch
     /// <summary>
     /// The server's answer could not be used — an unsupported contract or a response error.
     /// </summary>
-    public bool IsUnknown => Manifest is null && (Status is ApiStatus.UnsupportedContract or ApiStatus.ResponseError);
+    public bool IsUnknown => Manifest is null && Status == ApiStatus.ProtocolError;
 
     /// <summary>
     /// A found manifest always reports Ok with no message.

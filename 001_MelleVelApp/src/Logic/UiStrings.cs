@@ -742,13 +742,13 @@ namespace MelleVel.App.Logic
                 case MelleVel.Core.Trails.TrailPauseReason.Fullscreen: return KidsTrailPausedFullscreen;
                 case MelleVel.Core.Trails.TrailPauseReason.Presentation: return KidsTrailPausedPresentation;
                 case MelleVel.Core.Trails.TrailPauseReason.CursorHidden: return KidsTrailPausedCursorHidden;
-                case MelleVel.Core.Trails.TrailPauseReason.Locked: return KidsTrailPausedLocked;
-                case MelleVel.Core.Trails.TrailPauseReason.Remote: return KidsTrailPausedRemote;
+                case MelleVel.Core.Trails.TrailPauseReason.SessionLocked: return KidsTrailPausedLocked;
+                case MelleVel.Core.Trails.TrailPauseReason.RemoteSession: return KidsTrailPausedRemote;
                 case MelleVel.Core.Trails.TrailPauseReason.DisplayOff: return KidsTrailPausedDisplayOff;
-                case MelleVel.Core.Trails.TrailPauseReason.Battery: return KidsTrailPausedBattery;
+                case MelleVel.Core.Trails.TrailPauseReason.BatterySaver: return KidsTrailPausedBattery;
                 case MelleVel.Core.Trails.TrailPauseReason.AnimationsOff: return KidsTrailPausedAnimationsOff;
                 case MelleVel.Core.Trails.TrailPauseReason.HighContrast: return KidsTrailPausedHighContrast;
-                case MelleVel.Core.Trails.TrailPauseReason.Hour: return KidsTrailPausedHour;
+                case MelleVel.Core.Trails.TrailPauseReason.User: return KidsTrailPausedHour;
                 default: return KidsTrailPaused;
             }
         }

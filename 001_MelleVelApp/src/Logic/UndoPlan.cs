@@ -57,7 +57,7 @@ namespace MelleVel.App.Logic
 
             // When the earlier scheme was not ours, undo can only restore the previous scheme. No
             // earlier status at all still restores, but it is marked inexact.
-            if (before == null || before.State == SchemeState.NotMelleVel)
+            if (before == null || before.State == SchemeState.NotApplied)
             {
                 return new UndoPlan(true, Array.Empty<ReapplyStep>(), before != null);
             }
@@ -145,7 +145,7 @@ namespace MelleVel.App.Logic
             {
                 throw new ArgumentNullException("libraryIds");
             }
-            if (before == null || before.State == SchemeState.NotMelleVel)
+            if (before == null || before.State == SchemeState.NotApplied)
             {
                 return None;
             }
@@ -211,7 +211,7 @@ namespace MelleVel.App.Logic
         /// </summary>
         public static long? OurPair(SchemeStatus status, CursorRole role)
         {
-            if (status == null || status.State == SchemeState.NotMelleVel)
+            if (status == null || status.State == SchemeState.NotApplied)
             {
                 return null;
             }

@@ -92,7 +92,7 @@ internal sealed class CardSession : IDisposable
 
     public Window? CardWindow => _window;
 
-    /// The stage of the open card; <see cref="CardStage.None"/> when closed.
+    /// The stage of the open card; <see cref="CardStage.Closed"/> when closed.
     public CardStage Stage => _flow.Stage;
 
     private TimeSpan Now => _time.Elapsed;
@@ -426,8 +426,8 @@ internal sealed class CardSession : IDisposable
             // Offline covers both no usable copy from the API and a download that timed out;
             // either way the offline page offers the Library instead of a retry.
             var offline = acquiredResult is not null &&
-                          (acquiredResult.ApiStatus == ApiStatus.OfflineWithoutUsableCopy ||
-                           acquiredResult.DownloadStatus == PairDownloadStatus.TimedOut);
+                          (acquiredResult.ApiStatus == ApiStatus.Offline ||
+                           acquiredResult.DownloadStatus == PairDownloadStatus.NetworkError);
             var body = acquiredResult is null
                 ? s.KidsErrorNothingChanged
                 : OutcomePresenter.ForFetchFailure(acquiredResult, s).Body + Technical(acquiredResult.Message);
@@ -463,7 +463,7 @@ internal sealed class CardSession : IDisposable
             preview.Arrow, preview.Hand,
             apply: () => _ = ApplyPairAsync(request, sequence),
             cancel: RequestClose,
-            artScaleChanged: newScale => OnScaleChanged(request, sequence, newScale));
+            scaleChanged: newScale => OnScaleChanged(request, sequence, newScale));
         page.SetTryCursors(preview.TryArrow, preview.TryHand);
         _card?.Show(CardStage.Confirm, page);
     }
@@ -604,16 +604,16 @@ internal sealed class CardSession : IDisposable
                     outcome.Undo = new UndoAction(
                         UndoPlan.ForApply(before.Status, roles!, before.LibraryIds), before.Scales, scale);
                 }
-                else if (outcome.Result.Status == ApplyStatus.RolledBack)
+                else if (outcome.Result.Status == ApplyStatus.RegistryError)
                 {
-                    // A rolled-back apply is undone from the same snapshot;
+                    // An apply that failed while writing the registry is undone from the same snapshot;
                     // RolledBack records whether that worked.
                     var rollback = new UndoAction(
                         UndoPlan.ForApply(before.Status, roles!, before.LibraryIds), before.Scales, scale);
                     outcome.RolledBack = await RunUndoAsync(rollback).ConfigureAwait(true);
                 }
             }).ConfigureAwait(true);
-            // Raised even when the apply failed, since a rolled-back apply may still have touched
+            // Raised even when the apply failed, since a registry failure may still have touched
             // the scheme.
             if (_disposed || !ticket.IsCurrent) return;
             SchemeChanged?.Invoke(this, EventArgs.Empty);
@@ -715,9 +715,9 @@ internal sealed class CardSession : IDisposable
                 outcome.Undo = new UndoAction(UndoPlan.ForApply(before.Status, roles, before.LibraryIds),
                     before.Scales, scale);
             }
-            else if (outcome.Result.Status == ApplyStatus.RolledBack)
+            else if (outcome.Result.Status == ApplyStatus.RegistryError)
             {
-                // A rolled-back apply is undone from the same snapshot;
+                // An apply that failed while writing the registry is undone from the same snapshot;
                 // RolledBack records whether that worked.
                 var rollback = new UndoAction(UndoPlan.ForApply(before.Status, roles, before.LibraryIds),
                     before.Scales, scale);
@@ -774,10 +774,10 @@ internal sealed class CardSession : IDisposable
             var result = outcome.Result!;
             var content = OutcomePresenter.ForApply(result, s);
             body = content is null ? s.UnexpectedErrorBody : content.Body + Technical(content.TechnicalDetails);
-            // Only a rolled-back result means a change was made; other failures left the cursors
+            // Only a registry failure means a change was made; other failures left the cursors
             // as they were.
-            changed = result.Status == ApplyStatus.RolledBack;
-            if (result.Status == ApplyStatus.RolledBack)
+            changed = result.Status == ApplyStatus.RegistryError;
+            if (result.Status == ApplyStatus.RegistryError)
                 body = (outcome.RolledBack ? s.RestoreDoneBody : s.KidsErrorCheckState) + "\n\n" + body;
         }
 
@@ -913,7 +913,7 @@ internal sealed class CardSession : IDisposable
     /// The version note's single button: open the download page in the browser.
     private void ShowProblem(ProblemKind kind, string details, int sequence)
     {
-        Action action = () => { RequestClose(); _host.OpenUrl("https://downloads.example/windows"); };
+        Action action = () => { RequestClose(); _host.OpenUrl(SiteLinks.DownloadPage); };
         var page = new ProblemCardViewModel(S, kind, details, action, restore: null, close: RequestClose);
         _card?.Show(CardStage.NewerVersion, page);
     }
@@ -974,7 +974,7 @@ internal sealed class CardSession : IDisposable
         var presetId = manifest.Id.ToString(CultureInfo.InvariantCulture);
         // The English name is used only for English with a non-blank English name; otherwise the
         // manifest's own name.
-        var name = (s.Language == EffectiveLanguage.English && !string.IsNullOrWhiteSpace(manifest.NameEn))
+        var name = (s.Language == UiLanguage.English && !string.IsNullOrWhiteSpace(manifest.NameEn))
             ? manifest.NameEn
             : manifest.Name;
         // Keep the manifest so the apply turns on exactly this preset.
@@ -1170,8 +1170,8 @@ internal sealed class CardSession : IDisposable
     {
         if (_screenshot || _disposed) return;
         var before = _trails.GetState();
-        // No toast and no work when the state gives nothing to turn off or undo.
-        if (!TrailUndo.ShowsTurnOffToast(before))
+        // No toast and no work unless a trail is on, with a preset to turn back on.
+        if (!TrailUndo.RestartsPreviousPreset(before))
             return;
         _working++;
         try
@@ -1191,8 +1191,8 @@ internal sealed class CardSession : IDisposable
             // A failed turn-off returns without a toast or card.
             if (failure is not null) return;
 
-            // ShowsTurnOffToast passed, so the state is taken to name the preset the toast can
-            // turn back on.
+            // RestartsPreviousPreset passed, so the state names the preset the toast can turn
+            // back on.
             var presetId = before.PresetId!;
             ShowToast(ToastKind.TrailOff, () => _trails.TurnOnAsync(presetId));
         }
@@ -1349,11 +1349,11 @@ internal sealed class CardSession : IDisposable
         var s = S;
         if ((kind == CardPreviewKind.Pair || kind == CardPreviewKind.Arming) && entry is not null)
         {
-            Open(CardRequest.Pair(entry.Id, ApplyMode.Full, fromLink: true, entry: entry));
+            Open(CardRequest.Pair(entry.Id, ApplyMode.Both, fromLink: true, entry: entry));
             return;
         }
 
-        var request = CardRequest.Pair(entry?.Id ?? 1, ApplyMode.Full, fromLink: true, entry: entry);
+        var request = CardRequest.Pair(entry?.Id ?? 1, ApplyMode.Both, fromLink: true, entry: entry);
         if (kind == CardPreviewKind.NewerVersion) request = CardRequest.NewerVersion(fromLink: true);
         if (kind == CardPreviewKind.Trail || kind == CardPreviewKind.TrailBlocked)
             request = CardRequest.Trail(7, fromLink: true);
@@ -1367,7 +1367,7 @@ internal sealed class CardSession : IDisposable
         switch (kind)
         {
             case CardPreviewKind.Loading:
-                _card!.Show(CardStage.Loading, ConfirmApplyViewModel.Loading(s, trailForm: false, RequestClose));
+                _card!.Show(CardStage.Loading, ConfirmApplyViewModel.Loading(s, isTrail: false, RequestClose));
                 return;
             case CardPreviewKind.Done:
                 // The Done and after-change previews walk the flow through Confirm and apply so
@@ -1513,17 +1513,17 @@ internal sealed class CardSession : IDisposable
 
         public static CardRequest Trail(long id, bool fromLink)
         {
-            return new CardRequest(CardRequestKind.Trail, id, ApplyMode.Full, fromLink, null);
+            return new CardRequest(CardRequestKind.Trail, id, ApplyMode.Both, fromLink, null);
         }
 
         public static CardRequest NewerVersion(bool fromLink)
         {
-            return new CardRequest(CardRequestKind.NewerVersion, 0, ApplyMode.Full, fromLink, null);
+            return new CardRequest(CardRequestKind.NewerVersion, 0, ApplyMode.Both, fromLink, null);
         }
 
         public static CardRequest Restore(bool fromLink)
         {
-            return new CardRequest(CardRequestKind.Restore, 0, ApplyMode.Full, fromLink, null);
+            return new CardRequest(CardRequestKind.Restore, 0, ApplyMode.Both, fromLink, null);
         }
 
         public void Loaded(LibraryEntry entry, IReadOnlyList<CursorRole> roles, PairPreview preview)
@@ -1701,7 +1701,7 @@ internal sealed class CardSession : IDisposable
                 var store = new AppliedJournalStore(services.Paths);
                 // A journal that does not load leaves the scales empty, and every role comes back
                 // at the current scale.
-                if (store.TryLoad(out var journal, out _) == JournalLoadStatus.Loaded && journal is not null)
+                if (store.TryLoad(out var journal, out _) == JournalLoadStatus.Ok && journal is not null)
                     foreach (var role in journal.AppliedRoles)
                         scales[role.Role] = role.ArtScale;
             }

@@ -22,7 +22,7 @@ namespace MelleVel.App.Presentation
     internal sealed class MessageViewModel : ObservableObject
     {
         public MessageViewModel(UiStrings strings, MessageContent content,
-            string primaryText, string secondaryText, bool primaryIsDanger = false)
+            string primaryText, string secondaryText = null, bool primaryIsDanger = false)
         {
             // Strings, content and primary text are required and throw on null; the secondary text
             // may be null or empty, which hides its button.

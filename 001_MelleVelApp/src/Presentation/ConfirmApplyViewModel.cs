@@ -240,7 +240,7 @@ namespace MelleVel.App.Presentation
 
         public static ConfirmApplyViewModel ForTrail(UiStrings strings, string presetId,
             string name, string blockedReason, bool fromLink, Action apply, Action cancel,
-            TrailPreset preview = null)
+            TrailPreset preset = null)
         {
             var model = new ConfirmApplyViewModel(strings, true, apply, cancel ?? throw new ArgumentNullException(nameof(cancel)), null);
             string full = DisplayText.Clean(name, MaxNameLength);
@@ -250,7 +250,7 @@ namespace MelleVel.App.Presentation
             model.BlockedReason = blockedReason;
             // A blocked trail gets no live preview, which routes the view to the fallback demo
             // when the demo is shown.
-            model.TrailPreset = blockedReason == null ? preview : null;
+            model.TrailPreset = blockedReason == null ? preset : null;
             model.SuggestedText = fromLink ? strings.KidsSuggestedByWebsite : null;
             return model;
         }

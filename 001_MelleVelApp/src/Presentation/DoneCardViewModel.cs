@@ -136,9 +136,9 @@ namespace MelleVel.App.Presentation
                 _seconds = seconds;
                 OnPropertyChanged(nameof(UndoHelpText));
             }
-            // Once the state leaves Counting, by running out or by being used or closed, the tick
+            // Once the state leaves Offered, by running out or by being used or closed, the tick
             // and the ring stop together and the help text drops the seconds.
-            if (_quick.State(now) != UndoState.Counting)
+            if (_quick.State(now) != QuickUndoState.Offered)
             {
                 _tick.Stop(); // no longer counting — no further ring work.
                 RingVisible = false;

@@ -3,7 +3,7 @@ using System;
 using System.Globalization;
 using System.Windows.Media;
 using CslEntry = MelleVel.Core.Library.LibraryEntry;
-using CslRole = MelleVel.Core.Library.CursorRole;
+using CslRole = MelleVel.CursorRole;
 
 namespace MelleVel.App.Presentation;
 

@@ -11,14 +11,14 @@ namespace MelleVel.App.Presentation
     internal sealed class ProblemCardViewModel : ObservableObject
     {
         public ProblemCardViewModel(UiStrings strings, ProblemKind kind, string details,
-            Action primary, Action restore, Action close)
+            Action reload, Action restore, Action close)
         {
             S = strings ?? throw new ArgumentNullException(nameof(strings));
             Kind = kind;
             Details = details ?? "";
             // Primary and close are required, while restore may be null; a null restore leaves its
             // command permanently disabled.
-            PrimaryCommand = new RelayCommand(primary ?? throw new ArgumentNullException(nameof(primary)));
+            PrimaryCommand = new RelayCommand(reload ?? throw new ArgumentNullException(nameof(reload)));
             RestoreCommand = new RelayCommand(() => restore?.Invoke(), () => restore != null);
             CloseCommand = new RelayCommand(close ?? throw new ArgumentNullException(nameof(close)));
             // Restore shows only when an action was given and the kind is ErrorAfterChange; a

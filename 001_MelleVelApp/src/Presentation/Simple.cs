@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows.Media;
 using MelleVel.App.Logic;
 using MelleVel.Core.Api;
-using MelleVel.Core.Diagnostics;
 using MelleVel.Core.Library;
 using MelleVel.Core.Trails;
 
@@ -25,7 +24,7 @@ namespace MelleVel.App.Presentation
 
         public Task<TrailFetch> GetPresetAsync(string presetId, UiLanguage language,
             CancellationToken token)
-            => Task.FromResult(TrailFetch.Failed(ApiStatus.Failed, null));
+            => Task.FromResult(TrailFetch.Failed(ApiStatus.Unavailable, null));
 
         public Task TurnOnAsync(string presetId) => Task.FromResult(0);
         public Task TurnOnAsync(TrailManifest manifest) => Task.FromResult(0);

@@ -183,7 +183,7 @@ namespace MelleVel.App.Controls.LinkCards
             // The path: 27 gems at rest, evenly spaced from its start to its end.
             for (int i = 0; i <= 26; i++)
             {
-                (double x, double y) at = TrailDemoTimeline.PointOnPath((double)i / 26, left, top, right, bottom);
+                (double x, double y) at = TrailDemoTimeline.PointOnPath((double)i / 26, left, top, right - left, bottom - top);
                 drawingContext.PushOpacity(0.55);
                 drawingContext.DrawEllipse(gem, null, new Point(at.x, at.y), 3, 3);
                 drawingContext.Pop();
@@ -197,13 +197,13 @@ namespace MelleVel.App.Controls.LinkCards
             IReadOnlyList<TrailDemoParticle> shapes = playing ? TrailDemoTimeline.Particles(elapsed) : TrailDemoTimeline.StaticShapes();
             foreach (TrailDemoParticle particle in shapes)
             {
-                (double x, double y) at = TrailDemoTimeline.PointOnPath(particle.PathPosition, left, top, right, bottom);
+                (double x, double y) at = TrailDemoTimeline.PointOnPath(particle.PathPosition, left, top, right - left, bottom - top);
                 DrawShape(drawingContext, particle.Index, new Point(at.x, at.y), 26, particle.Opacity);
             }
 
             // The pointer marks the moving tip. On the finished demo the star sits at its end, which
             // is exactly where the reveal ends.
-            (double x, double y) tip = TrailDemoTimeline.PointOnPath(playing ? TrailDemoTimeline.Head(elapsed) ?? 1 : 1, left, top, right, bottom);
+            (double x, double y) tip = TrailDemoTimeline.PointOnPath(playing ? TrailDemoTimeline.Head(elapsed) ?? 1 : 1, left, top, right - left, bottom - top);
             DrawHead(drawingContext, new Point(tip.x, tip.y));
         }
 
