@@ -98,8 +98,8 @@ internal sealed partial class ConfirmApplyWindow : CardWindow
             return;
         }
 
-        PageHost.Opacity = 0;
-        KidsMotion.FadeTo(PageHost, 1.0, MotionSettings.Current.DurationMs(Logic.MotionInteraction.Error), null);
+        PageContent.Opacity = 0;
+        KidsMotion.FadeTo(PageContent, 1.0, MotionSettings.Current.DurationMs(Logic.MotionInteraction.Error), null);
         Dispatcher.BeginInvoke(new Action(NotifyRendered), System.Windows.Threading.DispatcherPriority.ContextIdle);
     }
 

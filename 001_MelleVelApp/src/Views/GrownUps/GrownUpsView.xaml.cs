@@ -48,7 +48,7 @@ internal partial class GrownUpsView : UserControl
         // Every navigation builds a fresh page, so page state does not survive leaving and
         // returning.
         var content = Create(page);
-        Pages.Navigate(content, forward ? PageDirection.Forward : PageDirection.Backward);
+        Pages.Navigate(content, forward ? PageDirection.Forward : PageDirection.Back);
 
         if (moveFocus)
         {
