@@ -1,6 +1,3 @@
-using System.Threading;
-using System.Threading.Tasks;
-
 namespace MelleVel.Core.Api
 {
     /// <summary>One failure class of a fetch.</summary>
@@ -20,14 +17,5 @@ namespace MelleVel.Core.Api
         Blocked,
         /// <summary>More redirect hops than the fetcher permits.</summary>
         TooManyRedirects
-    }
-
-    /// <summary>
-    /// Network seam for one bounded GET request.
-    /// </summary>
-    public interface IHttpFetcher
-    {
-        Task<HttpFetchResult> GetAsync(
-            HttpFetchRequest request, CancellationToken cancellationToken);
     }
 }

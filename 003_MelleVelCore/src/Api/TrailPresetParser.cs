@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using MelleVel.Core.Json;
 
 namespace MelleVel.Core.Api
 {

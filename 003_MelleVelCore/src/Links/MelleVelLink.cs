@@ -64,7 +64,7 @@ namespace MelleVel.Core.Links
             get { return Kind == MelleVelLinkKind.ApplyTrail ? Id : 0L; }
         }
 
-        /// <summary>The mode — only <see cref="MelleVelLinkKind.ApplyPair"/> binds its Normal + Link roles.</summary>
+        /// <summary>The mode — only <see cref="MelleVelLinkKind.ApplyPair"/> binds its Arrow + Hand roles.</summary>
         public ApplyMode Mode { get; private set; }
 
         /// <summary>True for any apply-shaped verb, including one this build does not recognise.</summary>
@@ -94,8 +94,8 @@ namespace MelleVel.Core.Links
         }
 
         /// <summary>
-        /// Binds the Normal + Link roles of a design pair. <paramref name="mode"/> selects which of
-        /// those two roles apply: both, Normal only (arrow), or Link only (hand).
+        /// Binds the Arrow + Hand roles of a design pair. <paramref name="mode"/> selects which of
+        /// those two roles apply: both, Arrow only, or Hand only.
         /// </summary>
         public static MelleVelLink ApplyPair(long pairId, ApplyMode mode = ApplyMode.Both)
         {
@@ -149,8 +149,8 @@ namespace MelleVel.Core.Links
         }
 
         /// <summary>
-        /// True when an apply of this link binds <paramref name="role"/>: the Normal role for the arrow
-        /// or both modes, the Link role for the hand or both modes. Any non-apply-pair link is false.
+        /// True when an apply of this link binds <paramref name="role"/>: the Arrow role for the arrow
+        /// or both modes, the Hand role for the hand or both modes. Any non-apply-pair link is false.
         /// </summary>
         public bool AppliesTo(CursorRole role)
         {
@@ -159,11 +159,11 @@ namespace MelleVel.Core.Links
                 return false;
             }
 
-            if (role == CursorRole.Normal)
+            if (role == CursorRole.Arrow)
             {
                 return Mode == ApplyMode.Both || Mode == ApplyMode.Arrow;
             }
-            return role == CursorRole.Link && (Mode == ApplyMode.Both || Mode == ApplyMode.Hand);
+            return role == CursorRole.Hand && (Mode == ApplyMode.Both || Mode == ApplyMode.Hand);
         }
 
         /// <summary>The exact write-back string, including a non-default mode qualifier.</summary>
