@@ -52,7 +52,7 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
         _s = UiStrings.For(UiLanguages.ResolveSetting(_settings.Language, env.UiCultureName));
 
         ShowHomeCommand = new RelayCommand(ShowHome);
-        ShowPageCommand = new RelayCommand(p => { if (TryEnum(p, out GrownUpsPage page)) ShowGrownUps(page); });
+        ShowGrownUpsCommand = new RelayCommand(p => { if (TryEnum(p, out GrownUpsPage page)) ShowGrownUps(page); });
         ShowSectionCommand = new RelayCommand(p =>
         {
             if (TryEnum(p, out GrownUpsSection section)) ShowGrownUps(GrownUpsNavigation.LandingPage(section));
@@ -139,7 +139,7 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
     public ICommand ShowHomeCommand { get; }
 
     /// <summary>Parameter: a <see cref="GrownUpsPage"/> or its name.</summary>
-    public ICommand ShowPageCommand { get; }
+    public ICommand ShowGrownUpsCommand { get; }
 
     /// <summary>Parameter: a <see cref="GrownUpsSection"/> or its name; opens its landing page.</summary>
     public ICommand ShowSectionCommand { get; }
