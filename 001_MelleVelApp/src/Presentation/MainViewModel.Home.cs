@@ -230,9 +230,13 @@ internal sealed partial class MainViewModel
 
     private void RebuildRecent()
     {
+        // What is on now comes from the live status; before the first read, from the pairs last
+        // seen in use.
+        var arrow = _status != null ? UndoPlan.OurPair(_status, CursorRole.Arrow) : _settings.HomeArrowPairId;
+        var hand = _status != null ? UndoPlan.OurPair(_status, CursorRole.Hand) : _settings.HomeHandPairId;
         var applied = new List<long>();
-        if (_settings.HomeArrowPairId is { } arrow) applied.Add(arrow);
-        if (_settings.HomeHandPairId is { } hand) applied.Add(hand);
+        if (arrow is { } arrowId) applied.Add(arrowId);
+        if (hand is { } handId) applied.Add(handId);
         var ids = RecentPairs.ForHome(_visibleIds, _settings.RecentPairIds, applied);
         RecentItems.Clear();
         foreach (var id in ids)

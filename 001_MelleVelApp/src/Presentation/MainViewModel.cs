@@ -33,7 +33,9 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
     private GrownUpsPage _page;
     private bool _navigationForward;
     private string? _busyText;
+    // Changes running (RunChangeAsync and removals), and those of them that show the busy overlay.
     private int _changing;
+    private int _busy;
     private Task _settingsWrite = Task.CompletedTask;
     private bool _started;
     private bool _disposed;
@@ -372,6 +374,7 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         if (_env.IsScreenshotMode) return;
         _changing++;
+        _busy++;
         BusyText = busyText;
         ChangingChanged();
         try
@@ -385,7 +388,7 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
         finally
         {
             _changing--;
-            if (_changing == 0) BusyText = null;
+            if (--_busy == 0) BusyText = null;
             ChangingChanged();
         }
         RefreshAfterExternalChange();
@@ -396,6 +399,7 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(IsChangingSystem));
         OnPropertyChanged(nameof(CanChangeTrailsAllowed));
         ((RelayCommand)RestoreDefaultCommand).RaiseCanExecuteChanged();
+        ((RelayCommand)BackToNormalCommand).RaiseCanExecuteChanged();
     }
 
     private void ShowMessage(MessageContent? content)
