@@ -19,7 +19,7 @@ public class LibraryFilterTests
 
     private static LibraryEntry Entry(long id, string name, CollectionInfo? collection = null, string nameEn = "") =>
         new LibraryEntry(id, "1", name, nameEn, collection, null,
-            new Dictionary<CursorRole, LibraryCursor>(), DateTimeOffset.UnixEpoch, DateTimeOffset.UnixEpoch, true);
+            new Dictionary<CursorRole, LibraryCursor>(), DateTimeOffset.MinValue, DateTimeOffset.MinValue, true);
 
     [Fact]
     public void Categories_latest_holds_all_a_collection_its_own_and_other_the_rest()
