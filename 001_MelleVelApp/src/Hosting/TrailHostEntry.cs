@@ -72,7 +72,7 @@ internal static class TrailHostEntry
     {
         var store = new SettingsStore(paths);
         UiLanguage language;
-        UserSettings settings = store.Load();
+        AppSettings settings = store.Load();
         // An unparseable setting yields null, leaving the helper to choose its own tray language.
         return UiLanguages.TryParse(settings.Language, out language)
             ? UiLanguages.Code(language)
