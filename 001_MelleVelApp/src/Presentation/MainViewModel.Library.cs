@@ -27,6 +27,8 @@ internal sealed partial class MainViewModel
     private readonly Dictionary<string, ImageSource?> _thumbs = new();
     // Removed pairs held back while their toast still offers an undo.
     private readonly HashSet<long> _pendingRemovals = new();
+    // Removals committed so far, which the exit waits for with the settings.
+    private Task _removals = Task.CompletedTask;
     private IReadOnlyList<long> _visibleIds = Array.Empty<long>();
     private int _loadVersion;
     private bool _hasProblems;
@@ -187,7 +189,7 @@ internal sealed partial class MainViewModel
                 if (_pendingRemovals.Remove(id)) RebuildViews();
                 return Task.CompletedTask;
             },
-            expired: () => _ = CommitRemovalAsync(id));
+            expired: () => CommitRemoval(id));
     }
 
     /// <summary>Removes every pair still held for an undo, now.</summary>
@@ -195,9 +197,11 @@ internal sealed partial class MainViewModel
     {
         foreach (var id in _pendingRemovals.ToList())
         {
-            _ = CommitRemovalAsync(id);
+            CommitRemoval(id);
         }
     }
+
+    private void CommitRemoval(long id) => _removals = Task.WhenAll(_removals, CommitRemovalAsync(id));
 
     private async Task CommitRemovalAsync(long id)
     {

@@ -295,8 +295,8 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
     public bool CanChangeTrailsAllowed =>
         !IsChangingSystem && _trails.Policies.TrailsAllowed == MelleVel.Core.Trails.PolicySetting.NotConfigured;
 
-    /// <summary>Waits for every settings write queued so far.</summary>
-    public Task FlushSettingsAsync() => _settingsWrite;
+    /// <summary>Waits for every settings write queued so far, and for removals being committed.</summary>
+    public Task FlushSettingsAsync() => Task.WhenAll(_settingsWrite, _removals);
 
     private void SaveSettings()
     {
