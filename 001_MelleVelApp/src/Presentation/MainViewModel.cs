@@ -48,7 +48,6 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
         // Read again rather than taken from the services, so a home opened a second time sees
         // what the first one saved.
         _settings = _services.SettingsStore.Load();
-        _settings.ArtScale = ArtScaleChoice.ValidOrDefault(_settings.ArtScale);
         _scene = env.IsScreenshotMode ? HomeScreenshotOptions.Read(SafeGetVariable) : HomeScreenshotOptions.None;
         _ui = SynchronizationContext.Current;
         _s = UiStrings.For(UiLanguages.ResolveSetting(_settings.Language, env.UiCultureName));
