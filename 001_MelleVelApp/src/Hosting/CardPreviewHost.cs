@@ -26,7 +26,6 @@ namespace MelleVel.App.Hosting
         private readonly string _path;
         private readonly CardSession _cards;
         private readonly WindowsServices _services;
-        private readonly DevEnvironment _dev;
 
         public CardPreviewHost(Application app, string screenshotPath, CardSession cards,
             WindowsServices services, DevEnvironment dev)
@@ -35,7 +34,8 @@ namespace MelleVel.App.Hosting
             _path = screenshotPath ?? throw new ArgumentNullException(nameof(screenshotPath));
             _cards = cards ?? throw new ArgumentNullException(nameof(cards));
             _services = services ?? throw new ArgumentNullException(nameof(services));
-            _dev = dev ?? throw new ArgumentNullException(nameof(dev));
+            // The switches were read when the run was found to be a card preview.
+            _ = dev ?? throw new ArgumentNullException(nameof(dev));
         }
 
         /// <summary>The language a screenshot run is forced to, or null to keep the usual one.</summary>
