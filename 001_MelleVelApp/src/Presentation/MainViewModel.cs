@@ -50,7 +50,9 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
         _settings = _services.SettingsStore.Load();
         _scene = env.IsScreenshotMode ? HomeScreenshotOptions.Read(SafeGetVariable) : HomeScreenshotOptions.None;
         _ui = SynchronizationContext.Current;
-        _s = UiStrings.For(UiLanguages.ResolveSetting(_settings.Language, env.UiCultureName));
+        // A screenshot run may force the language, as it does for the cards.
+        var forced = env.IsScreenshotMode ? CardPreviewHost.ForcedLanguage(DevEnvironment.FromProcess()) : null;
+        _s = UiStrings.For(forced ?? UiLanguages.ResolveSetting(_settings.Language, env.UiCultureName));
 
         ShowHomeCommand = new RelayCommand(ShowHome);
         ShowGrownUpsCommand = new RelayCommand(p => { if (TryEnum(p, out GrownUpsPage page)) ShowGrownUps(page); });
