@@ -1,0 +1,97 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Threading;
+using MelleVel.Core.Trails;
+
+namespace MelleVel.TrailHost;
+
+/// <summary>
+/// The app's side of the helper: it writes the desired state, reads the helper's status and asks a
+/// running helper to stop.
+/// </summary>
+public sealed class TrailHostClient
+{
+    private readonly TrailStateStore _store;
+    private readonly TrailHostLaunch _launch;
+    private readonly string? _scope;
+
+    /// <summary><paramref name="scope"/> null is the current user (one helper per user session).</summary>
+    public TrailHostClient(IAppPaths paths, IClock clock, TrailHostLaunch launch, string? scope)
+    {
+        _store = new TrailStateStore(paths ?? throw new ArgumentNullException(nameof(paths)), clock);
+        _launch = launch ?? throw new ArgumentNullException(nameof(launch));
+        _scope = scope;
+        _launch.Scope = scope;
+    }
+
+    public TrailHostSnapshot Read()
+    {
+        TrailStatus status = _store.LoadStatus();
+        return new TrailHostSnapshot(_store.LoadDesired(), status, status.IsAlive(ProcessStartTime));
+    }
+
+    /// <summary>Wants this preset on and starts the helper when none runs; the helper picks the preset up itself.</summary>
+    public void TurnOn(long presetId)
+    {
+        _store.UpdateDesired(s => s.TurnOn(presetId));
+        if (!Read().IsAlive) _launch.Start();
+    }
+
+    public void TurnOff() => _store.UpdateDesired(s => s.TurnOff());
+
+    /// <summary>Asks the helper to exit and waits; true once no helper runs.</summary>
+    public bool StopAndWait(TimeSpan timeout)
+    {
+        var timer = Stopwatch.StartNew();
+        string scope = _scope ?? TrailHostNames.DefaultScope();
+        Signal(scope);
+        while (Read().IsAlive || IsRunning(scope))
+        {
+            if (timer.Elapsed >= timeout) return false;
+            Thread.Sleep(50);
+        }
+        return true;
+    }
+
+    /// <summary>Stops the current user's helper without knowing its data root (uninstall).</summary>
+    public static bool StopAny(TimeSpan timeout)
+    {
+        var timer = Stopwatch.StartNew();
+        string scope = TrailHostNames.DefaultScope();
+        Signal(scope);
+        while (IsRunning(scope))
+        {
+            if (timer.Elapsed >= timeout) return false;
+            Thread.Sleep(50);
+        }
+        return true;
+    }
+
+    private static void Signal(string scope)
+    {
+        if (!EventWaitHandle.TryOpenExisting(TrailHostNames.Stop(scope), out EventWaitHandle stop)) return;
+        using (stop) stop.Set();
+    }
+
+    private static bool IsRunning(string scope)
+    {
+        if (!Mutex.TryOpenExisting(TrailHostNames.Mutex(scope), out Mutex mutex)) return false;
+        mutex.Dispose();
+        return true;
+    }
+
+    /// <summary>The OS start time of a process, null when it is gone or cannot be read.</summary>
+    internal static DateTimeOffset? ProcessStartTime(int pid)
+    {
+        try
+        {
+            using var process = Process.GetProcessById(pid);
+            return new DateTimeOffset(process.StartTime);
+        }
+        catch (Exception e) when (e is ArgumentException or InvalidOperationException or Win32Exception or NotSupportedException)
+        {
+            return null;
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+using System.Diagnostics;
+
+namespace MelleVel.TrailHost;
+
+/// <summary>Starts the helper: the app's own exe with the one argument <c>--trail-host</c>.</summary>
+public sealed class TrailHostLaunch
+{
+    public const string Argument = "--trail-host";
+    /// <summary>The variable the helper reads its data root from (the app's DevEnvironment.DataRootVariable).</summary>
+    public const string DataRootVariable = "MELLEVEL_DATA_ROOT";
+
+    public TrailHostLaunch(string exePath)
+    {
+        if (string.IsNullOrEmpty(exePath)) throw new ArgumentException("The helper needs an exe path.", nameof(exePath));
+        ExePath = exePath;
+    }
+
+    public string ExePath { get; }
+    /// <summary>The data root the helper works in; null leaves the default per-user root.</summary>
+    public string? DataRoot { get; set; }
+    internal string? Scope { get; set; }
+
+    internal void Start()
+    {
+        var start = new ProcessStartInfo(ExePath, Argument) { UseShellExecute = false };
+        if (DataRoot != null) start.EnvironmentVariables[DataRootVariable] = DataRoot;
+        if (Scope != null) start.EnvironmentVariables[TrailHostNames.ScopeVariable] = Scope;
+        using (Process.Start(start)) { }
+    }
+}
