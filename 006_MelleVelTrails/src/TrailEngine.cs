@@ -21,12 +21,10 @@ public sealed class TrailEngine : ITrailEffectFactory
 
     public TrailEngine() : this(null) { }
 
+    /// <summary>The effects draw their own shapes, so the atlas may be null.</summary>
     public TrailEngine(ISpriteAtlasProvider? atlas)
     {
-        Atlas = atlas;
     }
-
-    public ISpriteAtlasProvider? Atlas { get; }
 
     public IReadOnlyCollection<string> SupportedEffects => Effects;
 

@@ -17,8 +17,6 @@ public sealed class TrailFrameDriver
         _surface = surface ?? throw new System.ArgumentNullException(nameof(surface));
     }
 
-    public ITrailEffect Effect => _effect;
-
     /// <summary>Returns the screen rectangle to republish (it may reach past the surface).</summary>
     public PixelRect Step(TrailInput input, double dtSeconds)
     {

@@ -6,9 +6,9 @@ namespace MelleVel.TrailHost;
 /// <summary>Starts the helper: the app's own exe with the one argument <c>--trail-host</c>.</summary>
 public sealed class TrailHostLaunch
 {
-    public const string Argument = "--trail-host";
+    internal const string Argument = "--trail-host";
     /// <summary>The variable the helper reads its data root from (the app's DevEnvironment.DataRootVariable).</summary>
-    public const string DataRootVariable = "MELLEVEL_DATA_ROOT";
+    internal const string DataRootVariable = "MELLEVEL_DATA_ROOT";
 
     public TrailHostLaunch(string exePath)
     {
@@ -16,7 +16,7 @@ public sealed class TrailHostLaunch
         ExePath = exePath;
     }
 
-    public string ExePath { get; }
+    internal string ExePath { get; }
     /// <summary>The data root the helper works in; null leaves the default per-user root.</summary>
     public string? DataRoot { get; set; }
     internal string? Scope { get; set; }
