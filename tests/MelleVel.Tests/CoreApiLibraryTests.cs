@@ -1,0 +1,213 @@
+using System.Text;
+using MelleVel.Core.Api;
+using MelleVel.Core.IO;
+using MelleVel.Core.Library;
+using MelleVel.Core.Links;
+using MelleVel.Core.Settings;
+using MelleVel.Imaging;
+using Xunit;
+
+namespace MelleVel.Tests;
+
+public sealed class CoreApiLibraryTests : IDisposable
+{
+    private const string PairUrl = ApiEndpointPolicy.ProductionApiBase + "/pairs/42?lang=en";
+    private const string ImageBase = "https://cdn.pointer-gallery.example/img/";
+
+    private readonly TempPaths _paths = new TempPaths();
+    private readonly FakeFetcher _fetcher = new FakeFetcher();
+    private readonly LibraryStore _library;
+    private readonly PairProvider _provider;
+    private readonly byte[] _arrowPng;
+    private readonly byte[] _handPng;
+
+    public CoreApiLibraryTests()
+    {
+        var png = new PngCodec();
+        _arrowPng = png.Encode(new RgbaImage(32, 32));
+        var hand = new RgbaImage(32, 32);
+        hand.Pixels[3] = 255;
+        _handPng = png.Encode(hand);
+        var policy = ApiEndpointPolicy.Production;
+        _library = new LibraryStore(_paths, new FixedClock(), policy);
+        _provider = new PairProvider(new MelleVelApiClient(_fetcher, policy),
+            new PairDownloader(_fetcher, png, _library, policy), _library);
+        _fetcher.Responses[ImageBase + "arrow.png"] = HttpFetchResult.Response(200, _arrowPng);
+        _fetcher.Responses[ImageBase + "hand.png"] = HttpFetchResult.Response(200, _handPng);
+    }
+
+    public void Dispose() => _paths.Dispose();
+
+    private static string Cursor(string file, byte[] png, int x)
+        => "{\"image\":{\"url\":\"" + ImageBase + file + "\",\"format\":\"png\",\"sha256\":\"" + Sha256Hex.Compute(png)
+           + "\",\"bytes\":" + png.Length + ",\"width\":32,\"height\":32},\"hotspot\":{\"x\":" + x + ",\"y\":1,\"grid\":32}}";
+
+    private void ServePair(string handSha256 = null)
+    {
+        string hand = Cursor("hand.png", _handPng, 9);
+        if (handSha256 != null) hand = hand.Replace(Sha256Hex.Compute(_handPng), handSha256);
+        string json = "{\"schema\":1,\"pair\":{\"id\":42,\"version\":\"3\",\"name\":\" Space\\u200B  cats \",\"name_en\":\"Space cats\","
+            + "\"collection\":{\"id\":7,\"slug\":\"space\",\"name\":\"Space\"},\"page_url\":\"https://pointer-gallery.example/pairs/42\","
+            + "\"cursors\":{\"arrow\":" + Cursor("arrow.png", _arrowPng, 0) + ",\"hand\":" + hand + ",\"future_role\":{}}}}";
+        _fetcher.Responses[PairUrl] = HttpFetchResult.Response(200, Encoding.UTF8.GetBytes(json));
+    }
+
+    [Fact]
+    public async Task PairIsFetchedAndStoredOnline_ThenServedFromTheLibrary()
+    {
+        ServePair();
+        var online = await _provider.GetPairAsync(42, "en", CancellationToken.None);
+        Assert.Equal(PairOrigin.Online, online.Origin);
+        Assert.Equal("Space cats", online.Entry.Name);
+        Assert.Equal("space", online.Entry.Collection.Slug);
+        Assert.Equal("https://pointer-gallery.example/pairs/42", online.Entry.PageUrl);
+        Assert.Equal(new GridHotspot(9, 1, 32), online.Entry.Cursors[CursorRole.Hand].Hotspot);
+        Assert.True(_library.TryGet(42, out var stored));
+        Assert.True(_library.TryReadImage(stored, CursorRole.Hand, out var handBytes));
+        Assert.Equal(_handPng, handBytes);
+
+        _fetcher.Responses.Clear(); // every request now fails as offline
+        var offline = await _provider.GetPairAsync(42, "en", CancellationToken.None);
+        Assert.Equal(PairOrigin.LibraryOffline, offline.Origin);
+        Assert.Equal(ApiStatus.Offline, offline.ApiStatus);
+        Assert.Equal(2, offline.Entry.Cursors.Count);
+
+        _fetcher.Responses[PairUrl] = HttpFetchResult.Response(404, Encoding.UTF8.GetBytes("{\"error\":{\"code\":\"not_found\"}}"));
+        var removed = await _provider.GetPairAsync(42, "en", CancellationToken.None);
+        Assert.Equal(PairOrigin.LibraryRemovedOnline, removed.Origin);
+        Assert.Equal("HTTP 404 (not_found)", removed.Message);
+        Assert.False(removed.Entry.AvailableOnline);
+    }
+
+    [Fact]
+    public async Task ImageWithWrongSha256IsRefusedAndNothingIsStored()
+    {
+        ServePair(handSha256: Sha256Hex.Compute(_arrowPng));
+        var result = await _provider.GetPairAsync(42, "en", CancellationToken.None);
+        Assert.Equal(PairOrigin.None, result.Origin);
+        Assert.Equal(PairDownloadStatus.IntegrityError, result.DownloadStatus);
+        Assert.False(_library.TryGet(42, out _));
+        Assert.False(Directory.Exists(Path.Combine(_library.PairsRoot, "42")));
+    }
+
+    [Theory]
+    [InlineData("\"id\":42,\"version\"", "\"id\":43,\"version\"")]                  // another pair's id
+    [InlineData("\"height\":32},\"hotspot\":{\"x\":9", "\"height\":16},\"hotspot\":{\"x\":9")] // not square
+    [InlineData("\"x\":9,\"y\":1,\"grid\":32", "\"x\":32,\"y\":1,\"grid\":32")]         // hotspot off the grid
+    [InlineData(ImageBase + "hand.png", "https://elsewhere.example/hand.png")]        // host not allowed
+    [InlineData(ImageBase + "hand.png", "http://cdn.pointer-gallery.example/hand.png")] // not https
+    [InlineData(null, "[1]")]
+    [InlineData(null, "<html>")]
+    public async Task UnusablePairDocumentIsAProtocolError(string? oldText, string newText)
+    {
+        ServePair();
+        string body = Encoding.UTF8.GetString(_fetcher.Responses[PairUrl].Body);
+        Assert.True(oldText == null || body.Contains(oldText));
+        body = oldText == null ? newText : body.Replace(oldText, newText);
+        _fetcher.Responses[PairUrl] = HttpFetchResult.Response(200, Encoding.UTF8.GetBytes(body));
+        var result = await new MelleVelApiClient(_fetcher, ApiEndpointPolicy.Production).GetPairAsync(42, "en", CancellationToken.None);
+        Assert.Equal(ApiStatus.ProtocolError, result.Status);
+    }
+
+    [Theory]
+    [InlineData("mellevel://open", MelleVelLinkKind.Open, 0, ApplyMode.Both)]
+    [InlineData("mellevel://restore", MelleVelLinkKind.Restore, 0, ApplyMode.Both)]
+    [InlineData("mellevel://trail/off", MelleVelLinkKind.TrailOff, 0, ApplyMode.Both)]
+    [InlineData("mellevel://apply/pair/42", MelleVelLinkKind.ApplyPair, 42, ApplyMode.Both)]
+    [InlineData("mellevel://apply/pair/9999999999?mode=hand", MelleVelLinkKind.ApplyPair, 9999999999, ApplyMode.Hand)]
+    [InlineData("mellevel://apply/pair/7?mode=arrow", MelleVelLinkKind.ApplyPair, 7, ApplyMode.Arrow)]
+    [InlineData("mellevel://apply/trail/5", MelleVelLinkKind.ApplyTrail, 5, ApplyMode.Both)]
+    [InlineData("mellevel://add/pair/42", MelleVelLinkKind.AddPair, 42, ApplyMode.Both)]
+    [InlineData("mellevel://apply/sound/3", MelleVelLinkKind.UnknownVerb, 3, ApplyMode.Both)]
+    [InlineData("mellevel://party", MelleVelLinkKind.UnknownVerb, 0, ApplyMode.Both)]
+    public void EachLinkFormParsesAndWritesBackExactly(string raw, MelleVelLinkKind kind, long id, ApplyMode mode)
+    {
+        Assert.True(MelleVelLinkParser.TryParseCommandLine(new[] { "--uri", raw }, out var link, out var error), error);
+        Assert.Equal(kind, link.Kind);
+        Assert.Equal(id, link.Id);
+        Assert.Equal(mode, link.Mode);
+        Assert.Equal(raw, link.ToString());
+        Assert.Equal(kind == MelleVelLinkKind.ApplyPair && mode != ApplyMode.Hand, link.AppliesTo(CursorRole.Arrow));
+    }
+
+    [Theory]
+    [InlineData("mellevel://apply/pair/042")]
+    [InlineData("mellevel://apply/pair/12345678901")]
+    [InlineData("mellevel://apply/pair/42?mode=both2")]
+    [InlineData("mellevel://apply/pair")]
+    [InlineData("mellevel://open:80")]
+    [InlineData("mellevel://open?x=1")]
+    [InlineData("mellevel://apply/pair/4%32")]
+    [InlineData("mellevel:open")]
+    [InlineData("https://open")]
+    [InlineData("mellevel://a/b/c/d")]
+    public void MalformedLinkIsRefused(string raw)
+    {
+        Assert.False(MelleVelLinkParser.TryParse(raw, out var link, out var error));
+        Assert.Null(link);
+        Assert.NotEmpty(error);
+    }
+
+    [Fact]
+    public void SettingsRoundTrip()
+    {
+        var store = new SettingsStore(_paths);
+        var saved = new AppSettings
+        {
+            ArtScale = 0.75, CursorBaseSize = 48, HomeArrowPairId = 42, Language = "uk",
+            ApiBaseOverride = "http://localhost:8080/api", CloseToTray = true, RecentPairIds = new long[] { 5, 9 },
+        };
+        store.Save(saved);
+        var loaded = store.Load();
+        Assert.Equal(0.75, loaded.ArtScale);
+        Assert.Equal(48, loaded.CursorBaseSize);
+        Assert.Equal(42L, loaded.HomeArrowPairId);
+        Assert.Null(loaded.HomeHandPairId);
+        Assert.Equal("uk", loaded.Language);
+        Assert.Equal("http://localhost:8080/api", loaded.ApiBaseOverride);
+        Assert.True(loaded.CloseToTray);
+        Assert.False(loaded.StartMinimized);
+        Assert.Equal(new long[] { 5, 9 }, loaded.RecentPairIds);
+    }
+
+    [Theory]
+    [InlineData("{\"art_scale\":0.5,")]
+    [InlineData("[{\"art_scale\":0.5}]")]
+    [InlineData("{\"art_scale\":0.5,\"language\":\"uk\"} trailing")]
+    public void CorruptSettingsFileGivesDefaults(string content)
+    {
+        var store = new SettingsStore(_paths);
+        Directory.CreateDirectory(_paths.StateDir);
+        File.WriteAllText(store.FilePath, content);
+        var loaded = store.Load();
+        Assert.Equal(AppSettings.DefaultArtScale, loaded.ArtScale);
+        Assert.Null(loaded.Language);
+        Assert.Empty(loaded.RecentPairIds);
+    }
+
+    private sealed class FakeFetcher : IHttpFetcher
+    {
+        public Dictionary<string, HttpFetchResult> Responses { get; } = new Dictionary<string, HttpFetchResult>();
+
+        public Task<HttpFetchResult> GetAsync(HttpFetchRequest request, CancellationToken cancellationToken)
+            => Task.FromResult(Responses.TryGetValue(request.Uri.AbsoluteUri, out var result)
+                ? result
+                : HttpFetchResult.Failure(HttpFetchError.Network, "offline"));
+
+        public void Dispose() { }
+    }
+
+    private sealed class FixedClock : IClock
+    {
+        public DateTimeOffset UtcNow { get; } = new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero);
+    }
+
+    private sealed class TempPaths : IAppPaths, IDisposable
+    {
+        public string DataRoot { get; } = Path.Combine(Path.GetTempPath(), "mellevel-core-" + Guid.NewGuid().ToString("N"));
+        public string LibraryDir => Path.Combine(DataRoot, "library");
+        public string ActiveDir => Path.Combine(DataRoot, "active");
+        public string StateDir => Path.Combine(DataRoot, "state");
+        public void Dispose() { if (Directory.Exists(DataRoot)) Directory.Delete(DataRoot, true); }
+    }
+}
