@@ -174,11 +174,12 @@ public sealed class CoreApiLibraryTests : IDisposable
     [InlineData("{\"art_scale\":0.5,")]
     [InlineData("[{\"art_scale\":0.5}]")]
     [InlineData("{\"art_scale\":0.5,\"language\":\"uk\"} trailing")]
+    [InlineData("{\"art_scale\":0.5,\"language\":\"u\u00C3\"}")] // a lone UTF-8 lead byte
     public void CorruptSettingsFileGivesDefaults(string content)
     {
         var store = new SettingsStore(_paths);
         Directory.CreateDirectory(_paths.StateDir);
-        File.WriteAllText(store.FilePath, content);
+        File.WriteAllBytes(store.FilePath, content.Select(c => (byte)c).ToArray());
         var loaded = store.Load();
         Assert.Equal(AppSettings.DefaultArtScale, loaded.ArtScale);
         Assert.Null(loaded.Language);

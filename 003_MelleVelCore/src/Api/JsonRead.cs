@@ -18,6 +18,8 @@ namespace MelleVel.Core.Api
             CommentHandling = JsonCommentHandling.Disallow,
         };
 
+        private static readonly UTF8Encoding StrictUtf8 = new UTF8Encoding(false, true);
+
         /// <summary>
         /// Parses a UTF-8 document of at most <paramref name="maxBytes"/> whose root is an object.
         /// On success the caller owns (and disposes) the document.
@@ -39,7 +41,17 @@ namespace MelleVel.Core.Api
             JsonDocument parsed;
             try
             {
-                parsed = JsonDocument.Parse(utf8Json, Options);
+                // The parser leaves string contents unchecked and GetString would throw later, so
+                // the whole text is checked as UTF-8 first.
+                StrictUtf8.GetCharCount(utf8Json);
+                // A byte order mark, as some editors write one, is not part of the JSON text.
+                int start = utf8Json.Length >= 3 && utf8Json[0] == 0xEF && utf8Json[1] == 0xBB && utf8Json[2] == 0xBF ? 3 : 0;
+                parsed = JsonDocument.Parse(new ReadOnlyMemory<byte>(utf8Json, start, utf8Json.Length - start), Options);
+            }
+            catch (DecoderFallbackException)
+            {
+                error = "JSON document is not valid UTF-8";
+                return false;
             }
             catch (JsonException ex)
             {
