@@ -262,6 +262,7 @@ internal sealed partial class MainViewModel
                 ArrowThumb = Thumb(entry, CursorRole.Arrow),
                 HandThumb = Thumb(entry, CursorRole.Hand),
             };
+            item.StatusText = Badge(item);
             _items[entry.Id] = item;
         }
         RememberApplied(snapshot.Status);
@@ -279,6 +280,10 @@ internal sealed partial class MainViewModel
             OnPropertyChanged(nameof(HasSelectedItem));
         }
     }
+
+    /// <summary>The item's badge: in use now, or kept from a pair the site no longer offers.</summary>
+    private string Badge(LibraryItemViewModel item) =>
+        item.IsApplied ? _s.BadgeApplied : item.IsOffline ? _s.BadgeOffline : "";
 
     private ImageSource? Thumb(LibraryEntry entry, CursorRole role) =>
         entry.Cursors.TryGetValue(role, out var cursor) && _thumbs.TryGetValue(ThumbKey(entry.Id, cursor.Sha256), out var thumb)
@@ -364,6 +369,7 @@ internal sealed partial class MainViewModel
         {
             if (category.CollectionId == null) category.Name = category.IsLatest ? _s.FluentLatest : _s.FluentOther;
         }
+        foreach (var item in _items.Values) item.StatusText = Badge(item);
         _selectedItem?.ArrowPreview?.SetStrings(_s);
         _selectedItem?.HandPreview?.SetStrings(_s);
     }
