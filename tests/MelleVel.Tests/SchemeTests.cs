@@ -1,0 +1,283 @@
+using System.Security.Cryptography;
+using MelleVel.Core.Library;
+using MelleVel.Core.Scheme;
+using MelleVel.Imaging;
+using Xunit;
+
+namespace MelleVel.Tests;
+
+public sealed class SchemeTests : IDisposable
+{
+    private const string Cursors = "Control Panel\\Cursors";
+    private const string Aero = "%SystemRoot%\\cursors\\";
+
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "mv-scheme-" + Guid.NewGuid().ToString("N"));
+    private readonly MemoryUserRegistry _registry = new();
+    private readonly FakeReloader _reloader = new();
+    private readonly FakeVerifier _verifier = new();
+    private readonly TestPaths _paths;
+    private readonly LibraryEntry _entry;
+    private readonly CursorSchemeService _service;
+
+    public SchemeTests()
+    {
+        _paths = new TestPaths(_root);
+        _registry.SetValue(Cursors, RegValue.Sz("", "Windows Default"));
+        _registry.SetValue(Cursors, RegValue.ExpandSz("Arrow", Aero + "aero_arrow.cur"));
+        _registry.SetValue(Cursors, RegValue.ExpandSz("Hand", Aero + "aero_link.cur"));
+        _registry.SetValue(Cursors, RegValue.DWord("Scheme Source", 2));
+
+        var clock = new FixedClock();
+        var library = new LibraryStore(_paths, clock);
+        var codec = new PngCodec();
+        var cursors = new Dictionary<CursorRole, LibraryCursor>();
+        foreach (var role in new[] { CursorRole.Arrow, CursorRole.Hand })
+        {
+            var image = new RgbaImage(64, 64);
+            image.Pixels[(int)role * 4] = 255;
+            byte[] png = codec.Encode(image);
+            string sha;
+            using (var sha256 = SHA256.Create())
+                sha = string.Concat(sha256.ComputeHash(png).Select(b => b.ToString("x2")));
+            string path = library.GetImagePath(12345, role, sha);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllBytes(path, png);
+            cursors[role] = new LibraryCursor(role, sha, png.Length, 64, 64, new GridHotspot(2, 3, 32));
+        }
+        _entry = new LibraryEntry(12345, "1", "Rocket", "Rocket", null, null, cursors, clock.UtcNow, clock.UtcNow, true);
+
+        _service = new CursorSchemeService(new SchemeServiceDependencies
+        {
+            Registry = _registry,
+            Reloader = _reloader,
+            Verifier = _verifier,
+            Builder = new FakeBuilder(),
+            Png = codec,
+            Paths = _paths,
+            Clock = clock,
+            Library = library,
+            MutationLock = new FakeLock(),
+            RandomSuffix = () => "00000001",
+        });
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_root, true); } catch (IOException) { }
+    }
+
+    private ApplyResult ApplyPair() => _service.Apply(new ApplyRequest(_entry, new[] { CursorRole.Hand, CursorRole.Arrow }, 1.0));
+
+    private string Text(string name, string subKey = Cursors) => _registry.ReadValue(subKey, name)?.Text;
+
+    private bool AnyValuePointsIntoData() =>
+        _registry.AllValues().Any(v => v.Text != null && v.Text.IndexOf(_root, StringComparison.OrdinalIgnoreCase) >= 0);
+
+    [Fact]
+    public void ApplyWritesRolesSchemeJournalAndCursorFiles()
+    {
+        var result = ApplyPair();
+
+        Assert.Equal(ApplyStatus.Applied, result.Status);
+        Assert.Equal("Applied Rocket (arrow, hand).", result.Message);
+        foreach (var role in new[] { CursorRole.Arrow, CursorRole.Hand })
+        {
+            Assert.Equal(result.Files[role], Text(role.ToString()));
+            Assert.True(File.Exists(result.Files[role]));
+        }
+        Assert.Equal("MelleVel", Text(""));
+        Assert.Equal(1, _registry.ReadValue(Cursors, "Scheme Source").Number);
+        var scheme = Text("MelleVel", Cursors + "\\Schemes").Split(',');
+        Assert.Equal(17, scheme.Length);
+        Assert.Equal(result.Files[CursorRole.Arrow], scheme[0]);
+        Assert.Equal(result.Files[CursorRole.Hand], scheme[14]);
+        Assert.True(File.Exists(Path.Combine(_paths.StateDir, AppliedJournalStore.FileName)));
+        Assert.Equal(1, _reloader.Calls);
+        Assert.Equal(SchemeState.Ours, _service.GetStatus().State);
+    }
+
+    [Fact]
+    public void RestorePreviousKeepsAValueTheUserChangedSince()
+    {
+        ApplyPair();
+        _registry.SetValue(Cursors, RegValue.Sz("Arrow", "C:\\mine\\arrow.cur"));
+
+        var result = _service.RestorePrevious();
+
+        Assert.Equal(RestoreStatus.PartiallyRestored, result.Status);
+        Assert.Equal("C:\\mine\\arrow.cur", Text("Arrow"));
+        Assert.Equal(Aero + "aero_link.cur", Text("Hand"));
+        Assert.Equal("Windows Default", Text(""));
+        Assert.Equal(2, _registry.ReadValue(Cursors, "Scheme Source").Number);
+        Assert.False(_registry.KeyExists(Cursors + "\\Schemes"));
+        Assert.False(File.Exists(Path.Combine(_paths.StateDir, AppliedJournalStore.FileName)));
+        Assert.Equal(SchemeState.NotApplied, _service.GetStatus().State);
+    }
+
+    [Fact]
+    public void RestoreWindowsDefaultWritesTheAeroTable()
+    {
+        ApplyPair();
+
+        var result = _service.RestoreWindowsDefault();
+
+        Assert.Equal(RestoreStatus.Restored, result.Status);
+        var arrow = _registry.ReadValue(Cursors, "Arrow");
+        Assert.Equal(RegValueKind.ExpandString, arrow.Kind);
+        Assert.Equal(Aero + "aero_arrow.cur", arrow.Text);
+        Assert.Equal(Aero + "aero_busy.ani", Text("Wait"));
+        Assert.Equal("", Text("IBeam"));
+        Assert.Equal("Windows Default", Text(""));
+        Assert.Equal(2, _registry.ReadValue(Cursors, "Scheme Source").Number);
+        Assert.False(_registry.KeyExists(Cursors + "\\Schemes"));
+        Assert.False(AnyValuePointsIntoData());
+    }
+
+    [Fact]
+    public void UninstallCleanupLeavesNothingPointingIntoTheDataFolder()
+    {
+        var applied = ApplyPair();
+        _registry.SetValue(Cursors + "\\Schemes", RegValue.ExpandSz("Mine", applied.Files[CursorRole.Arrow] + ",x.cur"));
+
+        var result = _service.UninstallCleanup();
+
+        Assert.Equal(RestoreStatus.Restored, result.Status);
+        Assert.False(AnyValuePointsIntoData());
+        Assert.Equal(Aero + "aero_arrow.cur", Text("Arrow"));
+        Assert.Null(_registry.ReadValue(Cursors + "\\Schemes", "MelleVel"));
+        Assert.EndsWith(",x.cur", Text("Mine", Cursors + "\\Schemes"));
+        Assert.Equal("Windows Default", Text(""));
+    }
+
+    [Fact]
+    public void FailedVerificationLeavesTheRegistryAsItWas()
+    {
+        var before = _registry.Dump();
+        _verifier.HotspotShift = 5;
+
+        var result = ApplyPair();
+
+        Assert.Equal(ApplyStatus.VerificationFailed, result.Status);
+        Assert.Equal(before, _registry.Dump());
+        Assert.Empty(result.Files);
+        Assert.Empty(Directory.Exists(_paths.ActiveDir) ? Directory.GetFileSystemEntries(_paths.ActiveDir) : new string[0]);
+        Assert.Equal(0, _reloader.Calls);
+    }
+
+    [Fact]
+    public void RegistryFailureMidApplyIsReportedAndStatusSaysInterrupted()
+    {
+        _registry.FailAtWrite = _registry.Writes + 2;
+
+        var result = ApplyPair();
+
+        Assert.Equal(ApplyStatus.RegistryError, result.Status);
+        var status = _service.GetStatus();
+        Assert.Equal(SchemeState.Interrupted, status.State);
+        Assert.True(status.CanRestorePrevious);
+
+        Assert.Equal(RestoreStatus.Restored, _service.RestorePrevious().Status);
+        Assert.Equal(Aero + "aero_arrow.cur", Text("Arrow"));
+        Assert.Equal(Aero + "aero_link.cur", Text("Hand"));
+    }
+
+    private sealed class TestPaths : IAppPaths
+    {
+        public TestPaths(string root)
+        {
+            DataRoot = Path.Combine(root, "data");
+            LibraryDir = Path.Combine(DataRoot, "library");
+            ActiveDir = Path.Combine(DataRoot, "active");
+            StateDir = Path.Combine(DataRoot, "state");
+        }
+
+        public string DataRoot { get; }
+        public string LibraryDir { get; }
+        public string ActiveDir { get; }
+        public string StateDir { get; }
+    }
+
+    private sealed class FixedClock : IClock
+    {
+        public DateTimeOffset UtcNow { get; set; } = new(2026, 3, 1, 10, 0, 0, TimeSpan.Zero);
+    }
+
+    private sealed class FakeReloader : ISystemCursorReloader
+    {
+        public int Calls { get; private set; }
+        public void ReloadSystemCursors() => Calls++;
+    }
+
+    private sealed class FakeLock : ISchemeMutationLock
+    {
+        public IDisposable TryAcquire(TimeSpan timeout) => new MemoryStream();
+    }
+
+    /// <summary>Writes the hotspot and art scale as text, so the verifier can answer as Windows would.</summary>
+    private sealed class FakeBuilder : ICursorFileBuilder
+    {
+        public byte[] BuildCur(RgbaImage master, GridHotspot hotspot, CursorBuildOptions options) =>
+            System.Text.Encoding.ASCII.GetBytes(FormattableString.Invariant($"{hotspot.X},{hotspot.Y},{hotspot.Grid},{options.ArtScale}"));
+    }
+
+    private sealed class FakeVerifier : ICursorFileVerifier
+    {
+        public int HotspotShift { get; set; }
+
+        public CursorFileCheck Verify(string path, int size)
+        {
+            var parts = File.ReadAllText(path).Split(',');
+            var options = new CursorBuildOptions { ArtScale = double.Parse(parts[3], System.Globalization.CultureInfo.InvariantCulture) };
+            var hotspot = ExpectedCursorHotspot.ForLoad(new GridHotspot(int.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2])), options, size).Hotspot;
+            return new CursorFileCheck { RequestedSize = size, Loaded = true, Width = size, Height = size, HotspotX = hotspot.X + HotspotShift, HotspotY = hotspot.Y };
+        }
+    }
+
+    /// <summary>HKCU in memory: case-insensitive keys and names, parents created on write, copies out.</summary>
+    private sealed class MemoryUserRegistry : IUserRegistry
+    {
+        private readonly Dictionary<string, Dictionary<string, RegValue>> _keys = new(StringComparer.OrdinalIgnoreCase);
+
+        public int Writes { get; private set; }
+        public int FailAtWrite { get; set; }
+
+        public bool KeyExists(string subKey) => _keys.ContainsKey(subKey);
+
+        public IReadOnlyList<RegValue> ReadValues(string subKey) =>
+            _keys.TryGetValue(subKey, out var values) ? values.Values.Select(Copy).ToList() : new List<RegValue>();
+
+        public RegValue ReadValue(string subKey, string name) =>
+            _keys.TryGetValue(subKey, out var values) && values.TryGetValue(name, out var value) ? Copy(value) : null;
+
+        public void SetValue(string subKey, RegValue value)
+        {
+            if (++Writes == FailAtWrite) throw new UnauthorizedAccessException("write refused");
+            for (string key = subKey; key.Length > 0; key = key.Contains('\\') ? key.Substring(0, key.LastIndexOf('\\')) : "")
+                if (!_keys.ContainsKey(key)) _keys[key] = new Dictionary<string, RegValue>(StringComparer.OrdinalIgnoreCase);
+            _keys[subKey][value.Name] = Copy(value);
+        }
+
+        public void DeleteValue(string subKey, string name)
+        {
+            if (_keys.TryGetValue(subKey, out var values)) values.Remove(name);
+        }
+
+        public void DeleteKeyTree(string subKey)
+        {
+            foreach (var key in _keys.Keys.Where(k => k.Equals(subKey, StringComparison.OrdinalIgnoreCase)
+                         || k.StartsWith(subKey + "\\", StringComparison.OrdinalIgnoreCase)).ToList())
+                _keys.Remove(key);
+        }
+
+        public IEnumerable<RegValue> AllValues() => _keys.Values.SelectMany(v => v.Values);
+
+        public string Dump() => string.Join("\n", _keys.OrderBy(k => k.Key).SelectMany(k =>
+            new[] { "[" + k.Key + "]" }.Concat(k.Value.Values.OrderBy(v => v.Name).Select(v => v.Name + "=" + v.Kind + ":" + v.Text + v.Number))));
+
+        private static RegValue Copy(RegValue v) => new()
+        {
+            Name = v.Name, Kind = v.Kind, Text = v.Text, Number = v.Number,
+            Bytes = (byte[])v.Bytes?.Clone(), Lines = (string[])v.Lines?.Clone(),
+        };
+    }
+}
