@@ -223,6 +223,8 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
             var setting = UiLanguages.SettingFromChoice(value);
             if (setting == _settings.Language) return;
             _settings.Language = setting;
+            // The trail controller names its presets from the services' copy.
+            _services.Settings.Language = setting;
             SaveSettings();
             S = UiStrings.For(UiLanguages.Resolve(value, _env.UiCultureName));
         }
