@@ -97,7 +97,7 @@ namespace MelleVel.Windows
             var value = _registry.ReadValue(RunKeyPath, ValueName);
             // Only string kinds yield a command; a value of any other kind is treated like an
             // absent one.
-            var command = value != null && (value.Kind == RegValueKind.REG_SZ || value.Kind == RegValueKind.REG_EXPAND_SZ)
+            var command = value != null && (value.Kind == RegValueKind.String || value.Kind == RegValueKind.ExpandString)
                 ? value.Text
                 : null;
 
@@ -120,7 +120,7 @@ namespace MelleVel.Windows
             // from the built command still needs repair.
             var exact = string.Equals(command, BuildCommand(exe), StringComparison.Ordinal);
             // Only a REG_SZ value is the shape Enable writes; any other kind needs repair.
-            var nativeKindOk = value.Kind == RegValueKind.REG_SZ;
+            var nativeKindOk = value.Kind == RegValueKind.String;
             return new AutostartStatus(AutostartState.RegisteredForThisExe, command, registeredExe,
                                        needsRepair: !exact || !nativeKindOk);
         }

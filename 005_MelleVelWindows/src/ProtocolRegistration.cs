@@ -174,7 +174,7 @@ namespace MelleVel.Windows
             {
                 problems.Add("command line differs from \"<exe>\" --uri \"%1\"");
             }
-            if (!string.Equals(TextOf(markerValue), "", StringComparison.Ordinal) || markerValue.Kind != RegValueKind.REG_SZ)
+            if (!string.Equals(TextOf(markerValue), "", StringComparison.Ordinal) || markerValue.Kind != RegValueKind.String)
             {
                 problems.Add("'URL Protocol' should be an empty REG_SZ");
             }
@@ -270,7 +270,7 @@ namespace MelleVel.Windows
         /// A REG_SZ with null Text reads as "" rather than null, so it still counts as present.
         /// </summary>
         private static string TextOf(RegValue value)
-            => value != null && (value.Kind == RegValueKind.REG_SZ || value.Kind == RegValueKind.REG_EXPAND_SZ)
+            => value != null && (value.Kind == RegValueKind.String || value.Kind == RegValueKind.ExpandString)
                 ? (value.Text ?? "")
                 : null;
     }

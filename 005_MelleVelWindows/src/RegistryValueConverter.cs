@@ -25,32 +25,32 @@ namespace MelleVel.Windows
             {
                 case RegistryValueKind.String:
                     if (!(data is string s)) return false;
-                    value = new RegValue { Name = name, Kind = RegValueKind.REG_SZ, Text = s };
+                    value = new RegValue { Name = name, Kind = RegValueKind.String, Text = s };
                     return true;
                 case RegistryValueKind.ExpandString:
                     if (!(data is string e)) return false;
-                    value = new RegValue { Name = name, Kind = RegValueKind.REG_EXPAND_SZ, Text = e };
+                    value = new RegValue { Name = name, Kind = RegValueKind.ExpandString, Text = e };
                     return true;
                 case RegistryValueKind.DWord:
                     // Microsoft.Win32 returns a DWORD as a signed int, so values from 0x80000000
                     // upward arrive as negative numbers. The cast to uint restores them, for
                     // example -1 becomes 4294967295.
                     if (!(data is int dword)) return false;
-                    value = new RegValue { Name = name, Kind = RegValueKind.REG_DWORD, Number = (uint)dword };
+                    value = new RegValue { Name = name, Kind = RegValueKind.DWord, Number = (uint)dword };
                     return true;
                 case RegistryValueKind.QWord:
                     if (!(data is long qword)) return false;
-                    value = new RegValue { Name = name, Kind = RegValueKind.REG_QWORD, Number = qword };
+                    value = new RegValue { Name = name, Kind = RegValueKind.QWord, Number = qword };
                     return true;
                 case RegistryValueKind.Binary:
                     if (!(data is byte[] bytes)) return false;
                     // The byte array and the string array are copied so the RegValue shares no
                     // buffer with the native data.
-                    value = new RegValue { Name = name, Kind = RegValueKind.REG_BINARY, Bytes = (byte[])bytes.Clone() };
+                    value = new RegValue { Name = name, Kind = RegValueKind.Binary, Bytes = (byte[])bytes.Clone() };
                     return true;
                 case RegistryValueKind.MultiString:
                     if (!(data is string[] lines)) return false;
-                    value = new RegValue { Name = name, Kind = RegValueKind.REG_MULTI_SZ, Lines = (string[])lines.Clone() };
+                    value = new RegValue { Name = name, Kind = RegValueKind.MultiString, Lines = (string[])lines.Clone() };
                     return true;
                 default:
                     // Unsupported kinds are never converted.
@@ -68,13 +68,13 @@ namespace MelleVel.Windows
 
             switch (value.Kind)
             {
-                case RegValueKind.REG_SZ:
+                case RegValueKind.String:
                     kind = RegistryValueKind.String;
                     return CheckedText(value.Text ?? "", value.Name);
-                case RegValueKind.REG_EXPAND_SZ:
+                case RegValueKind.ExpandString:
                     kind = RegistryValueKind.ExpandString;
                     return CheckedText(value.Text ?? "", value.Name);
-                case RegValueKind.REG_DWORD:
+                case RegValueKind.DWord:
                 {
                     // DWORD is an unsigned 32-bit number. Accept the signed int32 range and, for
                     // round-tripping values read from the registry, the unsigned upper half; reject anything
@@ -94,14 +94,14 @@ namespace MelleVel.Windows
                     // signed int that SetValue expects for DWord.
                     return (int)(uint)(dword & 0xFFFFFFFFL);
                 }
-                case RegValueKind.REG_QWORD:
+                case RegValueKind.QWord:
                     kind = RegistryValueKind.QWord;
                     // QWORD needs no range check because Number is already 64-bit.
                     return value.Number ?? 0;
-                case RegValueKind.REG_BINARY:
+                case RegValueKind.Binary:
                     kind = RegistryValueKind.Binary;
                     return value.Bytes != null ? (byte[])value.Bytes.Clone() : Array.Empty<byte>();
-                case RegValueKind.REG_MULTI_SZ:
+                case RegValueKind.MultiString:
                 {
                     var lines = value.Lines != null ? (string[])value.Lines.Clone() : Array.Empty<string>();
                     foreach (var line in lines)
