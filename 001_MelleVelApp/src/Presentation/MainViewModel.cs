@@ -523,7 +523,7 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
         return Enum.TryParse(parameter as string, ignoreCase: true, out value);
     }
 
-    private static string? SafeGetVariable(string name)
+    private static string SafeGetVariable(string name)
     {
         try
         {
