@@ -368,7 +368,9 @@ namespace MelleVel.App.Controls.LinkCards
                 return;
 
             // Reduced motion / instant: a FIXED delta, replayed from zero so the image is the
-            // same frame on every machine and every run.
+            // same frame on every machine and every run: a fresh effect, not the one that was
+            // animating.
+            _driver = new TrailFrameDriver(new TrailEngine((ISpriteAtlasProvider)null).Create(Preset, Seed, _scale * PreviewZoom), _surface);
             _surface.ClearAll();
             double frame = 1.0 / 60;
             // About 84 steps of 1/60 s, covering the first 1.4 s of the path.
