@@ -41,9 +41,9 @@ namespace MelleVel.App.Presentation
         public string Text { get; }
 
         public bool IsTrailOff => Kind == ToastKind.TrailOff;
-        public bool IsFailure => Kind == ToastKind.AddFailed;
+        public bool IsFailure => Kind == ToastKind.AddFailed || Kind == ToastKind.ApplyFailed;
         /// <summary>
-        /// Any kind that is neither TrailOff nor AddFailed counts as success.
+        /// Any kind that is neither TrailOff nor a failure counts as success.
         /// </summary>
         public bool IsSuccess => !IsTrailOff && !IsFailure;
 
