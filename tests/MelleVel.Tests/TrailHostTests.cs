@@ -1,8 +1,11 @@
 using System.Diagnostics;
+using MelleVel.App.Hosting;
+using MelleVel.App.Logic;
 using MelleVel.Core.Api;
 using MelleVel.Core.Trails;
 using MelleVel.TrailHost;
 using MelleVel.Trails;
+using MelleVel.Windows;
 using Xunit;
 
 namespace MelleVel.Tests;
@@ -26,19 +29,49 @@ public sealed class TrailHostTests : IDisposable
     }
 
     [Fact]
-    public void TurnOnShowsTheWantedPresetWithoutAHelperAndTurnOffClearsIt()
+    public async Task TheAppTurnsTheTrailOnThroughTheHelperAndOffAsOnExit()
     {
-        // The launched "helper" exits at once without writing a status, as a helper that failed to start.
-        var client = new TrailHostClient(_paths, _clock, new TrailHostLaunch("/bin/true"), "tests");
-        client.TurnOn(3);
-        TrailHostSnapshot on = client.Read();
-        Assert.True(on.Desired.Enabled);
-        Assert.Equal(3, on.Desired.PresetId);
-        Assert.False(on.IsAlive);
-        Assert.False(on.IsOn);
+        using var services = WindowsServices.Create(new WindowsServicesOptions { DataRoot = _paths.DataRoot, ClientVersion = "1.0.0" });
+        // The launched exe exits at once; the helper's decisions are polled here as its window polls them.
+        using var trails = new TrailController(services, "/bin/true", "tests");
+        Task helper = Task.Run(() =>
+        {
+            while (!_store.LoadDesired().Enabled) Thread.Sleep(20);
+            var host = NewHost();
+            while (host.Poll(TrailPauseReason.None, animationsEnabled: true)) Thread.Sleep(20);
+            host.Finish();
+        });
 
-        client.TurnOff();
-        Assert.False(client.Read().Desired.Enabled);
+        await trails.TurnOnAsync(trails.DefaultPresetId!);
+        Assert.True(trails.GetState().IsOn);
+        Assert.Equal("1", trails.GetState().PresetId);
+
+        await trails.TurnOffAsync();
+        await helper;
+        Assert.False(trails.GetState().IsOn);
+        Assert.Equal(TrailExitReason.TurnedOff, _store.LoadStatus().ExitReason);
+    }
+
+    [Fact]
+    public async Task AnEditedEffectIsWhatThePreviewDrawsAndWhatTheAppTurnsOn()
+    {
+        var editor = new TrailEditor(TrailEditor.Original(5), UiLanguage.English);
+        int changes = 0;
+        editor.Changed += (_, _) => changes++;
+        editor.Numbers.Single(n => n.Key == "pixel_size").Value = 99;
+        editor.Options.Single(o => o.Key == "pattern_type").Value = "grid";
+        TrailManifest draft = editor.Build();
+        Assert.Equal(2, changes);
+        Assert.Equal(20, draft.Numbers["pixel_size"]);
+        Assert.StartsWith("custom-", draft.Version);
+        // The live preview builds it with the helper's engine.
+        Assert.NotNull(new TrailEngine(null).Create(draft.ToPreset(), 1, 1.6));
+
+        using var services = WindowsServices.Create(new WindowsServicesOptions { DataRoot = _paths.DataRoot, ClientVersion = "1.0.0" });
+        using var trails = new TrailController(services, "/bin/true", "tests");
+        new TrailCustomizationStore(services.Paths, services.Clock).Save(draft);
+        TrailFetch fetched = await trails.GetPresetAsync("5", UiLanguage.English, CancellationToken.None);
+        Assert.Equal(draft.Version, fetched.Manifest!.Version);
     }
 
     [Fact]

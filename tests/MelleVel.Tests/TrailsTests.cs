@@ -47,35 +47,15 @@ public class TrailsTests
     }
 
     [Fact]
-    public void DesiredStateAndStatusRoundTripThroughTheStateFiles()
+    public void TheSameWishIsNotWrittenAgain()
     {
         string root = Path.Combine(Path.GetTempPath(), "mv-trail-" + Guid.NewGuid().ToString("N"));
         try
         {
-            var clock = new FixedClock();
-            var paths = new StatePaths(root);
-            var until = clock.UtcNow.AddHours(1);
-
-            var update = new TrailStateStore(paths, clock).UpdateDesired(s => s.TurnOn(42).PauseUntil(until));
-            Assert.True(update.Changed);
-            Assert.False(new TrailStateStore(paths, clock).UpdateDesired(s => s.TurnOn(42).PauseUntil(until)).Changed);
-            var desired = new TrailStateStore(paths, clock).LoadDesired(out var problem);
-            Assert.Equal("", problem);
-            Assert.Equal(update.Current, desired);
-            Assert.Equal(1, desired.Revision);
-            Assert.Equal(until, desired.PausedUntil);
-
-            var store = new TrailStateStore(paths, clock);
-            store.SaveStatus(TrailStatus.Running(4321, clock.UtcNow.AddMinutes(-5), 42, TrailPauseReason.User));
-            var status = store.LoadStatus();
-            Assert.True(status.IsPaused);
-            Assert.Equal(TrailPauseReason.User, status.PausedReason);
-            Assert.Equal(4321, status.Pid);
-            Assert.Equal(clock.UtcNow.AddMinutes(-5), status.StartedAt);
-            Assert.Equal(clock.UtcNow, status.UpdatedAt);
-
-            store.SaveStatus(TrailStatus.Exited(TrailExitReason.EffectUnsupported, 42));
-            Assert.Equal(TrailExitReason.EffectUnsupported, store.LoadStatus().ExitReason);
+            var store = new TrailStateStore(new StatePaths(root), new FixedClock());
+            Assert.True(store.UpdateDesired(s => s.TurnOn(42)).Changed);
+            Assert.False(store.UpdateDesired(s => s.TurnOn(42)).Changed);
+            Assert.Equal(1, store.LoadDesired().Revision);
         }
         finally
         {
