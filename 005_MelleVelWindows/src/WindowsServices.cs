@@ -16,6 +16,9 @@ namespace MelleVel.Windows
 
         /// <summary>The app version the API client sends in its User-Agent.</summary>
         public string ClientVersion { get; set; }
+
+        /// <summary>The web API's fetcher; null means an <see cref="HttpClientFetcher"/> for the policy (tests hand in a fake).</summary>
+        public IHttpFetcher Fetcher { get; set; }
     }
 
     /// <summary>
@@ -24,9 +27,9 @@ namespace MelleVel.Windows
     /// </summary>
     public sealed class WindowsServices : IDisposable
     {
-        private readonly HttpClientFetcher _fetcher;
+        private readonly IHttpFetcher _fetcher;
 
-        private WindowsServices(HttpClientFetcher fetcher)
+        private WindowsServices(IHttpFetcher fetcher)
         {
             _fetcher = fetcher;
         }
@@ -60,7 +63,7 @@ namespace MelleVel.Windows
             var settings = settingsStore.Load();
             var policy = ApiEndpointPolicy.ResolveFromEnvironment(settings.ApiBaseOverride, out var warning);
 
-            var fetcher = new HttpClientFetcher(policy, options.ClientVersion);
+            var fetcher = options.Fetcher ?? new HttpClientFetcher(policy, options.ClientVersion);
             try
             {
                 var api = new MelleVelApiClient(fetcher, policy);
