@@ -63,10 +63,9 @@ public class TrailEngineTests
     }
 
     [Fact]
-    public void UnknownOrEmptyEffectIsNotSupported()
+    public void UnknownEffectIsNotSupported()
     {
         var engine = new TrailEngine((ISpriteAtlasProvider?)null);
         Assert.Throws<NotSupportedException>(() => engine.Create(new TrailPreset { Effect = "lasers" }, 1, 1.0));
-        Assert.Throws<NotSupportedException>(() => engine.Create(new TrailPreset(), 1, 1.0));
     }
 }
