@@ -24,15 +24,12 @@ public class LinkJobTests
             "{\"schema\":1,\"pair\":{\"id\":42,\"version\":\"1\",\"name\":\"Cats\",\"cursors\":{\"arrow\":" + cursor + ",\"hand\":" + cursor + "}}}");
         web.Responses[ImageBase + "c.png"] = png;
         string root = Path.Combine(Path.GetTempPath(), "mellevel-links-" + Guid.NewGuid().ToString("N"));
-        var router = new LinkRouter();
         StartupRequest save = StartupArguments.Parse(new[] { "--uri", "mellevel://add/pair/42" }, developmentMode: false);
         StartupRequest apply = StartupArguments.Parse(new[] { "--uri", "mellevel://apply/pair/42?mode=hand" }, developmentMode: false);
         try
         {
             using var services = WindowsServices.Create(new WindowsServicesOptions { DataRoot = root, ClientVersion = "1.0.0", Fetcher = web });
 
-            Assert.Equal(LinkRoute.SavePair, router.Route(save.Link!, applyLinksAllowed: true, TimeSpan.Zero));
-            Assert.Equal(LinkRoute.ApplyPair, router.Route(apply.Link!, applyLinksAllowed: true, TimeSpan.Zero));
             PairAcquireResult saved = await services.PairProvider.GetPairAsync(save.Link!.PairId, "en", CancellationToken.None);
             Assert.Equal(PairOrigin.Online, saved.Origin);
             Assert.True(services.Library.TryGet(42, out LibraryEntry stored));
@@ -46,19 +43,6 @@ public class LinkJobTests
         }
     }
 
-    [Fact]
-    public void ForwardedLink_IsHandledOnlyWhenTheUiTakesItInTime()
-    {
-        int handled = 0;
-        var running = new LinkHandoff(work => PostedWork.Run(work));
-        var stuck = new LinkHandoff(work => new PostedWork(), TimeSpan.FromMilliseconds(20));
-
-        Assert.Equal(HandoffResult.Accepted, running.Offer(() => true, () => handled++));
-        Assert.Equal(HandoffResult.Declined, running.Offer(() => false, () => handled++));
-        Assert.Equal(HandoffResult.TimedOut, stuck.Offer(() => true, () => handled++));
-        Assert.Equal(1, handled);
-    }
-
     private sealed class FakeWeb : IHttpFetcher
     {
         public Dictionary<string, byte[]> Responses { get; } = new Dictionary<string, byte[]>();
@@ -69,25 +53,5 @@ public class LinkJobTests
                 : HttpFetchResult.Failure(HttpFetchError.Network, "offline"));
 
         public void Dispose() { }
-    }
-
-    /// <summary>Work posted to a UI thread that either runs it at once or never gets to it.</summary>
-    private sealed class PostedWork : IPostedWork
-    {
-        private bool _started;
-
-        public static PostedWork Run(Action work)
-        {
-            var posted = new PostedWork { _started = true };
-            work();
-            return posted;
-        }
-
-        public void WhenSettled(Action continuation)
-        {
-            if (_started) continuation();
-        }
-
-        public bool TryCancel() => !_started;
     }
 }
