@@ -11,57 +11,44 @@ namespace MelleVel.Core.Api
     public static class ClientInfoParser
     {
         public static bool TryParse(byte[] utf8Json, [NotNullWhen(true)] out ClientInfo? info, out string error)
+            => JsonRead.TryMapDocument(utf8Json, "client", JsonValueKind.Object, TryMapClient, out info, out error);
+
+        private static bool TryMapClient(JsonElement client, out ClientInfo? info, out string error)
         {
             info = null;
-            if (!JsonRead.TryParseDocument(utf8Json, ApiLimits.MaxJsonBytes, out JsonDocument? document, out error))
-                return false;
-            using (document)
+            if (!TryGetVersion(client, "min_version", out Version? minimum)
+                || !TryGetVersion(client, "latest_version", out Version? latest))
             {
-                JsonElement root = document!.RootElement;
-                if (!JsonRead.TryGetIntegerInRange(root, "schema", 1, int.MaxValue, out _))
-                {
-                    error = "'schema' must be a positive integer";
-                    return false;
-                }
-                if (!JsonRead.TryGetObject(root, "client", out JsonElement client))
-                {
-                    error = "'client' object is missing";
-                    return false;
-                }
-                if (!TryGetVersion(client, "min_version", out Version? minimum)
-                    || !TryGetVersion(client, "latest_version", out Version? latest))
-                {
-                    error = "'client.min_version' and 'client.latest_version' must be versions such as 1.2.0";
-                    return false;
-                }
-
-                var notices = new List<ClientNotice>();
-                if (client.TryGetProperty("notices", out JsonElement list))
-                {
-                    if (list.ValueKind != JsonValueKind.Array)
-                    {
-                        error = "'client.notices' must be an array";
-                        return false;
-                    }
-                    foreach (JsonElement item in list.EnumerateArray())
-                    {
-                        if (notices.Count >= ApiLimits.MaxNotices)
-                            break;
-                        // A notice that cannot be shown is skipped rather than failing the version check.
-                        string severity = JsonRead.GetString(item, "severity");
-                        if (severity != "info" && severity != "warning")
-                            continue;
-                        notices.Add(new ClientNotice(
-                            JsonRead.GetDisplayText(item, "id", ApiLimits.MaxSlugLength, false),
-                            severity,
-                            JsonRead.GetDisplayText(item, "title", ApiLimits.MaxNameLength, false),
-                            JsonRead.GetDisplayText(item, "body", ApiLimits.MaxTextLength, true)));
-                    }
-                }
-                info = new ClientInfo(minimum!, latest!, notices.AsReadOnly());
-                error = "";
-                return true;
+                error = "'client.min_version' and 'client.latest_version' must be versions such as 1.2.0";
+                return false;
             }
+
+            var notices = new List<ClientNotice>();
+            if (client.TryGetProperty("notices", out JsonElement list))
+            {
+                if (list.ValueKind != JsonValueKind.Array)
+                {
+                    error = "'client.notices' must be an array";
+                    return false;
+                }
+                foreach (JsonElement item in list.EnumerateArray())
+                {
+                    if (notices.Count >= ApiLimits.MaxNotices)
+                        break;
+                    // A notice that cannot be shown is skipped rather than failing the version check.
+                    string severity = JsonRead.GetString(item, "severity");
+                    if (severity != "info" && severity != "warning")
+                        continue;
+                    notices.Add(new ClientNotice(
+                        JsonRead.GetDisplayText(item, "id", ApiLimits.MaxSlugLength, false),
+                        severity,
+                        JsonRead.GetDisplayText(item, "title", ApiLimits.MaxNameLength, false),
+                        JsonRead.GetDisplayText(item, "body", ApiLimits.MaxTextLength, true)));
+                }
+            }
+            info = new ClientInfo(minimum!, latest!, notices.AsReadOnly());
+            error = "";
+            return true;
         }
 
         private static bool TryGetVersion(JsonElement obj, string name, out Version? version)

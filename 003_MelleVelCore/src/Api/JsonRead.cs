@@ -6,8 +6,9 @@ using System.Text.Json;
 namespace MelleVel.Core.Api
 {
     /// <summary>
-    /// Bounded JSON reading shared by the API parsers and the local stores. Nothing here throws
-    /// on bad input: a missing or wrong-kind value is false, null or empty.
+    /// Bounded JSON reading shared by the API parsers and the local stores. A missing or wrong-kind
+    /// value is false, null or empty; a string with a broken surrogate escape throws
+    /// InvalidOperationException, as JsonElement does, which the document readers catch.
     /// </summary>
     public static class JsonRead
     {
@@ -68,6 +69,47 @@ namespace MelleVel.Core.Api
             document = parsed;
             error = "";
             return true;
+        }
+
+        /// <summary>Maps the member an API document carries; false with an error text.</summary>
+        internal delegate bool MemberMapper<T>(JsonElement member, out T? value, out string error) where T : class;
+
+        /// <summary>
+        /// Reads an API document <c>{"schema":n,"name":…}</c> of at most <see cref="ApiLimits.MaxJsonBytes"/>:
+        /// a positive schema and the member <paramref name="name"/> of <paramref name="kind"/>, which
+        /// <paramref name="map"/> turns into the value. An InvalidOperationException of a JSON accessor
+        /// becomes an error, as in <see cref="TrailPresetParser"/>.
+        /// </summary>
+        internal static bool TryMapDocument<T>(byte[] utf8Json, string name, JsonValueKind kind,
+            MemberMapper<T> map, [NotNullWhen(true)] out T? value, out string error) where T : class
+        {
+            value = null;
+            if (!TryParseDocument(utf8Json, ApiLimits.MaxJsonBytes, out JsonDocument? document, out error))
+                return false;
+            using (document)
+            {
+                JsonElement root = document.RootElement;
+                if (!TryGetIntegerInRange(root, "schema", 1, int.MaxValue, out _))
+                {
+                    error = "'schema' must be a positive integer";
+                    return false;
+                }
+                if (!root.TryGetProperty(name, out JsonElement member) || member.ValueKind != kind)
+                {
+                    error = "'" + name + "' " + (kind == JsonValueKind.Array ? "array" : "object") + " is missing";
+                    return false;
+                }
+                try
+                {
+                    return map(member, out value, out error);
+                }
+                catch (InvalidOperationException ex)
+                {
+                    value = null;
+                    error = "unexpected JSON content: " + ex.Message;
+                    return false;
+                }
+            }
         }
 
         /// <summary>An integral JSON number that fits a long; 1.5 and 1e3 are refused.</summary>

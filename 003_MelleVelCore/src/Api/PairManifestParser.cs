@@ -19,33 +19,9 @@ namespace MelleVel.Core.Api
         {
             if (policy == null)
                 throw new ArgumentNullException(nameof(policy));
-            manifest = null;
-            if (!JsonRead.TryParseDocument(utf8Json, ApiLimits.MaxJsonBytes, out JsonDocument? document, out error))
-                return false;
-
-            using (document)
-            {
-                JsonElement root = document!.RootElement;
-                if (!JsonRead.TryGetIntegerInRange(root, "schema", 1, int.MaxValue, out _))
-                {
-                    error = "'schema' must be a positive integer";
-                    return false;
-                }
-                if (!JsonRead.TryGetObject(root, "pair", out JsonElement pair))
-                {
-                    error = "'pair' object is missing";
-                    return false;
-                }
-                try
-                {
-                    return TryMapPair(pair, policy, out manifest, out error);
-                }
-                catch (InvalidOperationException ex)
-                {
-                    error = "unexpected JSON content: " + ex.Message;
-                    return false;
-                }
-            }
+            return JsonRead.TryMapDocument(utf8Json, "pair", JsonValueKind.Object,
+                (JsonElement pair, out PairManifest? mapped, out string problem) => TryMapPair(pair, policy, out mapped, out problem),
+                out manifest, out error);
         }
 
         private static bool TryMapPair(

@@ -10,45 +10,32 @@ namespace MelleVel.Core.Api
     {
         public static bool TryParse(
             byte[] utf8Json, [NotNullWhen(true)] out IReadOnlyList<TrailSummary>? list, out string error)
+            => JsonRead.TryMapDocument(utf8Json, "trails", JsonValueKind.Array, TryMapTrails, out list, out error);
+
+        private static bool TryMapTrails(JsonElement trails, out IReadOnlyList<TrailSummary>? list, out string error)
         {
             list = null;
-            if (!JsonRead.TryParseDocument(utf8Json, ApiLimits.MaxJsonBytes, out JsonDocument? document, out error))
-                return false;
-            using (document)
+            var rows = new List<TrailSummary>();
+            foreach (JsonElement item in trails.EnumerateArray())
             {
-                JsonElement root = document!.RootElement;
-                if (!JsonRead.TryGetIntegerInRange(root, "schema", 1, int.MaxValue, out _))
+                if (rows.Count >= TrailLimits.MaxListRows)
                 {
-                    error = "'schema' must be a positive integer";
+                    error = "'trails' has more than " + TrailLimits.MaxListRows + " rows";
                     return false;
                 }
-                if (!root.TryGetProperty("trails", out JsonElement trails) || trails.ValueKind != JsonValueKind.Array)
+                if (!JsonRead.TryGetIntegerInRange(item, "id", 1, ApiLimits.MaxId, out long id))
                 {
-                    error = "'trails' array is missing";
+                    error = "'trails[].id' must be a positive integer of at most 10 digits";
                     return false;
                 }
-                var rows = new List<TrailSummary>();
-                foreach (JsonElement item in trails.EnumerateArray())
-                {
-                    if (rows.Count >= TrailLimits.MaxListRows)
-                    {
-                        error = "'trails' has more than " + TrailLimits.MaxListRows + " rows";
-                        return false;
-                    }
-                    if (!JsonRead.TryGetIntegerInRange(item, "id", 1, ApiLimits.MaxId, out long id))
-                    {
-                        error = "'trails[].id' must be a positive integer of at most 10 digits";
-                        return false;
-                    }
-                    string name = JsonRead.GetDisplayText(item, "name", ApiLimits.MaxNameLength, false);
-                    if (name.Length == 0)
-                        name = JsonRead.GetDisplayText(item, "name_en", ApiLimits.MaxNameLength, false);
-                    rows.Add(new TrailSummary(id, name.Length > 0 ? name : "#" + id.ToString(CultureInfo.InvariantCulture)));
-                }
-                list = rows.AsReadOnly();
-                error = "";
-                return true;
+                string name = JsonRead.GetDisplayText(item, "name", ApiLimits.MaxNameLength, false);
+                if (name.Length == 0)
+                    name = JsonRead.GetDisplayText(item, "name_en", ApiLimits.MaxNameLength, false);
+                rows.Add(new TrailSummary(id, name.Length > 0 ? name : "#" + id.ToString(CultureInfo.InvariantCulture)));
             }
+            list = rows.AsReadOnly();
+            error = "";
+            return true;
         }
     }
 }
