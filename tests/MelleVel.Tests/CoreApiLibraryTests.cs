@@ -109,6 +109,18 @@ public sealed class CoreApiLibraryTests : IDisposable
         Assert.Equal(ApiStatus.ProtocolError, result.Status);
     }
 
+    [Fact]
+    public async Task BrokenSurrogateEscapeIsAProtocolErrorNotAThrow()
+    {
+        var client = new MelleVelApiClient(_fetcher, ApiEndpointPolicy.Production);
+        _fetcher.Responses[ApiEndpointPolicy.ProductionApiBase + "/client"] = HttpFetchResult.Response(200, Encoding.UTF8.GetBytes(
+            "{\"schema\":1,\"client\":{\"min_version\":\"1.0\",\"latest_version\":\"1.0\",\"notices\":[{\"severity\":\"info\",\"title\":\"\\ud800\"}]}}"));
+        Assert.Equal(ApiStatus.ProtocolError, (await client.GetClientInfoAsync(CancellationToken.None)).Status);
+
+        _fetcher.Responses[PairUrl] = HttpFetchResult.Response(404, Encoding.UTF8.GetBytes("{\"error\":{\"code\":\"\\ud800\"}}"));
+        Assert.Equal("HTTP 404", (await client.GetPairAsync(42, "en", CancellationToken.None)).Message);
+    }
+
     [Theory]
     [InlineData("mellevel://open", MelleVelLinkKind.Open, 0, ApplyMode.Both)]
     [InlineData("mellevel://restore", MelleVelLinkKind.Restore, 0, ApplyMode.Both)]
