@@ -19,9 +19,6 @@ namespace MelleVel.App.Hosting
     {
         public const string CardVariable = "MELLEVEL_SCREENSHOT_CARD";
 
-        /// <summary><c>en</c> or <c>uk</c> forces the language of a screenshot run.</summary>
-        public const string LanguageVariable = "MELLEVEL_SCREENSHOT_LANG";
-
         private readonly Application _app;
         private readonly string _path;
         private readonly CardSession _cards;
@@ -38,12 +35,15 @@ namespace MelleVel.App.Hosting
             _ = dev ?? throw new ArgumentNullException(nameof(dev));
         }
 
-        /// <summary>The language a screenshot run is forced to, or null to keep the usual one.</summary>
+        /// <summary>
+        /// The language a screenshot run is forced to, or null to keep the usual one: the gallery's
+        /// <c>en</c> or <c>uk</c>, so every capture of one run speaks the same language.
+        /// </summary>
         public static UiLanguage? ForcedLanguage(DevEnvironment dev)
         {
             if (dev == null || !dev.IsDevMode)
                 return null;
-            var forced = (SafeGet(LanguageVariable) ?? "").Trim();
+            var forced = (SafeGet(KidsGalleryHost.LanguageVariable) ?? "").Trim();
             if (string.Equals(forced, "en", StringComparison.OrdinalIgnoreCase))
                 return UiLanguage.English;
             if (string.Equals(forced, "uk", StringComparison.OrdinalIgnoreCase))
