@@ -25,7 +25,8 @@ internal sealed partial class MainViewModel
     {
         RecentItems = new ObservableCollection<LibraryItemViewModel>();
         StatusActionCommand = new RelayCommand(() => _ = ActAsync(_statusCard.Action));
-        UpdateActionCommand = new RelayCommand(() => { if (_updateBanner != null) _ = ActAsync(_updateBanner.Action); });
+        // Also the About page's Update button, which stays after the banner is dismissed.
+        UpdateActionCommand = new RelayCommand(() => OpenUrl(SiteLinks.DownloadPage));
         DismissUpdateCommand = new RelayCommand(() => UpdateBanner = null);
         BackToNormalCommand = new RelayCommand(() => _ = RestorePreviousAsync(), () => !IsChangingSystem);
         ToggleTrailCommand = new RelayCommand(ToggleTrail);
@@ -84,9 +85,6 @@ internal sealed partial class MainViewModel
                 return;
             case BannerAction.RestorePrevious:
                 await RestorePreviousAsync().ConfigureAwait(true);
-                return;
-            case BannerAction.DownloadUpdate:
-                OpenUrl(SiteLinks.DownloadPage);
                 return;
         }
     }
@@ -275,8 +273,6 @@ internal sealed partial class MainViewModel
 
     private async Task CheckForUpdateAsync()
     {
-        // A screenshot run stays off the network.
-        if (_env.IsScreenshotMode) return;
         ApiResult<ClientInfo> result;
         try
         {
