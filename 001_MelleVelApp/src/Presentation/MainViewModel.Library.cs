@@ -85,8 +85,6 @@ internal sealed partial class MainViewModel
     /// <summary>The items shown: the category and search, up to the pages loaded so far.</summary>
     public ObservableCollection<LibraryItemViewModel> LibraryItems { get; private set; } = null!;
 
-    public int LibraryCount => _visibleIds.Count;
-
     public string LibraryCountText => S.PairCount(_visibleIds.Count);
 
     /// <summary>"20 of 45", for the search results.</summary>
@@ -124,12 +122,9 @@ internal sealed partial class MainViewModel
                 value.IsSelected = true;
                 BuildPreviews(value);
             }
-            OnPropertyChanged(nameof(HasSelectedItem));
             OnPropertyChanged(nameof(SelectedItemTitle));
         }
     }
-
-    public bool HasSelectedItem => _selectedItem != null;
 
     public string SelectedItemTitle =>
         _selectedItem == null ? "" : S.Format(S.HomeItemTitleFormat, _selectedItem.Name);
@@ -277,7 +272,6 @@ internal sealed partial class MainViewModel
         if (_selectedItem == null)
         {
             OnPropertyChanged(nameof(SelectedItem));
-            OnPropertyChanged(nameof(HasSelectedItem));
         }
     }
 
@@ -301,7 +295,6 @@ internal sealed partial class MainViewModel
         RebuildRecent();
         OnPropertyChanged(nameof(YourArrow));
         OnPropertyChanged(nameof(YourHand));
-        OnPropertyChanged(nameof(LibraryCount));
         OnPropertyChanged(nameof(LibraryCountText));
         OnPropertyChanged(nameof(IsLibraryEmpty));
         OnPropertyChanged(nameof(HasLibraryProblems));

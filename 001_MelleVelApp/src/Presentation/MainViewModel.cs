@@ -64,7 +64,6 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
         OpenSiteCommand = new RelayCommand(() => OpenUrl(SiteLinks.HomeWithWindowsDestination));
         ShowAboutCommand = new RelayCommand(ShowAbout);
         RestoreDefaultCommand = new RelayCommand(RestoreDefault, () => !IsChangingSystem);
-        SetLanguageCommand = new RelayCommand(p => { if (TryEnum(p, out LanguageChoice choice)) Language = choice; });
         InitializeHome();
         InitializeLibrary();
 
@@ -132,9 +131,7 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
 
     public GrownUpsPage Page => _page;
 
-    public GrownUpsSection Section => GrownUpsNavigation.SectionOf(_page);
-
-    public bool IsLibrarySection => _isGrownUps && Section == GrownUpsSection.Library;
+    public bool IsLibrarySection => _isGrownUps && GrownUpsNavigation.SectionOf(_page) == GrownUpsSection.Library;
 
     /// <summary>Whether the last navigation went forward, for the page transition.</summary>
     public bool NavigationForward => _navigationForward;
@@ -182,7 +179,6 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
         _navigationForward = forward;
         OnPropertyChanged(nameof(IsGrownUps));
         OnPropertyChanged(nameof(Page));
-        OnPropertyChanged(nameof(Section));
         OnPropertyChanged(nameof(IsLibrarySection));
         OnPropertyChanged(nameof(NavigationForward));
         NavigationChanged?.Invoke(this, EventArgs.Empty);
@@ -237,9 +233,6 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
         new LanguageOption(LanguageChoice.English, S.LanguageEnglish),
         new LanguageOption(LanguageChoice.Ukrainian, S.LanguageUkrainian),
     };
-
-    /// <summary>Parameter: a <see cref="LanguageChoice"/> or its name.</summary>
-    public ICommand SetLanguageCommand { get; }
 
     /// <summary>Writes or removes the Windows start-up entry, which also brings the trail back.</summary>
     public bool StartWithWindows
@@ -416,7 +409,7 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>The first read of the status and the library; completed before <see cref="Start"/>.</summary>
     public Task InitialLoad { get; private set; } = Task.CompletedTask;
 
-    /// <summary>The update check; completed before <see cref="Start"/> and in a screenshot run.</summary>
+    /// <summary>The update check; completed before <see cref="Start"/>. A screenshot run waits for it.</summary>
     public Task UpdateCheck { get; private set; } = Task.CompletedTask;
 
     /// <summary>Starts the first load, the update check and the link handler repair, once.</summary>
