@@ -1,4 +1,5 @@
 using System;
+using MelleVel.Core.Scheme;
 
 namespace MelleVel.Imaging
 {
@@ -18,9 +19,9 @@ namespace MelleVel.Imaging
     }
 
     /// <summary>
-    /// Places a master's art in a cursor frame the way the apply's self-check expects it: the art
-    /// is resized to the art canvas (frame × art scale, rounded away from zero, 1..frame) at the
-    /// frame's top-left, and grid value n lands at the centre of cell n of that canvas.
+    /// Places a master's art in a cursor frame the way the apply's self-check expects it
+    /// (<see cref="ExpectedCursorHotspot"/>): the art is resized to the art canvas at the frame's
+    /// top-left, and the hotspot is the one <see cref="ExpectedCursorHotspot.ForFrame"/> gives.
     /// </summary>
     public static class CursorFrameComposer
     {
@@ -30,23 +31,13 @@ namespace MelleVel.Imaging
             {
                 throw new ArgumentNullException("master");
             }
-            if (hotspot.Grid <= 0)
-            {
-                throw new ArgumentException("GridHotspot.Grid must be positive.", "hotspot");
-            }
 
-            int canvas = ArtCanvasSize(frameSize, artScale);
-            RgbaImage art = master.Width == canvas && master.Height == canvas
-                ? master
-                : Resampler.Resize(master, canvas, canvas, highQuality);
-
-            RgbaImage frame;
-            if (canvas == frameSize)
+            PixelPoint pixel = ExpectedCursorHotspot.ForFrame(hotspot, frameSize, artScale);
+            int canvas = ExpectedCursorHotspot.ArtCanvasSize(frameSize, artScale);
+            RgbaImage frame = Resampler.Resize(master, canvas, canvas, highQuality);
+            if (canvas != frameSize)
             {
-                frame = art == master ? new RgbaImage(frameSize, frameSize, (byte[])master.Pixels.Clone()) : art;
-            }
-            else
-            {
+                RgbaImage art = frame;
                 frame = new RgbaImage(frameSize, frameSize);
                 for (int row = 0; row < canvas; row++)
                 {
@@ -54,41 +45,7 @@ namespace MelleVel.Imaging
                 }
             }
 
-            return new ComposedFrame(
-                frame,
-                ToPixel(hotspot.X, hotspot.Grid, canvas),
-                ToPixel(hotspot.Y, hotspot.Grid, canvas));
-        }
-
-        private static int ArtCanvasSize(int frameSize, double artScale)
-        {
-            if (frameSize <= 0)
-            {
-                throw new ArgumentOutOfRangeException("frameSize");
-            }
-            if (double.IsNaN(artScale) || artScale <= 0.0 || artScale > 1.0)
-            {
-                throw new ArgumentOutOfRangeException("artScale", "Art scale must be in (0, 1].");
-            }
-
-            double art = Math.Round(frameSize * artScale, MidpointRounding.AwayFromZero);
-            if (art < 1.0)
-            {
-                return 1;
-            }
-
-            return art > frameSize ? frameSize : (int)art;
-        }
-
-        /// <summary>
-        /// Centre of cell n, (2n+1)·canvas/(2·grid), with out-of-range values clamped to the first
-        /// or last cell.
-        /// </summary>
-        private static int ToPixel(int gridValue, int grid, int canvasPixels)
-        {
-            long value = Math.Max(0, Math.Min(grid - 1, gridValue));
-            long pixel = ((2 * value + 1) * canvasPixels) / (2L * grid);
-            return (int)Math.Max(0L, Math.Min(canvasPixels - 1, pixel));
+            return new ComposedFrame(frame, pixel.X, pixel.Y);
         }
     }
 }
