@@ -3,9 +3,9 @@ using System;
 namespace MelleVel.Imaging
 {
     /// <summary>
-    /// Resizes straight-alpha RGBA images. High quality averages the covered source area when
-    /// shrinking and interpolates linearly when enlarging, both on premultiplied colour so
-    /// transparent pixels leave no dark fringe; otherwise it takes the nearest pixel.
+    /// Resizes straight-alpha RGBA images: it averages the covered source area when shrinking and
+    /// interpolates linearly when enlarging, both on premultiplied colour so transparent pixels
+    /// leave no dark fringe. Every caller asks for high quality, the only quality there is.
     /// </summary>
     public static class Resampler
     {
@@ -29,8 +29,8 @@ namespace MelleVel.Imaging
                 return new RgbaImage(width, height, (byte[])source.Pixels.Clone());
             }
 
-            Contribution[] columns = Weights(source.Width, width, highQuality);
-            Contribution[] rows = Weights(source.Height, height, highQuality);
+            Contribution[] columns = Weights(source.Width, width);
+            Contribution[] rows = Weights(source.Height, height);
             float[] premultiplied = Premultiply(source.Pixels);
 
             // Horizontal pass: source rows at the new width.
@@ -115,19 +115,14 @@ namespace MelleVel.Imaging
         /// For each target pixel, the run of source pixels it takes and their weights (summing to
         /// one) along one axis.
         /// </summary>
-        private static Contribution[] Weights(int sourceSize, int targetSize, bool highQuality)
+        private static Contribution[] Weights(int sourceSize, int targetSize)
         {
             Contribution[] result = new Contribution[targetSize];
             double scale = (double)sourceSize / targetSize;
 
             for (int i = 0; i < targetSize; i++)
             {
-                if (!highQuality)
-                {
-                    int nearest = Math.Min(sourceSize - 1, (int)((i + 0.5) * scale));
-                    result[i] = new Contribution { First = nearest, Weights = new[] { 1f } };
-                }
-                else if (scale >= 1.0)
+                if (scale >= 1.0)
                 {
                     // Shrinking: the target pixel covers [start, end) of the source; each source
                     // pixel counts by the part of it that lies inside.
