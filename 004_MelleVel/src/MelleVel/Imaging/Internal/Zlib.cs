@@ -22,7 +22,7 @@ namespace MelleVel.Imaging.Internal
                 }
 
                 byte[] trailer = new byte[4];
-                ByteOrder.WriteUInt32BigEndian(trailer, 0, Adler32(data, data.Length));
+                ByteOrder.WriteUInt32BigEndian(trailer, 0, Adler32(data));
                 output.Write(trailer, 0, 4);
                 return output.ToArray();
             }
@@ -75,7 +75,7 @@ namespace MelleVel.Imaging.Internal
                 throw new FormatException("zlib data ends before the expected length.");
             }
 
-            if (Adler32(result, total) != ByteOrder.ReadUInt32BigEndian(zlibData, zlibData.Length - 4))
+            if (Adler32(result) != ByteOrder.ReadUInt32BigEndian(zlibData, zlibData.Length - 4))
             {
                 throw new FormatException("zlib Adler-32 checksum does not match.");
             }
@@ -83,10 +83,10 @@ namespace MelleVel.Imaging.Internal
             return result;
         }
 
-        private static uint Adler32(byte[] data, int count)
+        private static uint Adler32(byte[] data)
         {
             uint a = 1, b = 0;
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < data.Length; i++)
             {
                 a = (a + data[i]) % 65521;
                 b = (b + a) % 65521;
