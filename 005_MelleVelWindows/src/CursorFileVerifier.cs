@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using MelleVel.Core.Scheme;
 
 namespace MelleVel.Windows
 {
@@ -10,9 +11,6 @@ namespace MelleVel.Windows
     /// </summary>
     public sealed class CursorFileVerifier : ICursorFileVerifier
     {
-        public const string CursorsKeyPath = "Control Panel\\Cursors";
-        public const string BaseSizeValueName = "CursorBaseSize";
-
         private readonly IUserRegistry _registry;
 
         public CursorFileVerifier(IUserRegistry registry)
@@ -54,7 +52,7 @@ namespace MelleVel.Windows
         // 32 when the value is absent, not a number, or outside the 32..256 Windows accepts.
         private int ReadBaseSize()
         {
-            var value = _registry.ReadValue(CursorsKeyPath, BaseSizeValueName);
+            var value = _registry.ReadValue(CursorRegistryPaths.UserCursorsKey, CursorRegistryPaths.CursorBaseSizeValue);
             if (value == null || value.Kind != RegValueKind.DWord || value.Number == null) return 32;
             var size = value.Number.Value;
             return size >= 32 && size <= 256 ? (int)size : 32;
