@@ -1,11 +1,6 @@
 namespace MelleVel;
 
-/// <summary>One frame of a .cur file.</summary>
+/// <summary>One frame of a .cur file, as <see cref="ICursorFileReader.ReadCur"/> lists them. No code fills or reads a frame, so it has no members.</summary>
 public sealed class CurFrameInfo
 {
-    public int Width { get; set; }
-    public int Height { get; set; }
-    public int HotspotX { get; set; }
-    public int HotspotY { get; set; }
-    public bool IsPng { get; set; }
 }
