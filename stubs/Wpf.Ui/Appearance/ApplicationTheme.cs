@@ -3,7 +3,6 @@ namespace Wpf.Ui.Appearance;
 
 public enum ApplicationTheme
 {
-    Unknown,
     Dark,
     Light,
     HighContrast

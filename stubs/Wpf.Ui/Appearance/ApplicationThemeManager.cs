@@ -10,11 +10,11 @@ public static class ApplicationThemeManager
 {
     private const string PersonalizeKey = @"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize";
 
-    private static ApplicationTheme _current = ApplicationTheme.Unknown;
+    private static ApplicationTheme? _current;
 
     public static event ThemeChangedEvent? Changed;
 
-    public static ApplicationTheme GetAppTheme() => _current;
+    internal static ApplicationTheme? GetAppTheme() => _current;
 
     /// <summary>
     /// Puts the theme's brushes into the application resources, in place of the merged
@@ -22,9 +22,9 @@ public static class ApplicationThemeManager
     /// <see cref="Changed"/>. The backdrop is not drawn by this stand-in.
     /// </summary>
     public static void Apply(ApplicationTheme applicationTheme,
-        WindowBackdropType backgroundEffect = WindowBackdropType.Mica, bool updateAccent = true)
+        WindowBackdropType backgroundEffect = WindowBackdropType.None, bool updateAccent = true)
     {
-        if (applicationTheme == ApplicationTheme.Unknown || Application.Current is not { } app)
+        if (Application.Current is not { } app)
         {
             return;
         }

@@ -12,7 +12,7 @@ public static class SystemThemeWatcher
 
     /// <summary>Re-applies the system theme on the window's dispatcher whenever Windows reports a
     /// changed user preference that changes the app theme.</summary>
-    public static void Watch(Window? window, WindowBackdropType backdrop = WindowBackdropType.Mica,
+    public static void Watch(Window? window, WindowBackdropType backdrop = WindowBackdropType.None,
         bool updateAccents = true)
     {
         if (window is null || Watched.Contains(window))

@@ -12,7 +12,7 @@ public class Button : System.Windows.Controls.Button
         new FrameworkPropertyMetadata(ControlAppearance.Secondary));
 
     public static readonly DependencyProperty IconProperty = DependencyProperty.Register(
-        nameof(Icon), typeof(IconElement), typeof(Button), new FrameworkPropertyMetadata(null));
+        nameof(Icon), typeof(SymbolIcon), typeof(Button), new FrameworkPropertyMetadata(null));
 
     public ControlAppearance Appearance
     {
@@ -20,9 +20,9 @@ public class Button : System.Windows.Controls.Button
         set => SetValue(AppearanceProperty, value);
     }
 
-    public IconElement? Icon
+    public SymbolIcon? Icon
     {
-        get => (IconElement?)GetValue(IconProperty);
+        get => (SymbolIcon?)GetValue(IconProperty);
         set => SetValue(IconProperty, value);
     }
 }

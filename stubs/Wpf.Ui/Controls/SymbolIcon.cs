@@ -5,11 +5,6 @@ using System.Windows.Media;
 
 namespace Wpf.Ui.Controls;
 
-/// <summary>The base of the icons a <see cref="Button"/> shows.</summary>
-public abstract class IconElement : TextBlock
-{
-}
-
 /// <summary>The symbols MelleVel uses.</summary>
 public enum SymbolRegular
 {
@@ -17,13 +12,12 @@ public enum SymbolRegular
 }
 
 /// <summary>One symbol as a glyph of the Segoe MDL2 Assets font that Windows ships.</summary>
-public class SymbolIcon : IconElement
+public class SymbolIcon : TextBlock
 {
-    public SymbolIcon(SymbolRegular symbol, double fontSize = 14, bool filled = false)
+    public SymbolIcon(SymbolRegular symbol, double fontSize)
     {
         FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets");
         FontSize = fontSize;
-        FontWeight = filled ? FontWeights.Bold : FontWeights.Normal;
         VerticalAlignment = VerticalAlignment.Center;
         // CheckMark, for Checkmark24, the only symbol in use.
         Text = "\uE73E";

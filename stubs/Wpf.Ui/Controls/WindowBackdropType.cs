@@ -3,9 +3,5 @@ namespace Wpf.Ui.Controls;
 
 public enum WindowBackdropType
 {
-    None,
-    Auto,
-    Mica,
-    Acrylic,
-    Tabbed
+    None
 }

@@ -9,7 +9,7 @@ namespace Wpf.Ui.Markup;
 /// the dictionary. High contrast uses the Windows system colours.</summary>
 public class ThemesDictionary : ResourceDictionary
 {
-    private ApplicationTheme _theme = ApplicationTheme.Unknown;
+    private ApplicationTheme _theme;
 
     public ApplicationTheme Theme
     {
