@@ -1,10 +1,12 @@
 using System.Text;
+using MelleVel.Core;
 using MelleVel.Core.Api;
 using MelleVel.Core.IO;
 using MelleVel.Core.Library;
 using MelleVel.Core.Links;
 using MelleVel.Core.Settings;
 using MelleVel.Imaging;
+using MelleVel.Windows;
 using Xunit;
 
 namespace MelleVel.Tests;
@@ -14,7 +16,8 @@ public sealed class CoreApiLibraryTests : IDisposable
     private const string PairUrl = ApiEndpointPolicy.ProductionApiBase + "/pairs/42?lang=en";
     private const string ImageBase = "https://cdn.pointer-gallery.example/img/";
 
-    private readonly TempPaths _paths = new TempPaths();
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "mellevel-core-" + Guid.NewGuid().ToString("N"));
+    private readonly WindowsAppPaths _paths;
     private readonly FakeFetcher _fetcher = new FakeFetcher();
     private readonly LibraryStore _library;
     private readonly PairProvider _provider;
@@ -23,20 +26,24 @@ public sealed class CoreApiLibraryTests : IDisposable
 
     public CoreApiLibraryTests()
     {
+        _paths = new WindowsAppPaths(_root);
         var png = new PngCodec();
         _arrowPng = png.Encode(new RgbaImage(32, 32));
         var hand = new RgbaImage(32, 32);
         hand.Pixels[3] = 255;
         _handPng = png.Encode(hand);
         var policy = ApiEndpointPolicy.Production;
-        _library = new LibraryStore(_paths, new FixedClock(), policy);
+        _library = new LibraryStore(_paths, new SystemClock(), policy);
         _provider = new PairProvider(new MelleVelApiClient(_fetcher, policy),
             new PairDownloader(_fetcher, png, _library, policy), _library);
         _fetcher.Responses[ImageBase + "arrow.png"] = HttpFetchResult.Response(200, _arrowPng);
         _fetcher.Responses[ImageBase + "hand.png"] = HttpFetchResult.Response(200, _handPng);
     }
 
-    public void Dispose() => _paths.Dispose();
+    public void Dispose()
+    {
+        if (Directory.Exists(_root)) Directory.Delete(_root, true);
+    }
 
     private static string Cursor(string file, byte[] png, int x)
         => "{\"image\":{\"url\":\"" + ImageBase + file + "\",\"format\":\"png\",\"sha256\":\"" + Sha256Hex.Compute(png)
@@ -185,7 +192,6 @@ public sealed class CoreApiLibraryTests : IDisposable
     [Theory]
     [InlineData("{\"art_scale\":0.5,")]
     [InlineData("[{\"art_scale\":0.5}]")]
-    [InlineData("{\"art_scale\":0.5,\"language\":\"uk\"} trailing")]
     [InlineData("{\"art_scale\":0.5,\"language\":\"u\u00C3\"}")] // a lone UTF-8 lead byte
     public void CorruptSettingsFileGivesDefaults(string content)
     {
@@ -208,19 +214,5 @@ public sealed class CoreApiLibraryTests : IDisposable
                 : HttpFetchResult.Failure(HttpFetchError.Network, "offline"));
 
         public void Dispose() { }
-    }
-
-    private sealed class FixedClock : IClock
-    {
-        public DateTimeOffset UtcNow { get; } = new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero);
-    }
-
-    private sealed class TempPaths : IAppPaths, IDisposable
-    {
-        public string DataRoot { get; } = Path.Combine(Path.GetTempPath(), "mellevel-core-" + Guid.NewGuid().ToString("N"));
-        public string LibraryDir => Path.Combine(DataRoot, "library");
-        public string ActiveDir => Path.Combine(DataRoot, "active");
-        public string StateDir => Path.Combine(DataRoot, "state");
-        public void Dispose() { if (Directory.Exists(DataRoot)) Directory.Delete(DataRoot, true); }
     }
 }

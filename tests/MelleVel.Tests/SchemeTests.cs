@@ -1,7 +1,9 @@
-using System.Security.Cryptography;
+using MelleVel.Core;
+using MelleVel.Core.IO;
 using MelleVel.Core.Library;
 using MelleVel.Core.Scheme;
 using MelleVel.Imaging;
+using MelleVel.Windows;
 using Xunit;
 
 namespace MelleVel.Tests;
@@ -15,19 +17,19 @@ public sealed class SchemeTests : IDisposable
     private readonly MemoryUserRegistry _registry = new();
     private readonly FakeReloader _reloader = new();
     private readonly FakeVerifier _verifier = new();
-    private readonly TestPaths _paths;
+    private readonly WindowsAppPaths _paths;
     private readonly LibraryEntry _entry;
     private readonly CursorSchemeService _service;
 
     public SchemeTests()
     {
-        _paths = new TestPaths(_root);
+        _paths = new WindowsAppPaths(Path.Combine(_root, "data"));
         _registry.SetValue(Cursors, RegValue.Sz("", "Windows Default"));
         _registry.SetValue(Cursors, RegValue.ExpandSz("Arrow", Aero + "aero_arrow.cur"));
         _registry.SetValue(Cursors, RegValue.ExpandSz("Hand", Aero + "aero_link.cur"));
         _registry.SetValue(Cursors, RegValue.DWord("Scheme Source", 2));
 
-        var clock = new FixedClock();
+        var clock = new SystemClock();
         var library = new LibraryStore(_paths, clock);
         var codec = new PngCodec();
         var cursors = new Dictionary<CursorRole, LibraryCursor>();
@@ -36,9 +38,7 @@ public sealed class SchemeTests : IDisposable
             var image = new RgbaImage(64, 64);
             image.Pixels[(int)role * 4] = 255;
             byte[] png = codec.Encode(image);
-            string sha;
-            using (var sha256 = SHA256.Create())
-                sha = string.Concat(sha256.ComputeHash(png).Select(b => b.ToString("x2")));
+            string sha = Sha256Hex.Compute(png);
             string path = library.GetImagePath(12345, role, sha);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllBytes(path, png);
@@ -179,27 +179,6 @@ public sealed class SchemeTests : IDisposable
         Assert.Equal(RestoreStatus.Restored, _service.RestorePrevious().Status);
         Assert.Equal(Aero + "aero_arrow.cur", Text("Arrow"));
         Assert.Equal(Aero + "aero_link.cur", Text("Hand"));
-    }
-
-    private sealed class TestPaths : IAppPaths
-    {
-        public TestPaths(string root)
-        {
-            DataRoot = Path.Combine(root, "data");
-            LibraryDir = Path.Combine(DataRoot, "library");
-            ActiveDir = Path.Combine(DataRoot, "active");
-            StateDir = Path.Combine(DataRoot, "state");
-        }
-
-        public string DataRoot { get; }
-        public string LibraryDir { get; }
-        public string ActiveDir { get; }
-        public string StateDir { get; }
-    }
-
-    private sealed class FixedClock : IClock
-    {
-        public DateTimeOffset UtcNow { get; set; } = new(2026, 3, 1, 10, 0, 0, TimeSpan.Zero);
     }
 
     private sealed class FakeReloader : ISystemCursorReloader

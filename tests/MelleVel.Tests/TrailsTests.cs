@@ -1,4 +1,6 @@
+using MelleVel.Core;
 using MelleVel.Core.Trails;
+using MelleVel.Windows;
 using Xunit;
 
 namespace MelleVel.Tests;
@@ -52,7 +54,7 @@ public class TrailsTests
         string root = Path.Combine(Path.GetTempPath(), "mv-trail-" + Guid.NewGuid().ToString("N"));
         try
         {
-            var store = new TrailStateStore(new StatePaths(root), new FixedClock());
+            var store = new TrailStateStore(new WindowsAppPaths(root), new SystemClock());
             Assert.True(store.UpdateDesired(s => s.TurnOn(42)).Changed);
             Assert.False(store.UpdateDesired(s => s.TurnOn(42)).Changed);
             Assert.Equal(1, store.LoadDesired().Revision);
@@ -63,25 +65,11 @@ public class TrailsTests
         }
     }
 
-    private sealed class FixedClock : IClock
-    {
-        public DateTimeOffset UtcNow { get; } = new(2026, 3, 1, 10, 0, 0, TimeSpan.Zero);
-    }
-
     private sealed class PolicyReader : IMachineRegistryReader
     {
         private readonly RegValue _value;
         public PolicyReader(RegValue value) => _value = value;
         public IReadOnlyList<RegValue> ReadValues(string subKey) => new[] { _value };
         public RegValue ReadValue(string subKey, string name) => name == _value.Name ? _value : null;
-    }
-
-    private sealed class StatePaths : IAppPaths
-    {
-        public StatePaths(string root) => DataRoot = root;
-        public string DataRoot { get; }
-        public string LibraryDir => Path.Combine(DataRoot, "library");
-        public string ActiveDir => Path.Combine(DataRoot, "active");
-        public string StateDir => Path.Combine(DataRoot, "state");
     }
 }
