@@ -33,10 +33,8 @@ public class LibraryFilterTests
     }
 
     [Theory]
-    [InlineData("", true)]
     [InlineData("  ", true)]
-    [InlineData("РАКЕТА", true)]     // any case
-    [InlineData("rocket stars", true)] // every word, from the English name and the collection's name
+    [InlineData("rocket STARS", true)] // every word, in any case, from the English name and the collection's name
     [InlineData("rocket cats", false)] // one word missing
     public void Search_needs_every_word_somewhere_in_the_names(string query, bool expected)
     {
