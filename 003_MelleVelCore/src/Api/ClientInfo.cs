@@ -8,9 +8,9 @@ namespace MelleVel.Core.Api
     {
         internal ClientInfo(Version minimumVersion, Version latestVersion, IReadOnlyList<ClientNotice> notices)
         {
-            MinimumVersion = minimumVersion ?? throw new ArgumentNullException(nameof(minimumVersion));
-            LatestVersion = latestVersion ?? throw new ArgumentNullException(nameof(latestVersion));
-            Notices = notices ?? Array.Empty<ClientNotice>();
+            MinimumVersion = minimumVersion;
+            LatestVersion = latestVersion;
+            Notices = notices;
         }
 
         /// <summary>The oldest build the service still supports.</summary>

@@ -10,12 +10,12 @@ namespace MelleVel.Core.Api
             string pageUrl, IReadOnlyDictionary<CursorRole, PairCursor> cursors)
         {
             Id = id;
-            Version = version ?? throw new ArgumentNullException(nameof(version));
-            Name = name ?? "";
-            NameEn = nameEn ?? "";
+            Version = version;
+            Name = name;
+            NameEn = nameEn;
             Collection = collection;
             PageUrl = pageUrl;
-            Cursors = cursors ?? throw new ArgumentNullException(nameof(cursors));
+            Cursors = cursors;
         }
 
         public long Id { get; }
@@ -39,7 +39,7 @@ namespace MelleVel.Core.Api
         internal PairCursor(CursorRole role, PairImage image, GridHotspot hotspot)
         {
             Role = role;
-            Image = image ?? throw new ArgumentNullException(nameof(image));
+            Image = image;
             Hotspot = hotspot;
         }
 
@@ -53,8 +53,8 @@ namespace MelleVel.Core.Api
     {
         internal PairImage(Uri url, string sha256, long bytes, int width, int height)
         {
-            Url = url ?? throw new ArgumentNullException(nameof(url));
-            Sha256 = sha256 ?? throw new ArgumentNullException(nameof(sha256));
+            Url = url;
+            Sha256 = sha256;
             Bytes = bytes;
             Width = width;
             Height = height;
@@ -76,8 +76,8 @@ namespace MelleVel.Core.Api
         internal CollectionInfo(long id, string slug, string name)
         {
             Id = id;
-            Slug = slug ?? "";
-            Name = name ?? "";
+            Slug = slug;
+            Name = name;
         }
 
         public long Id { get; }

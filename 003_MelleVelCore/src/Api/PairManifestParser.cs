@@ -156,8 +156,6 @@ namespace MelleVel.Core.Api
         /// <summary>The <c>page_url</c> of <paramref name="obj"/> when the policy allows it; otherwise null.</summary>
         public static string? MapPageUrl(JsonElement obj, ApiEndpointPolicy policy)
         {
-            if (policy == null)
-                throw new ArgumentNullException(nameof(policy));
             return policy.TryParseAllowedUrl(JsonRead.GetString(obj, "page_url"), out Uri? uri, out _)
                 ? uri!.AbsoluteUri
                 : null;

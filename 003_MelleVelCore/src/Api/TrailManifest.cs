@@ -81,7 +81,7 @@ namespace MelleVel.Core.Api
         internal TrailSummary(long id, string name)
         {
             Id = id;
-            Name = name ?? "";
+            Name = name;
         }
 
         public long Id { get; }
