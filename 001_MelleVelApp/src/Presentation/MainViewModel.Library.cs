@@ -155,11 +155,8 @@ internal sealed partial class MainViewModel
 
     private void Confirm(object? parameter, ApplyMode mode)
     {
-        var item = ItemOf(parameter);
-        if (item == null) return;
-        // A role the pair lacks is not asked for.
-        if ((mode == ApplyMode.Arrow && !item.HasArrow) || (mode == ApplyMode.Hand && !item.HasHand)) return;
-        _env.Cards.ConfirmEntry(item.Entry, mode);
+        // The card works out the roles, and says so when the pair lacks the one asked for.
+        if (ItemOf(parameter) is { } item) _env.Cards.ConfirmEntry(item.Entry, mode);
     }
 
     private LibraryItemViewModel? Find(long? id) =>
@@ -208,6 +205,8 @@ internal sealed partial class MainViewModel
         try
         {
             await _env.Queue.Enqueue(() => Task.Run(() => { library.Remove(id); })).ConfigureAwait(true);
+            _settings.RecentPairIds = RecentPairs.Forget(_settings.RecentPairIds, id);
+            SaveSettings();
         }
         catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
         {
