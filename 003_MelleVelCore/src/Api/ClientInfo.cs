@@ -6,23 +6,23 @@ namespace MelleVel.Core.Api
     /// <summary>The public client document from <c>/client</c>: version support and notices.</summary>
     public sealed class ClientInfo
     {
+        /// <summary>The oldest build the service still supports.</summary>
+        private readonly Version _minimumVersion;
+
         internal ClientInfo(Version minimumVersion, Version latestVersion, IReadOnlyList<ClientNotice> notices)
         {
-            MinimumVersion = minimumVersion;
+            _minimumVersion = minimumVersion;
             LatestVersion = latestVersion;
             Notices = notices;
         }
-
-        /// <summary>The oldest build the service still supports.</summary>
-        public Version MinimumVersion { get; }
 
         /// <summary>The newest published build.</summary>
         public Version LatestVersion { get; }
 
         public IReadOnlyList<ClientNotice> Notices { get; }
 
-        /// <summary>True when <paramref name="current"/> is at least <see cref="MinimumVersion"/>.</summary>
-        public bool IsSupported(Version current) => Full(current) >= Full(MinimumVersion);
+        /// <summary>True when <paramref name="current"/> is at least the oldest supported build.</summary>
+        public bool IsSupported(Version current) => Full(current) >= Full(_minimumVersion);
 
         /// <summary>True when <see cref="LatestVersion"/> is newer than <paramref name="current"/>.</summary>
         public bool IsUpdateAvailable(Version current) => Full(LatestVersion) > Full(current);
