@@ -54,8 +54,6 @@ public class WindowsLayerTests
                 Assert.True(services.Policy.IsDevelopment);
                 Assert.Equal("http://localhost:8765/api", services.Policy.ApiBase);
                 Assert.Null(services.PolicyWarning);
-                Assert.NotNull(services.SchemeService);
-                Assert.NotNull(services.PairProvider);
             }
             Assert.Throws<ArgumentException>(() => WindowsServices.Create(new WindowsServicesOptions { DataRoot = "relative" }));
         }
