@@ -103,6 +103,7 @@ public sealed class CoreApiLibraryTests : IDisposable
     [InlineData("\"x\":9,\"y\":1,\"grid\":32", "\"x\":32,\"y\":1,\"grid\":32")]         // hotspot off the grid
     [InlineData(ImageBase + "hand.png", "https://elsewhere.example/hand.png")]        // host not allowed
     [InlineData(ImageBase + "hand.png", "http://cdn.pointer-gallery.example/hand.png")] // not https
+    [InlineData("\"future_role\"", "\"\\ud800\"")]                                 // a role key with no string form
     [InlineData(null, "[1]")]
     [InlineData(null, "<html>")]
     public async Task UnusablePairDocumentIsAProtocolError(string? oldText, string newText)
@@ -114,18 +115,6 @@ public sealed class CoreApiLibraryTests : IDisposable
         _fetcher.Responses[PairUrl] = HttpFetchResult.Response(200, Encoding.UTF8.GetBytes(body));
         var result = await new MelleVelApiClient(_fetcher, ApiEndpointPolicy.Production).GetPairAsync(42, "en", CancellationToken.None);
         Assert.Equal(ApiStatus.ProtocolError, result.Status);
-    }
-
-    [Fact]
-    public async Task BrokenSurrogateEscapeIsAProtocolErrorNotAThrow()
-    {
-        var client = new MelleVelApiClient(_fetcher, ApiEndpointPolicy.Production);
-        _fetcher.Responses[ApiEndpointPolicy.ProductionApiBase + "/client"] = HttpFetchResult.Response(200, Encoding.UTF8.GetBytes(
-            "{\"schema\":1,\"client\":{\"min_version\":\"1.0\",\"latest_version\":\"1.0\",\"notices\":[{\"severity\":\"info\",\"title\":\"\\ud800\"}]}}"));
-        Assert.Equal(ApiStatus.ProtocolError, (await client.GetClientInfoAsync(CancellationToken.None)).Status);
-
-        _fetcher.Responses[PairUrl] = HttpFetchResult.Response(404, Encoding.UTF8.GetBytes("{\"error\":{\"code\":\"\\ud800\"}}"));
-        Assert.Equal("HTTP 404", (await client.GetPairAsync(42, "en", CancellationToken.None)).Message);
     }
 
     [Theory]
@@ -193,6 +182,7 @@ public sealed class CoreApiLibraryTests : IDisposable
     [InlineData("{\"art_scale\":0.5,")]
     [InlineData("[{\"art_scale\":0.5}]")]
     [InlineData("{\"art_scale\":0.5,\"language\":\"u\u00C3\"}")] // a lone UTF-8 lead byte
+    [InlineData("{\"language\":\"\\ud800\"}")]                        // a string with no string form
     public void CorruptSettingsFileGivesDefaults(string content)
     {
         var store = new SettingsStore(_paths);

@@ -1,4 +1,3 @@
-using System;
 using System.Text.Json;
 
 namespace MelleVel.Core.Api
@@ -20,16 +19,7 @@ namespace MelleVel.Core.Api
             {
                 if (!JsonRead.TryGetObject(document!.RootElement, "error", out JsonElement error))
                     return null;
-                string code;
-                try
-                {
-                    code = JsonRead.GetString(error, "code");
-                }
-                catch (InvalidOperationException)
-                {
-                    // A broken surrogate escape in the string.
-                    return null;
-                }
+                string code = JsonRead.GetString(error, "code");
                 if (string.IsNullOrEmpty(code) || code.Length > MaxCodeLength)
                     return null;
                 foreach (char c in code)

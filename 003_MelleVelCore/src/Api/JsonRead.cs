@@ -6,9 +6,8 @@ using System.Text.Json;
 namespace MelleVel.Core.Api
 {
     /// <summary>
-    /// Bounded JSON reading shared by the API parsers and the local stores. A missing or wrong-kind
-    /// value is false, null or empty; a string with a broken surrogate escape throws
-    /// InvalidOperationException, as JsonElement does, which the document readers catch.
+    /// Bounded JSON reading shared by the API parsers and the local stores. Nothing here throws
+    /// on bad input: a missing, wrong-kind or unreadable value is false, null or empty.
     /// </summary>
     public static class JsonRead
     {
@@ -78,7 +77,7 @@ namespace MelleVel.Core.Api
         /// Reads an API document <c>{"schema":n,"name":…}</c> of at most <see cref="ApiLimits.MaxJsonBytes"/>:
         /// a positive schema and the member <paramref name="name"/> of <paramref name="kind"/>, which
         /// <paramref name="map"/> turns into the value. An InvalidOperationException of a JSON accessor
-        /// becomes an error, as in <see cref="TrailPresetParser"/>.
+        /// (a property name with a broken surrogate escape) becomes an error, as in <see cref="TrailPresetParser"/>.
         /// </summary>
         internal static bool TryMapDocument<T>(byte[] utf8Json, string name, JsonValueKind kind,
             MemberMapper<T> map, [NotNullWhen(true)] out T? value, out string error) where T : class
@@ -150,9 +149,21 @@ namespace MelleVel.Core.Api
             return GetStringValue(element);
         }
 
-        /// <summary>The element's string, or null when it is not a string.</summary>
+        /// <summary>The element's string, or null when it is not a string or has no string form.</summary>
         public static string? GetStringValue(JsonElement element)
-            => element.ValueKind == JsonValueKind.String ? element.GetString() : null;
+        {
+            if (element.ValueKind != JsonValueKind.String)
+                return null;
+            try
+            {
+                return element.GetString();
+            }
+            catch (InvalidOperationException)
+            {
+                // A broken surrogate escape such as a lone \ud800.
+                return null;
+            }
+        }
 
         /// <summary>
         /// Display text: never null. Control and invisible characters are dropped, whitespace runs
