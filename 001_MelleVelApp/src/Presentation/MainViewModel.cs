@@ -55,10 +55,10 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
         _s = UiStrings.For(forced ?? UiLanguages.ResolveSetting(_settings.Language, env.UiCultureName));
 
         ShowHomeCommand = new RelayCommand(ShowHome);
-        ShowGrownUpsCommand = new RelayCommand(p => { if (TryEnum(p, out GrownUpsPage page)) ShowGrownUps(page); });
+        ShowGrownUpsCommand = new RelayCommand(p => { if (p is GrownUpsPage page) ShowGrownUps(page); });
         ShowSectionCommand = new RelayCommand(p =>
         {
-            if (TryEnum(p, out GrownUpsSection section)) ShowGrownUps(GrownUpsNavigation.LandingPage(section));
+            if (p is GrownUpsSection section) ShowGrownUps(GrownUpsNavigation.LandingPage(section));
         });
         GrownUpsBackCommand = new RelayCommand(GoBack);
         OpenSiteCommand = new RelayCommand(() => OpenUrl(SiteLinks.HomeWithWindowsDestination));
@@ -138,10 +138,10 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
 
     public ICommand ShowHomeCommand { get; }
 
-    /// <summary>Parameter: a <see cref="GrownUpsPage"/> or its name.</summary>
+    /// <summary>Parameter: a <see cref="GrownUpsPage"/>.</summary>
     public ICommand ShowGrownUpsCommand { get; }
 
-    /// <summary>Parameter: a <see cref="GrownUpsSection"/> or its name; opens its landing page.</summary>
+    /// <summary>Parameter: a <see cref="GrownUpsSection"/>; opens its landing page.</summary>
     public ICommand ShowSectionCommand { get; }
 
     public ICommand GrownUpsBackCommand { get; }
@@ -504,16 +504,6 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             // A browser or folder that will not open must not close the client.
         }
-    }
-
-    private static bool TryEnum<T>(object? parameter, out T value) where T : struct
-    {
-        if (parameter is T typed)
-        {
-            value = typed;
-            return true;
-        }
-        return Enum.TryParse(parameter as string, ignoreCase: true, out value);
     }
 
     private static string SafeGetVariable(string name)
