@@ -78,7 +78,7 @@ public class HomeAndSettingsTests
     [Fact]
     public void StartWithWindowsWritesAndRemovesTheRunEntryOfThisExe()
     {
-        var autostart = new AutostartRegistration(new MemoryRegistry());
+        var autostart = new AutostartRegistration(new MemoryUserRegistry());
         string exe = Path.Combine(Path.GetTempPath(), "MelleVel.exe");
 
         Assert.True(autostart.Set(true, exe));
@@ -90,44 +90,12 @@ public class HomeAndSettingsTests
     [Fact]
     public void LinkHandlerIsRepairedOnlyWhileItDoesNotPointAtThisExe()
     {
-        var protocol = new ProtocolRegistration(new MemoryRegistry());
+        var protocol = new ProtocolRegistration(new MemoryUserRegistry());
         string exe = Path.Combine(Path.GetTempPath(), "MelleVel.exe");
 
         Assert.True(InstallLocation.NeedsProtocolRepair(protocol.GetStatus(exe)));
         protocol.Register(exe);
         Assert.False(InstallLocation.NeedsProtocolRepair(protocol.GetStatus(exe)));
         Assert.True(InstallLocation.NeedsProtocolRepair(protocol.GetStatus(Path.Combine(Path.GetTempPath(), "Other.exe"))));
-    }
-
-    /// <summary>HKCU in memory: values by key and name, in any case.</summary>
-    private sealed class MemoryRegistry : IUserRegistry
-    {
-        private readonly Dictionary<string, Dictionary<string, RegValue>> _keys = new(StringComparer.OrdinalIgnoreCase);
-
-        public bool KeyExists(string subKey) => _keys.ContainsKey(subKey);
-
-        public IReadOnlyList<RegValue> ReadValues(string subKey) =>
-            _keys.TryGetValue(subKey, out var values) ? values.Values.ToList() : new List<RegValue>();
-
-        public RegValue ReadValue(string subKey, string name) =>
-            _keys.TryGetValue(subKey, out var values) && values.TryGetValue(name, out var value) ? value : null!;
-
-        public void SetValue(string subKey, RegValue value)
-        {
-            if (!_keys.TryGetValue(subKey, out var values)) _keys[subKey] = values = new(StringComparer.OrdinalIgnoreCase);
-            values[value.Name] = value;
-        }
-
-        public void DeleteValue(string subKey, string name)
-        {
-            if (_keys.TryGetValue(subKey, out var values)) values.Remove(name);
-        }
-
-        public void DeleteKeyTree(string subKey)
-        {
-            foreach (var key in _keys.Keys.Where(k => k.Equals(subKey, StringComparison.OrdinalIgnoreCase)
-                         || k.StartsWith(subKey + "\\", StringComparison.OrdinalIgnoreCase)).ToList())
-                _keys.Remove(key);
-        }
     }
 }

@@ -13,7 +13,7 @@ public sealed class SchemeTests : IDisposable
     private const string Cursors = "Control Panel\\Cursors";
     private const string Aero = "%SystemRoot%\\cursors\\";
 
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "mv-scheme-" + Guid.NewGuid().ToString("N"));
+    private readonly TempFolder _root = new();
     private readonly MemoryUserRegistry _registry = new();
     private readonly FakeReloader _reloader = new();
     private readonly FakeVerifier _verifier = new();
@@ -23,7 +23,7 @@ public sealed class SchemeTests : IDisposable
 
     public SchemeTests()
     {
-        _paths = new WindowsAppPaths(Path.Combine(_root, "data"));
+        _paths = new WindowsAppPaths(Path.Combine(_root.Path, "data"));
         _registry.SetValue(Cursors, RegValue.Sz("", "Windows Default"));
         _registry.SetValue(Cursors, RegValue.ExpandSz("Arrow", Aero + "aero_arrow.cur"));
         _registry.SetValue(Cursors, RegValue.ExpandSz("Hand", Aero + "aero_link.cur"));
@@ -61,17 +61,14 @@ public sealed class SchemeTests : IDisposable
         });
     }
 
-    public void Dispose()
-    {
-        try { Directory.Delete(_root, true); } catch (IOException) { }
-    }
+    public void Dispose() => _root.Dispose();
 
     private ApplyResult ApplyPair() => _service.Apply(new ApplyRequest(_entry, new[] { CursorRole.Hand, CursorRole.Arrow }, 1.0));
 
     private string Text(string name, string subKey = Cursors) => _registry.ReadValue(subKey, name)?.Text;
 
     private bool AnyValuePointsIntoData() =>
-        _registry.AllValues().Any(v => v.Text != null && v.Text.IndexOf(_root, StringComparison.OrdinalIgnoreCase) >= 0);
+        _registry.AllValues().Any(v => v.Text != null && v.Text.IndexOf(_root.Path, StringComparison.OrdinalIgnoreCase) >= 0);
 
     [Fact]
     public void ApplyWritesRolesSchemeJournalAndCursorFiles()
@@ -210,53 +207,5 @@ public sealed class SchemeTests : IDisposable
             var hotspot = ExpectedCursorHotspot.ForLoad(new GridHotspot(int.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2])), options, size).Hotspot;
             return new CursorFileCheck { RequestedSize = size, Loaded = true, Width = size, Height = size, HotspotX = hotspot.X + HotspotShift, HotspotY = hotspot.Y };
         }
-    }
-
-    /// <summary>HKCU in memory: case-insensitive keys and names, parents created on write, copies out.</summary>
-    private sealed class MemoryUserRegistry : IUserRegistry
-    {
-        private readonly Dictionary<string, Dictionary<string, RegValue>> _keys = new(StringComparer.OrdinalIgnoreCase);
-
-        public int Writes { get; private set; }
-        public int FailAtWrite { get; set; }
-
-        public bool KeyExists(string subKey) => _keys.ContainsKey(subKey);
-
-        public IReadOnlyList<RegValue> ReadValues(string subKey) =>
-            _keys.TryGetValue(subKey, out var values) ? values.Values.Select(Copy).ToList() : new List<RegValue>();
-
-        public RegValue ReadValue(string subKey, string name) =>
-            _keys.TryGetValue(subKey, out var values) && values.TryGetValue(name, out var value) ? Copy(value) : null;
-
-        public void SetValue(string subKey, RegValue value)
-        {
-            if (++Writes == FailAtWrite) throw new UnauthorizedAccessException("write refused");
-            for (string key = subKey; key.Length > 0; key = key.Contains('\\') ? key.Substring(0, key.LastIndexOf('\\')) : "")
-                if (!_keys.ContainsKey(key)) _keys[key] = new Dictionary<string, RegValue>(StringComparer.OrdinalIgnoreCase);
-            _keys[subKey][value.Name] = Copy(value);
-        }
-
-        public void DeleteValue(string subKey, string name)
-        {
-            if (_keys.TryGetValue(subKey, out var values)) values.Remove(name);
-        }
-
-        public void DeleteKeyTree(string subKey)
-        {
-            foreach (var key in _keys.Keys.Where(k => k.Equals(subKey, StringComparison.OrdinalIgnoreCase)
-                         || k.StartsWith(subKey + "\\", StringComparison.OrdinalIgnoreCase)).ToList())
-                _keys.Remove(key);
-        }
-
-        public IEnumerable<RegValue> AllValues() => _keys.Values.SelectMany(v => v.Values);
-
-        public string Dump() => string.Join("\n", _keys.OrderBy(k => k.Key).SelectMany(k =>
-            new[] { "[" + k.Key + "]" }.Concat(k.Value.Values.OrderBy(v => v.Name).Select(v => v.Name + "=" + v.Kind + ":" + v.Text + v.Number))));
-
-        private static RegValue Copy(RegValue v) => new()
-        {
-            Name = v.Name, Kind = v.Kind, Text = v.Text, Number = v.Number,
-            Bytes = (byte[])v.Bytes?.Clone(), Lines = (string[])v.Lines?.Clone(),
-        };
     }
 }
