@@ -1674,7 +1674,7 @@ internal sealed class CardSession : IDisposable
 
     /// What the current cursors looked like immediately before an attempt,
     /// from which the attempt's own undo is derived.
-    private sealed class Snapshot
+    internal sealed class Snapshot
     {
         private Snapshot(SchemeStatus status, HashSet<long> libraryIds, Dictionary<CursorRole, double> scales)
         {
@@ -1695,6 +1695,12 @@ internal sealed class CardSession : IDisposable
             foreach (var entry in services.Library.ListEntries().Entries)
                 ids.Add(entry.Id);
 
+            return new Snapshot(status, ids, ReadScales(services));
+        }
+
+        /// The art scale each role was applied at, from the journal.
+        internal static Dictionary<CursorRole, double> ReadScales(WindowsServices services)
+        {
             var scales = new Dictionary<CursorRole, double>();
             try
             {
@@ -1708,14 +1714,14 @@ internal sealed class CardSession : IDisposable
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
 
-            return new Snapshot(status, ids, scales);
+            return scales;
         }
     }
 
     /// The undo an attempt created: the plan plus the art scale each role
     /// should come back at. Roles without a remembered scale fall back to
     /// the current size.
-    private sealed class UndoAction
+    internal sealed class UndoAction
     {
         private readonly Dictionary<CursorRole, double> _scales;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.IO;
-using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using MelleVel.App.Logic;
@@ -101,38 +99,20 @@ internal sealed partial class MainViewModel
         {
             var failure = await Task.Run(() =>
             {
-                var scales = JournaledScales();
+                // Each role at its journaled scale, as an undo brings it back.
+                var scales = new CardSession.UndoAction(
+                    UndoPlan.None, CardSession.Snapshot.ReadScales(services), fallbackScale);
                 foreach (var step in StatusPresenter.PlanReapply(status))
                 {
                     if (!services.Library.TryGet(step.PairId, out var entry)) continue;
-                    var scale = step.Roles.Select(r => scales.TryGetValue(r, out var v) ? v : 0)
-                        .FirstOrDefault(v => v is > 0 and <= 1);
                     var result = services.SchemeService.Apply(
-                        new ApplyRequest(entry, step.Roles, scale > 0 ? scale : fallbackScale));
+                        new ApplyRequest(entry, step.Roles, scales.ScaleFor(step.Roles)));
                     if (!result.Succeeded) return result;
                 }
                 return null;
             }).ConfigureAwait(true);
             if (failure != null) ShowMessage(OutcomePresenter.ForApply(failure, s));
         });
-    }
-
-    /// <summary>The art scale each role was applied at, from the journal; empty when it does not load.</summary>
-    private Dictionary<CursorRole, double> JournaledScales()
-    {
-        var scales = new Dictionary<CursorRole, double>();
-        try
-        {
-            if (new AppliedJournalStore(_services.Paths).TryLoad(out var journal, out _) == JournalLoadStatus.Ok
-                && journal != null)
-            {
-                foreach (var role in journal.AppliedRoles) scales[role.Role] = role.ArtScale;
-            }
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-        }
-        return scales;
     }
 
     private async Task RestorePreviousAsync()
