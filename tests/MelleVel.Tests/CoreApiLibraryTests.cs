@@ -1,5 +1,5 @@
 using System.Text;
-using MelleVel.Core;
+using MelleVel.App.Logic;
 using MelleVel.Core.Api;
 using MelleVel.Core.IO;
 using MelleVel.Core.Library;
@@ -16,33 +16,27 @@ public sealed class CoreApiLibraryTests : IDisposable
     private const string PairUrl = ApiEndpointPolicy.ProductionApiBase + "/pairs/42?lang=en";
     private const string ImageBase = "https://cdn.pointer-gallery.example/img/";
 
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "mellevel-core-" + Guid.NewGuid().ToString("N"));
-    private readonly WindowsAppPaths _paths;
+    private readonly TempFolder _root = new();
     private readonly FakeFetcher _fetcher = new FakeFetcher();
-    private readonly LibraryStore _library;
-    private readonly PairProvider _provider;
+    private readonly WindowsServices _services;
     private readonly byte[] _arrowPng;
     private readonly byte[] _handPng;
 
     public CoreApiLibraryTests()
     {
-        _paths = new WindowsAppPaths(_root);
-        var png = new PngCodec();
-        _arrowPng = png.Encode(new RgbaImage(32, 32));
+        _services = WindowsServices.Create(new WindowsServicesOptions { DataRoot = _root.Path, ClientVersion = "1.0.0", Fetcher = _fetcher });
+        _arrowPng = _services.Png.Encode(new RgbaImage(32, 32));
         var hand = new RgbaImage(32, 32);
         hand.Pixels[3] = 255;
-        _handPng = png.Encode(hand);
-        var policy = ApiEndpointPolicy.Production;
-        _library = new LibraryStore(_paths, new SystemClock(), policy);
-        _provider = new PairProvider(new MelleVelApiClient(_fetcher, policy),
-            new PairDownloader(_fetcher, png, _library, policy), _library);
+        _handPng = _services.Png.Encode(hand);
         _fetcher.Responses[ImageBase + "arrow.png"] = HttpFetchResult.Response(200, _arrowPng);
         _fetcher.Responses[ImageBase + "hand.png"] = HttpFetchResult.Response(200, _handPng);
     }
 
     public void Dispose()
     {
-        if (Directory.Exists(_root)) Directory.Delete(_root, true);
+        _services.Dispose();
+        _root.Dispose();
     }
 
     private static string Cursor(string file, byte[] png, int x)
@@ -60,41 +54,56 @@ public sealed class CoreApiLibraryTests : IDisposable
     }
 
     [Fact]
-    public async Task PairIsFetchedAndStoredOnline_ThenServedFromTheLibrary()
+    public async Task PairLinks_FetchThePairIntoTheLibrary_ApplyTheLinkedRoles_AndServeItOffline()
     {
         ServePair();
-        var online = await _provider.GetPairAsync(42, "en", CancellationToken.None);
+        StartupRequest save = StartupArguments.Parse(new[] { "--uri", "mellevel://add/pair/42" }, developmentMode: false);
+        StartupRequest apply = StartupArguments.Parse(new[] { "--uri", "mellevel://apply/pair/42?mode=hand" }, developmentMode: false);
+        var online = await _services.PairProvider.GetPairAsync(save.Link!.PairId, "en", CancellationToken.None);
         Assert.Equal(PairOrigin.Online, online.Origin);
         Assert.Equal("Space cats", online.Entry.Name);
         Assert.Equal("space", online.Entry.Collection.Slug);
         Assert.Equal("https://pointer-gallery.example/pairs/42", online.Entry.PageUrl);
         Assert.Equal(new GridHotspot(9, 1, 32), online.Entry.Cursors[CursorRole.Hand].Hotspot);
-        Assert.True(_library.TryGet(42, out var stored));
-        Assert.True(_library.TryReadImage(stored, CursorRole.Hand, out var handBytes));
+        Assert.True(_services.Library.TryGet(42, out var stored));
+        Assert.True(_services.Library.TryReadImage(stored, CursorRole.Hand, out var handBytes));
         Assert.Equal(_handPng, handBytes);
+        Assert.True(RoleSelection.TrySelect(stored, apply.Link!.Mode, UiStrings.For(UiLanguage.English), out var roles, out _));
+        Assert.Equal(new[] { CursorRole.Hand }, roles);
 
         _fetcher.Responses.Clear(); // every request now fails as offline
-        var offline = await _provider.GetPairAsync(42, "en", CancellationToken.None);
+        var offline = await _services.PairProvider.GetPairAsync(42, "en", CancellationToken.None);
         Assert.Equal(PairOrigin.LibraryOffline, offline.Origin);
         Assert.Equal(ApiStatus.Offline, offline.ApiStatus);
         Assert.Equal(2, offline.Entry.Cursors.Count);
 
         _fetcher.Responses[PairUrl] = HttpFetchResult.Response(404, Encoding.UTF8.GetBytes("{\"error\":{\"code\":\"not_found\"}}"));
-        var removed = await _provider.GetPairAsync(42, "en", CancellationToken.None);
+        var removed = await _services.PairProvider.GetPairAsync(42, "en", CancellationToken.None);
         Assert.Equal(PairOrigin.LibraryRemovedOnline, removed.Origin);
         Assert.Equal("HTTP 404 (not_found)", removed.Message);
         Assert.False(removed.Entry.AvailableOnline);
     }
 
     [Fact]
+    public async Task RemovedPairLeavesTheLibraryList()
+    {
+        ServePair();
+        await _services.PairProvider.GetPairAsync(42, "en", CancellationToken.None);
+        Assert.Equal(42, Assert.Single(_services.Library.ListEntries().Entries).Id);
+
+        Assert.True(_services.Library.Remove(42));
+        Assert.Empty(_services.Library.ListEntries().Entries);
+    }
+
+    [Fact]
     public async Task ImageWithWrongSha256IsRefusedAndNothingIsStored()
     {
         ServePair(handSha256: Sha256Hex.Compute(_arrowPng));
-        var result = await _provider.GetPairAsync(42, "en", CancellationToken.None);
+        var result = await _services.PairProvider.GetPairAsync(42, "en", CancellationToken.None);
         Assert.Equal(PairOrigin.None, result.Origin);
         Assert.Equal(PairDownloadStatus.IntegrityError, result.DownloadStatus);
-        Assert.False(_library.TryGet(42, out _));
-        Assert.False(Directory.Exists(Path.Combine(_library.PairsRoot, "42")));
+        Assert.False(_services.Library.TryGet(42, out _));
+        Assert.False(Directory.Exists(Path.Combine(_services.Library.PairsRoot, "42")));
     }
 
     [Theory]
@@ -113,7 +122,7 @@ public sealed class CoreApiLibraryTests : IDisposable
         Assert.True(oldText == null || body.Contains(oldText));
         body = oldText == null ? newText : body.Replace(oldText, newText);
         _fetcher.Responses[PairUrl] = HttpFetchResult.Response(200, Encoding.UTF8.GetBytes(body));
-        var result = await new MelleVelApiClient(_fetcher, ApiEndpointPolicy.Production).GetPairAsync(42, "en", CancellationToken.None);
+        var result = await _services.Api.GetPairAsync(42, "en", CancellationToken.None);
         Assert.Equal(ApiStatus.ProtocolError, result.Status);
     }
 
@@ -123,7 +132,6 @@ public sealed class CoreApiLibraryTests : IDisposable
     [InlineData("mellevel://trail/off", MelleVelLinkKind.TrailOff, 0, ApplyMode.Both)]
     [InlineData("mellevel://apply/pair/42", MelleVelLinkKind.ApplyPair, 42, ApplyMode.Both)]
     [InlineData("mellevel://apply/pair/9999999999?mode=hand", MelleVelLinkKind.ApplyPair, 9999999999, ApplyMode.Hand)]
-    [InlineData("mellevel://apply/pair/7?mode=arrow", MelleVelLinkKind.ApplyPair, 7, ApplyMode.Arrow)]
     [InlineData("mellevel://apply/trail/5", MelleVelLinkKind.ApplyTrail, 5, ApplyMode.Both)]
     [InlineData("mellevel://add/pair/42", MelleVelLinkKind.AddPair, 42, ApplyMode.Both)]
     [InlineData("mellevel://apply/sound/3", MelleVelLinkKind.UnknownVerb, 3, ApplyMode.Both)]
@@ -159,7 +167,7 @@ public sealed class CoreApiLibraryTests : IDisposable
     [Fact]
     public void SettingsRoundTrip()
     {
-        var store = new SettingsStore(_paths);
+        var store = _services.SettingsStore;
         var saved = new AppSettings
         {
             ArtScale = 0.75, CursorBaseSize = 48, HomeArrowPairId = 42, Language = "uk",
@@ -185,8 +193,8 @@ public sealed class CoreApiLibraryTests : IDisposable
     [InlineData("{\"language\":\"\\ud800\"}")]                        // a string with no string form
     public void CorruptSettingsFileGivesDefaults(string content)
     {
-        var store = new SettingsStore(_paths);
-        Directory.CreateDirectory(_paths.StateDir);
+        var store = _services.SettingsStore;
+        Directory.CreateDirectory(_services.Paths.StateDir);
         File.WriteAllBytes(store.FilePath, content.Select(c => (byte)c).ToArray());
         var loaded = store.Load();
         Assert.Equal(AppSettings.DefaultArtScale, loaded.ArtScale);

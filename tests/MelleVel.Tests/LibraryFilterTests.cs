@@ -2,18 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using MelleVel;
 using MelleVel.App.Logic;
 using MelleVel.Core.Api;
-using MelleVel.Core.IO;
 using MelleVel.Core.Library;
-using MelleVel.Windows;
 using Xunit;
 
 namespace MelleVel.Tests;
 
-// The library page's categories, search and remove (MainViewModel.Library); no WPF needed.
+// The library page's categories and search (MainViewModel.Library); no WPF needed.
 public class LibraryFilterTests
 {
     private static CollectionInfo Collection(long id, string name) =>
@@ -55,29 +52,5 @@ public class LibraryFilterTests
         var collections = LibraryFilter.Collections(new[] { Entry(1, "A", cats), Entry(2, "B"), Entry(3, "C", stars), Entry(4, "D", cats) });
 
         Assert.Equal(new long[] { 8, 7 }, collections.Select(c => c.Id));
-    }
-
-    [Fact]
-    public void Removing_a_pair_takes_it_out_of_the_library_list()
-    {
-        string root = Path.Combine(Path.GetTempPath(), "mv-library-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            using var services = WindowsServices.Create(new WindowsServicesOptions { DataRoot = root, ClientVersion = "1.0.0" });
-            byte[] png = services.Png.Encode(new RgbaImage(32, 32));
-            string json = "{\"schema\":1,\"pair\":{\"id\":42,\"version\":\"1\",\"name\":\"Rocket\",\"cursors\":{\"arrow\":{\"image\":{"
-                + "\"url\":\"https://cdn.pointer-gallery.example/img/a.png\",\"format\":\"png\",\"sha256\":\"" + Sha256Hex.Compute(png)
-                + "\",\"bytes\":" + png.Length + ",\"width\":32,\"height\":32},\"hotspot\":{\"x\":0,\"y\":0,\"grid\":32}}}}}";
-            Assert.True(PairManifestParser.TryParse(Encoding.UTF8.GetBytes(json), ApiEndpointPolicy.Production, out PairManifest? manifest, out string error), error);
-            services.Library.Commit(manifest!, new Dictionary<CursorRole, byte[]> { [CursorRole.Arrow] = png });
-            Assert.Equal(42, Assert.Single(services.Library.ListEntries().Entries).Id);
-
-            Assert.True(services.Library.Remove(42));
-            Assert.Empty(services.Library.ListEntries().Entries);
-        }
-        finally
-        {
-            if (Directory.Exists(root)) Directory.Delete(root, true);
-        }
     }
 }
