@@ -22,7 +22,6 @@ public sealed class TrailHostClient
         _store = new TrailStateStore(paths ?? throw new ArgumentNullException(nameof(paths)), clock);
         _launch = launch ?? throw new ArgumentNullException(nameof(launch));
         _scope = scope;
-        _launch.Scope = scope;
     }
 
     public TrailHostSnapshot Read()
@@ -35,43 +34,29 @@ public sealed class TrailHostClient
     public void TurnOn(long presetId)
     {
         _store.UpdateDesired(s => s.TurnOn(presetId));
-        if (!Read().IsAlive) _launch.Start();
+        if (!Read().IsAlive) _launch.Start(_scope);
     }
 
     public void TurnOff() => _store.UpdateDesired(s => s.TurnOff());
 
     /// <summary>Asks the helper to exit and waits; true once no helper runs.</summary>
-    public bool StopAndWait(TimeSpan timeout)
-    {
-        var timer = Stopwatch.StartNew();
-        string scope = _scope ?? TrailHostNames.DefaultScope();
-        Signal(scope);
-        while (Read().IsAlive || IsRunning(scope))
-        {
-            if (timer.Elapsed >= timeout) return false;
-            Thread.Sleep(50);
-        }
-        return true;
-    }
+    public bool StopAndWait(TimeSpan timeout) => Stop(_scope ?? TrailHostNames.DefaultScope(), timeout, () => Read().IsAlive);
 
     /// <summary>Stops the current user's helper without knowing its data root (uninstall).</summary>
-    public static bool StopAny(TimeSpan timeout)
+    public static bool StopAny(TimeSpan timeout) => Stop(TrailHostNames.DefaultScope(), timeout, () => false);
+
+    /// <summary>Sets the scope's stop event and waits until its mutex is gone and <paramref name="alive"/> is false.</summary>
+    private static bool Stop(string scope, TimeSpan timeout, Func<bool> alive)
     {
         var timer = Stopwatch.StartNew();
-        string scope = TrailHostNames.DefaultScope();
-        Signal(scope);
-        while (IsRunning(scope))
+        if (EventWaitHandle.TryOpenExisting(TrailHostNames.Stop(scope), out EventWaitHandle stop))
+            using (stop) stop.Set();
+        while (alive() || IsRunning(scope))
         {
             if (timer.Elapsed >= timeout) return false;
             Thread.Sleep(50);
         }
         return true;
-    }
-
-    private static void Signal(string scope)
-    {
-        if (!EventWaitHandle.TryOpenExisting(TrailHostNames.Stop(scope), out EventWaitHandle stop)) return;
-        using (stop) stop.Set();
     }
 
     private static bool IsRunning(string scope)

@@ -19,13 +19,13 @@ public sealed class TrailHostLaunch
     internal string ExePath { get; }
     /// <summary>The data root the helper works in; null leaves the default per-user root.</summary>
     public string? DataRoot { get; set; }
-    internal string? Scope { get; set; }
 
-    internal void Start()
+    /// <summary>A non-null <paramref name="scope"/> reaches the helper in its environment.</summary>
+    internal void Start(string? scope)
     {
         var start = new ProcessStartInfo(ExePath, Argument) { UseShellExecute = false };
         if (DataRoot != null) start.EnvironmentVariables[DataRootVariable] = DataRoot;
-        if (Scope != null) start.EnvironmentVariables[TrailHostNames.ScopeVariable] = Scope;
+        if (scope != null) start.EnvironmentVariables[TrailHostNames.ScopeVariable] = scope;
         using (Process.Start(start)) { }
     }
 }
