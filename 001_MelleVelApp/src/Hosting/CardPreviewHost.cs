@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Security;
 using System.Windows;
 using MelleVel.App.Logic;
 using MelleVel.App.Presentation;
@@ -39,20 +38,11 @@ namespace MelleVel.App.Hosting
         /// The language a screenshot run is forced to, or null to keep the usual one: the gallery's
         /// <c>en</c> or <c>uk</c>, so every capture of one run speaks the same language.
         /// </summary>
-        public static UiLanguage? ForcedLanguage(DevEnvironment dev)
-        {
-            if (dev == null || !dev.IsDevMode)
-                return null;
-            var forced = (SafeGet(KidsGalleryHost.LanguageVariable) ?? "").Trim();
-            if (string.Equals(forced, "en", StringComparison.OrdinalIgnoreCase))
-                return UiLanguage.English;
-            if (string.Equals(forced, "uk", StringComparison.OrdinalIgnoreCase))
-                return UiLanguage.Ukrainian;
-            return null;
-        }
+        public static UiLanguage? ForcedLanguage(DevEnvironment dev) =>
+            dev != null && dev.IsDevMode ? KidsGalleryHost.ForcedLanguage() : null;
 
         public static bool IsRequested(DevEnvironment dev) =>
-            dev != null && dev.IsDevMode && TryParseKind(SafeGet(CardVariable), out _);
+            dev != null && dev.IsDevMode && TryParseKind(DevEnvironment.SafeGet(CardVariable), out _);
 
         /// <summary>A kind by name, in any case, with or without dashes: "error-after-change".</summary>
         internal static bool TryParseKind(string? value, out CardPreviewKind kind)
@@ -66,7 +56,7 @@ namespace MelleVel.App.Hosting
 
         public void Start()
         {
-            TryParseKind(SafeGet(CardVariable), out var kind);
+            TryParseKind(DevEnvironment.SafeGet(CardVariable), out var kind);
             var director = new CardScreenshotDirector(_app, _path, _cards);
             // The pair card is captured once its Yes is armed; Arming catches it on the way.
             if (kind == CardPreviewKind.Pair)
@@ -80,18 +70,6 @@ namespace MelleVel.App.Hosting
             // The Loading page raises no CardShown.
             if (kind == CardPreviewKind.Loading && _cards.CardWindow is { } window)
                 director.CaptureWhenRendered(window);
-        }
-
-        private static string? SafeGet(string name)
-        {
-            try
-            {
-                return Environment.GetEnvironmentVariable(name);
-            }
-            catch (SecurityException)
-            {
-                return null;
-            }
         }
     }
 }

@@ -76,12 +76,18 @@ namespace MelleVel.App.Hosting
         {
             // An unset or unreadable variable becomes empty and falls through to the system UI
             // culture.
+            return ForcedLanguage() ?? UiLanguages.Resolve(LanguageChoice.System, CultureInfo.CurrentUICulture.Name);
+        }
+
+        /// <summary>The language the gallery variable forces: <c>en</c> or <c>uk</c>, else null.</summary>
+        internal static UiLanguage? ForcedLanguage()
+        {
             var forced = (SafeGet(LanguageVariable) ?? "").Trim();
             if (string.Equals(forced, "en", StringComparison.OrdinalIgnoreCase))
                 return UiLanguage.English;
             if (string.Equals(forced, "uk", StringComparison.OrdinalIgnoreCase))
                 return UiLanguage.Ukrainian;
-            return UiLanguages.Resolve(LanguageChoice.System, CultureInfo.CurrentUICulture.Name);
+            return null;
         }
 
         private static string SafeGet(string name)

@@ -210,7 +210,7 @@ namespace MelleVel.App.Logic
         /// <summary>
         /// A process not allowed to read its environment behaves as though no variable were set.
         /// </summary>
-        private static string SafeGet(string name)
+        internal static string SafeGet(string name)
         {
             try
             {

@@ -48,7 +48,7 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
         // Read again rather than taken from the services, so a home opened a second time sees
         // what the first one saved.
         _settings = _services.SettingsStore.Load();
-        _scene = env.IsScreenshotMode ? HomeScreenshotOptions.Read(SafeGetVariable) : HomeScreenshotOptions.None;
+        _scene = env.IsScreenshotMode ? HomeScreenshotOptions.Read(DevEnvironment.SafeGet) : HomeScreenshotOptions.None;
         _ui = SynchronizationContext.Current;
         // A screenshot run may force the language, as it does for the cards.
         var forced = env.IsScreenshotMode ? CardPreviewHost.ForcedLanguage(DevEnvironment.FromProcess()) : null;
@@ -503,18 +503,6 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
             ex is System.ComponentModel.Win32Exception or InvalidOperationException or FileNotFoundException)
         {
             // A browser or folder that will not open must not close the client.
-        }
-    }
-
-    private static string SafeGetVariable(string name)
-    {
-        try
-        {
-            return Environment.GetEnvironmentVariable(name);
-        }
-        catch (SecurityException)
-        {
-            return null;
         }
     }
 }
