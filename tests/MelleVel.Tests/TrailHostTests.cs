@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using MelleVel.App.Hosting;
 using MelleVel.App.Logic;
+using MelleVel.Core;
 using MelleVel.Core.Api;
 using MelleVel.Core.Trails;
 using MelleVel.TrailHost;
@@ -12,14 +13,19 @@ namespace MelleVel.Tests;
 
 public sealed class TrailHostTests : IDisposable
 {
-    private readonly HostPaths _paths = new();
-    private readonly HostClock _clock = new();
+    private readonly TempFolder _root = new();
+    private readonly SystemClock _clock = new();
+    private readonly WindowsAppPaths _paths;
     private readonly TrailStateStore _store;
     private ManagedPolicies _policies = ManagedPolicies.NotConfigured;
 
-    public TrailHostTests() => _store = new TrailStateStore(_paths, _clock);
+    public TrailHostTests()
+    {
+        _paths = new WindowsAppPaths(_root.Path);
+        _store = new TrailStateStore(_paths, _clock);
+    }
 
-    public void Dispose() { if (Directory.Exists(_paths.DataRoot)) Directory.Delete(_paths.DataRoot, true); }
+    public void Dispose() => _root.Dispose();
 
     private TrailHostState NewHost()
     {
@@ -117,18 +123,5 @@ public sealed class TrailHostTests : IDisposable
         host.Finish();
         Assert.Equal(expected, _store.LoadStatus().ExitReason);
         Assert.False(_store.LoadStatus().IsRunning);
-    }
-
-    private sealed class HostClock : IClock
-    {
-        public DateTimeOffset UtcNow { get; } = new DateTimeOffset(2026, 3, 4, 5, 6, 7, TimeSpan.Zero);
-    }
-
-    private sealed class HostPaths : IAppPaths
-    {
-        public string DataRoot { get; } = Path.Combine(Path.GetTempPath(), "mellevel-host-" + Guid.NewGuid().ToString("N"));
-        public string LibraryDir => Path.Combine(DataRoot, "library");
-        public string ActiveDir => Path.Combine(DataRoot, "active");
-        public string StateDir => Path.Combine(DataRoot, "state");
     }
 }

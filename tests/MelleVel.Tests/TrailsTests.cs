@@ -51,18 +51,11 @@ public class TrailsTests
     [Fact]
     public void TheSameWishIsNotWrittenAgain()
     {
-        string root = Path.Combine(Path.GetTempPath(), "mv-trail-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var store = new TrailStateStore(new WindowsAppPaths(root), new SystemClock());
-            Assert.True(store.UpdateDesired(s => s.TurnOn(42)).Changed);
-            Assert.False(store.UpdateDesired(s => s.TurnOn(42)).Changed);
-            Assert.Equal(1, store.LoadDesired().Revision);
-        }
-        finally
-        {
-            try { Directory.Delete(root, true); } catch (IOException) { }
-        }
+        using var root = new TempFolder();
+        var store = new TrailStateStore(new WindowsAppPaths(root.Path), new SystemClock());
+        Assert.True(store.UpdateDesired(s => s.TurnOn(42)).Changed);
+        Assert.False(store.UpdateDesired(s => s.TurnOn(42)).Changed);
+        Assert.Equal(1, store.LoadDesired().Revision);
     }
 
     private sealed class PolicyReader : IMachineRegistryReader

@@ -41,7 +41,8 @@ public class WindowsLayerTests
     [Fact]
     public void ServicesLiveUnderTheDataRootAndFollowTheApiBaseVariable()
     {
-        var dataRoot = Path.Combine(Path.GetTempPath(), "mellevel-services-" + Guid.NewGuid().ToString("N"));
+        using var temp = new TempFolder();
+        var dataRoot = temp.Path;
         var previous = Environment.GetEnvironmentVariable(ApiEndpointPolicy.EnvironmentVariable);
         Environment.SetEnvironmentVariable(ApiEndpointPolicy.EnvironmentVariable, "http://localhost:8765/api");
         try
@@ -60,7 +61,6 @@ public class WindowsLayerTests
         finally
         {
             Environment.SetEnvironmentVariable(ApiEndpointPolicy.EnvironmentVariable, previous);
-            if (Directory.Exists(dataRoot)) Directory.Delete(dataRoot, true);
         }
     }
 }
