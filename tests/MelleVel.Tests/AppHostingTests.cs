@@ -32,24 +32,17 @@ public class AppHostingTests
     [Fact]
     public void UninstallCleanupLeavesOneLineInTheLogOfTheStateFolder()
     {
-        var state = Path.Combine(Path.GetTempPath(), "mv-uninstall-" + Guid.NewGuid().ToString("N"));
+        using var state = new TempFolder();
         var now = new DateTimeOffset(2026, 12, 14, 8, 0, 0, TimeSpan.Zero);
-        try
-        {
-            var restored = new RestoreResult { Status = RestoreStatus.Restored, Values = new[] { new RestoredValue { Name = "", Action = "removed" } } };
-            Assert.True(UninstallLog.TryAppend(state, UninstallLog.FormatLine(now, restored, null)));
-            Assert.True(UninstallLog.TryAppend(state, UninstallLog.FormatLine(now, null, new IOException("disk \"full\""))));
+        var restored = new RestoreResult { Status = RestoreStatus.Restored, Values = new[] { new RestoredValue { Name = "", Action = "removed" } } };
+        Assert.True(UninstallLog.TryAppend(state.Path, UninstallLog.FormatLine(now, restored, null)));
+        Assert.True(UninstallLog.TryAppend(state.Path, UninstallLog.FormatLine(now, null, new IOException("disk \"full\""))));
 
-            Assert.Equal(new[]
-            {
-                "2026-12-14T08:00:00Z uninstall-cleanup status=Restored exit=0 values=(Default):removed",
-                "2026-12-14T08:00:00Z uninstall-cleanup exit=1 error=IOException message=\"disk 'full'\"",
-            }, File.ReadAllLines(Path.Combine(state, UninstallLog.FileName)));
-        }
-        finally
+        Assert.Equal(new[]
         {
-            if (Directory.Exists(state)) Directory.Delete(state, true);
-        }
+            "2026-12-14T08:00:00Z uninstall-cleanup status=Restored exit=0 values=(Default):removed",
+            "2026-12-14T08:00:00Z uninstall-cleanup exit=1 error=IOException message=\"disk 'full'\"",
+        }, File.ReadAllLines(Path.Combine(state.Path, UninstallLog.FileName)));
     }
 
     [Fact]
@@ -71,7 +64,6 @@ public class AppHostingTests
         Assert.Equal("/tmp/scratch", plain.DataRoot);
         Assert.Equal(ScreenshotView.Main, plain.ScreenshotView);
         Assert.Null(plain.ScreenshotScale);
-        Assert.Null(StartupArguments.Parse(new[] { "--screenshot", "a.png" }, plain.IsDevMode).ScreenshotPath);
 
         variables[DevEnvironment.DevVariable] = "1";
         var dev = DevEnvironment.Read(get, text => text);

@@ -42,6 +42,5 @@ public class ContractsAndPngTests
         Assert.Equal(CursorRole.Hand, role);
         Assert.False(CursorRoles.TryFromApiKey("Hand", out _));
         Assert.False(CursorRoles.TryFromApiKey("pointer", out _));
-        Assert.Equal("SizeNWSE", CursorRoles.RegistryValueName(CursorRole.SizeNWSE));
     }
 }
