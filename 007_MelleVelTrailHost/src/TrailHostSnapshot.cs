@@ -16,6 +16,6 @@ public sealed class TrailHostSnapshot
     public TrailStatus Status { get; }
     /// <summary>The recorded helper process still runs (pid and start time match).</summary>
     public bool IsAlive { get; }
-    /// <summary>A trail is wanted and its helper runs; implies a desired preset.</summary>
-    public bool IsOn => Desired.Enabled && Desired.PresetId.HasValue && IsAlive;
+    /// <summary>A trail is wanted and its helper runs; implies a desired preset (an enabled state names one).</summary>
+    public bool IsOn => Desired.Enabled && IsAlive;
 }

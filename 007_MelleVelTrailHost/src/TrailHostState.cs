@@ -51,11 +51,12 @@ internal sealed class TrailHostState
         TrailDesiredState desired = _store.LoadDesired(out string problem);
         // An unreadable file (being replaced, locked) keeps the current state until the next poll.
         if (problem.Length > 0 && _started) return true;
-        if (!desired.Enabled || desired.PresetId is null) return Stop(TrailExitReason.TurnedOff);
-        long id = desired.PresetId.Value;
+        // An enabled state always names a preset (TrailDesiredState refuses one without).
+        if (!desired.Enabled) return Stop(TrailExitReason.TurnedOff);
+        long id = desired.PresetId!.Value;
         if (!TryLoad(id, out TrailPreset? preset, out string version)) return Stop(TrailExitReason.PresetInvalid);
 
-        TrailEnvironment environment = _options.Environment() ?? new TrailEnvironment();
+        TrailEnvironment environment = _options.Environment();
         environment.SupportedEffects = _engine.SupportedEffects;
         environment.WindowsAnimationsEnabled = animationsEnabled || _started;
         TrailDecision decision = TrailPolicy.Evaluate(TrailStartOrigin.Host, preset!, environment);
@@ -80,7 +81,7 @@ internal sealed class TrailHostState
         Pause = pause;
         _started = true;
         if (changed || _options.Clock.UtcNow - _savedAt >= Heartbeat)
-            _savedAt = _store.SaveStatus(TrailStatus.Running(_pid, _startedAt, PresetId, Pause)).UpdatedAt ?? _options.Clock.UtcNow;
+            _savedAt = _store.SaveStatus(TrailStatus.Running(_pid, _startedAt, PresetId, Pause)).UpdatedAt!.Value;
         return true;
     }
 
