@@ -11,8 +11,8 @@ internal sealed class TempFolder : IDisposable
     }
 }
 
-/// <summary>HKCU in memory: case-insensitive keys and names, parents created on write, copies out.</summary>
-internal sealed class MemoryUserRegistry : IUserRegistry
+/// <summary>A registry hive in memory: case-insensitive keys and names, parents created on write, copies out.</summary>
+internal sealed class MemoryRegistry : IUserRegistry, IMachineRegistryReader
 {
     private readonly Dictionary<string, Dictionary<string, RegValue>> _keys = new(StringComparer.OrdinalIgnoreCase);
 

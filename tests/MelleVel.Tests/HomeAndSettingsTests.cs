@@ -78,7 +78,7 @@ public class HomeAndSettingsTests
     [Fact]
     public void StartWithWindowsWritesAndRemovesTheRunEntryOfThisExe()
     {
-        var autostart = new AutostartRegistration(new MemoryUserRegistry());
+        var autostart = new AutostartRegistration(new MemoryRegistry());
         string exe = Path.Combine(Path.GetTempPath(), "MelleVel.exe");
 
         Assert.True(autostart.Set(true, exe));
@@ -90,7 +90,7 @@ public class HomeAndSettingsTests
     [Fact]
     public void LinkHandlerIsRepairedOnlyWhileItDoesNotPointAtThisExe()
     {
-        var protocol = new ProtocolRegistration(new MemoryUserRegistry());
+        var protocol = new ProtocolRegistration(new MemoryRegistry());
         string exe = Path.Combine(Path.GetTempPath(), "MelleVel.exe");
 
         Assert.True(InstallLocation.NeedsProtocolRepair(protocol.GetStatus(exe)));

@@ -14,7 +14,7 @@ public sealed class SchemeTests : IDisposable
     private const string Aero = "%SystemRoot%\\cursors\\";
 
     private readonly TempFolder _root = new();
-    private readonly MemoryUserRegistry _registry = new();
+    private readonly MemoryRegistry _registry = new();
     private readonly FakeReloader _reloader = new();
     private readonly FakeVerifier _verifier = new();
     private readonly WindowsAppPaths _paths;

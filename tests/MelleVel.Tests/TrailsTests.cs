@@ -44,7 +44,9 @@ public class TrailsTests
         Assert.True(fromApp.IsAllowed);
         Assert.True(fromApp.ShowFlashingNotice);
 
-        environment.Policies = ManagedPolicies.FromRegistry(new PolicyReader(RegValue.Sz(ManagedPolicies.TrailsAllowedValue, "off")));
+        var machine = new MemoryRegistry();
+        machine.SetValue(ManagedPolicies.RegistryKey, RegValue.Sz(ManagedPolicies.TrailsAllowedValue, "off"));
+        environment.Policies = ManagedPolicies.FromRegistry(machine);
         Assert.Equal(TrailRefusals.TrailsDisabledByPolicy, TrailPolicy.Evaluate(TrailStartOrigin.Host, Flashing(), environment).Refusals);
     }
 
@@ -56,13 +58,5 @@ public class TrailsTests
         Assert.True(store.UpdateDesired(s => s.TurnOn(42)).Changed);
         Assert.False(store.UpdateDesired(s => s.TurnOn(42)).Changed);
         Assert.Equal(1, store.LoadDesired().Revision);
-    }
-
-    private sealed class PolicyReader : IMachineRegistryReader
-    {
-        private readonly RegValue _value;
-        public PolicyReader(RegValue value) => _value = value;
-        public IReadOnlyList<RegValue> ReadValues(string subKey) => new[] { _value };
-        public RegValue ReadValue(string subKey, string name) => name == _value.Name ? _value : null;
     }
 }
