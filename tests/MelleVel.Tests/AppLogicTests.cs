@@ -42,17 +42,7 @@ public class AppLogicTests
     }
 
     [Fact]
-    public void StartupArguments_OpenAnywayOnAnArgumentTheyDoNotKnow()
-    {
-        StartupRequest request = StartupArguments.Parse(new[] { "--trail-host", "--verbose" }, developmentMode: false);
-
-        Assert.Equal(StartupAction.ShowMainWindow, request.Action);
-        Assert.True(request.IgnoredArguments);
-        Assert.Equal(new[] { "--uri", "mellevel://open" }, request.ForwardArguments());
-    }
-
-    [Fact]
-    public void StartupArguments_TakeTheScreenshotSwitchOnlyInDevelopment()
+    public void StartupArguments_TakeTheScreenshotSwitchOnlyInDevelopmentAndOpenAnywayOnWhatTheyDoNotKnow()
     {
         string[] args = { "--uri", "mellevel://restore", "--screenshot", "shot.png" };
 
@@ -64,6 +54,7 @@ public class AppLogicTests
         Assert.Equal(StartupAction.ShowMainWindow, release.Action);
         Assert.True(release.IgnoredArguments);
         Assert.Null(release.ScreenshotPath);
+        Assert.Equal(new[] { "--uri", "mellevel://open" }, release.ForwardArguments());
     }
 
     // --- link routing ---
