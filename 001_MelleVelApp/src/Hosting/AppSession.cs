@@ -421,11 +421,17 @@ internal sealed class AppSession : IDisposable, ICardHost
         {
             return;
         }
+        Launch(page.AbsoluteUri);
+    }
+
+    /// <summary>Opens a page, or a folder, in the shell.</summary>
+    internal static void Launch(string target)
+    {
         try
         {
             // The process handle is released at once; the browser is not tracked.
             using (var browser = Process.Start(
-                new ProcessStartInfo(page.AbsoluteUri) { UseShellExecute = true })) { }
+                new ProcessStartInfo(target) { UseShellExecute = true })) { }
         }
         catch (Exception ex) when (
             ex is System.ComponentModel.Win32Exception or InvalidOperationException or FileNotFoundException)

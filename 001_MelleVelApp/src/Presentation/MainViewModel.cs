@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Security;
 using System.Threading;
@@ -484,26 +483,13 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         // The same rule as the session's: only SiteLinks pages, and never in a screenshot run.
         if (_env.IsScreenshotMode || !SiteLinks.TryGetPageUrl(url, out var page)) return;
-        Launch(page.AbsoluteUri);
+        AppSession.Launch(page.AbsoluteUri);
     }
 
     private void OpenFolder(string folder)
     {
         if (_env.IsScreenshotMode || string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) return;
-        Launch(folder);
-    }
-
-    private static void Launch(string target)
-    {
-        try
-        {
-            using (Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })) { }
-        }
-        catch (Exception ex) when (
-            ex is System.ComponentModel.Win32Exception or InvalidOperationException or FileNotFoundException)
-        {
-            // A browser or folder that will not open must not close the client.
-        }
+        AppSession.Launch(folder);
     }
 }
 
