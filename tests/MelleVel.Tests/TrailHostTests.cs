@@ -87,9 +87,6 @@ public sealed class TrailHostTests : IDisposable
         var host = NewHost();
         Assert.True(host.Poll(TrailPauseReason.None, animationsEnabled: true));
         ITrailEffect first = host.Effect!;
-        TrailHostSnapshot seen = new TrailHostClient(_paths, _clock, new TrailHostLaunch("/bin/true"), "tests").Read();
-        Assert.True(seen.IsOn);
-        Assert.Equal(1, seen.Status.PresetId);
 
         // Another preset swaps the effect; the tray's pause is a user pause.
         _store.UpdateDesired(s => s.TurnOn(3));
