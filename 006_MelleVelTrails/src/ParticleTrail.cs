@@ -42,9 +42,12 @@ internal sealed class ParticleTrail : ITrailEffect
         _effect = preset.Effect;
         _random = new Random(seed);
         _scale = scale;
-        foreach (var spec in TrailSpecs.Numbers[_effect]) _n[spec.Key] = TrailSpecs.Number(preset, spec.Key);
+        // A number is clamped to its range and an option must be one of its values, else the default.
+        foreach (var (key, min, max, fallback) in TrailSpecs.Numbers[_effect])
+            _n[key] = preset.Numbers.TryGetValue(key, out double v) && !double.IsNaN(v) ? Math.Max(min, Math.Min(max, v)) : fallback;
         if (TrailSpecs.Options.TryGetValue(_effect, out var options))
-            foreach (var spec in options) _o[spec.Key] = TrailSpecs.Option(preset, spec.Key);
+            foreach (var (key, values) in options)
+                _o[key] = preset.Options.TryGetValue(key, out string? v) && Array.IndexOf(values, v) >= 0 ? v! : values[0];
         _palette = preset.Colors.Where(c => c >> 24 != 0).ToArray();
         // The shadow/outline colour is AARRGGBB without '#', as the editor stores it.
         _outline = preset.Options.TryGetValue("outline_color", out string? text) && text.Length == 8

@@ -36,7 +36,7 @@ public sealed class TrailEngine : ITrailEffectFactory
     {
         if (preset is null) throw new ArgumentNullException(nameof(preset));
         if (double.IsNaN(scale) || double.IsInfinity(scale) || scale <= 0) throw new ArgumentOutOfRangeException(nameof(scale));
-        if (string.IsNullOrEmpty(preset.Effect) || !Effects.Contains(preset.Effect))
+        if (!Effects.Contains(preset.Effect))
             throw new NotSupportedException("The trail effect '" + preset.Effect + "' is not supported.");
         return new ParticleTrail(preset, seed, scale);
     }
@@ -66,26 +66,4 @@ internal static class TrailSpecs
         ["mix"] = new[] { ("type", new[] { "random", "color", "rgb" }), ("direction", new[] { "up", "down", "left", "right" }), ("animation_effect", new[] { "simplemove", "spiral", "pulse", "wave", "spring", "vortex", "melt", "floatblur", "burstscatter", "colorswirl", "shadowfade", "gravitydrop" }) },
         ["spring"] = new[] { ("type", new[] { "random", "color", "rgb" }) },
     };
-
-    /// <summary>The preset's number clamped to its range, or the default when absent.</summary>
-    public static double Number(TrailPreset preset, string key)
-    {
-        foreach (var spec in Numbers[preset.Effect])
-        {
-            if (spec.Key != key) continue;
-            return preset.Numbers.TryGetValue(key, out double v) && !double.IsNaN(v) ? Math.Max(spec.Min, Math.Min(spec.Max, v)) : spec.Default;
-        }
-        throw new ArgumentOutOfRangeException(nameof(key));
-    }
-
-    /// <summary>The preset's option when it is one of the listed values, else the first (default) value.</summary>
-    public static string Option(TrailPreset preset, string key)
-    {
-        foreach (var spec in Options[preset.Effect])
-        {
-            if (spec.Key != key) continue;
-            return preset.Options.TryGetValue(key, out string? v) && Array.IndexOf(spec.Values, v) >= 0 ? v! : spec.Values[0];
-        }
-        throw new ArgumentOutOfRangeException(nameof(key));
-    }
 }
