@@ -102,6 +102,14 @@ public sealed class TrailHostTests : IDisposable
         Assert.Equal(TrailPauseReason.AnimationsOff, host.Pause);
     }
 
+    [Fact]
+    public void TheSameWishIsNotWrittenAgain()
+    {
+        Assert.True(_store.UpdateDesired(s => s.TurnOn(42)).Changed);
+        Assert.False(_store.UpdateDesired(s => s.TurnOn(42)).Changed);
+        Assert.Equal(1, _store.LoadDesired().Revision);
+    }
+
     [Theory]
     [InlineData("turned off", TrailExitReason.TurnedOff)]
     [InlineData("policy", TrailExitReason.Policy)]

@@ -1,6 +1,4 @@
-using MelleVel.Core;
 using MelleVel.Core.Trails;
-using MelleVel.Windows;
 using Xunit;
 
 namespace MelleVel.Tests;
@@ -48,15 +46,5 @@ public class TrailsTests
         machine.SetValue(ManagedPolicies.RegistryKey, RegValue.Sz(ManagedPolicies.TrailsAllowedValue, "off"));
         environment.Policies = ManagedPolicies.FromRegistry(machine);
         Assert.Equal(TrailRefusals.TrailsDisabledByPolicy, TrailPolicy.Evaluate(TrailStartOrigin.Host, Flashing(), environment).Refusals);
-    }
-
-    [Fact]
-    public void TheSameWishIsNotWrittenAgain()
-    {
-        using var root = new TempFolder();
-        var store = new TrailStateStore(new WindowsAppPaths(root.Path), new SystemClock());
-        Assert.True(store.UpdateDesired(s => s.TurnOn(42)).Changed);
-        Assert.False(store.UpdateDesired(s => s.TurnOn(42)).Changed);
-        Assert.Equal(1, store.LoadDesired().Revision);
     }
 }
