@@ -11,7 +11,7 @@ namespace MelleVel.Trails;
 /// distances and speeds are in DIPs times the scale; "per frame" numbers of the schema are per
 /// 1/60 s.
 /// </summary>
-internal sealed class ParticleTrail : ITrailEffect
+internal sealed class ParticleTrail : ITrailEffect2
 {
     private struct Particle
     {
@@ -30,11 +30,11 @@ internal sealed class ParticleTrail : ITrailEffect
     private readonly uint _outline;
     private readonly List<Particle> _particles = new();
     private readonly Particle[] _chain = Array.Empty<Particle>();
-    private double _time, _travel, _sinceRing = double.MaxValue, _chainAlpha, _lastMove;
+    private double _time, _travel, _sinceRing = double.MaxValue, _chainAlpha, _lastMove, _quality = 1;
     private double _px, _py, _dirX, _dirY = 1;
     private bool _hasPointer, _chainPlaced;
     private long _step, _rings;
-    private PixelRect _bounds, _reach;
+    private PixelRect _bounds, _previous, _reach;
     private TrailSurface? _target;
 
     public ParticleTrail(TrailPreset preset, int seed, double scale)
@@ -61,10 +61,25 @@ internal sealed class ParticleTrail : ITrailEffect
 
     public bool IsIdle => _effect == "spring" ? _chainAlpha <= 0 : _particles.Count == 0;
     public PixelRect Bounds => _bounds;
+    public bool IsStatic => IsIdle;
+    public double QualityScale => _quality;
+    public int DirtyRegionCount => _previous.Union(_bounds).IsEmpty ? 0 : 1;
+
+    public void SetQualityScale(double scale) => _quality = double.IsNaN(scale) ? 1 : Math.Max(0.25, Math.Min(1, scale));
+
+    /// <summary>One region: what the last frame covered joined with what this one covers.</summary>
+    public int GetDirtyRegions(PixelRect[] buffer)
+    {
+        PixelRect dirty = _previous.Union(_bounds);
+        if (buffer is null || buffer.Length == 0 || dirty.IsEmpty) return 0;
+        buffer[0] = dirty;
+        return 1;
+    }
 
     public void Update(TrailInput input, double dtSeconds)
     {
         double dt = double.IsNaN(dtSeconds) ? 0 : Math.Max(0, Math.Min(0.1, dtSeconds));
+        _previous = _bounds;
         _time = input.TimeSeconds;
         Age(dt);
         bool emit = input.CursorVisible;
@@ -155,7 +170,7 @@ internal sealed class ParticleTrail : ITrailEffect
             {
                 _step++;
                 double side = N("pixel_size") * _scale;
-                int count = (int)Math.Round(N("spawn_rate"));
+                int count = Math.Max(1, (int)Math.Round(N("spawn_rate") * _quality));
                 for (int k = 0; k < count; k++)
                 {
                     double px = x + (Rnd() - 0.5) * 4 * side, py = y + (Rnd() - 0.5) * 4 * side;
@@ -197,10 +212,11 @@ internal sealed class ParticleTrail : ITrailEffect
         }
     }
 
-    /// <summary>Adds a particle, dropping the oldest beyond the cap.</summary>
+    /// <summary>Adds a particle, dropping the oldest beyond the cap (scaled by the quality knob).</summary>
     private void Add(Particle p, double cap)
     {
-        while (_particles.Count >= (int)cap) _particles.RemoveAt(0);
+        int max = Math.Max(1, (int)(cap * _quality));
+        while (_particles.Count >= max) _particles.RemoveAt(0);
         _particles.Add(p);
     }
 

@@ -8,6 +8,7 @@ public sealed class TrailFrameDriver
 {
     private readonly ITrailEffect _effect;
     private readonly TrailSurface _surface;
+    private readonly PixelRect[] _regions = new PixelRect[8];
     private PixelRect _drawn;
 
     public TrailFrameDriver(ITrailEffect effect, TrailSurface surface)
@@ -20,8 +21,18 @@ public sealed class TrailFrameDriver
     public PixelRect Step(TrailInput input, double dtSeconds)
     {
         _effect.Update(input, dtSeconds);
+        return Draw();
+    }
+
+    private PixelRect Draw()
+    {
         PixelRect next = _effect.Bounds;
         PixelRect dirty = _drawn.Union(next);
+        if (_effect is ITrailEffect2 refined)
+        {
+            int count = refined.GetDirtyRegions(_regions);
+            for (int i = 0; i < count; i++) dirty = dirty.Union(_regions[i]);
+        }
         _surface.Clear(_drawn);
         if (!next.IsEmpty) _effect.Render(_surface);
         _drawn = next;
