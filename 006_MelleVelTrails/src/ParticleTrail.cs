@@ -11,7 +11,7 @@ namespace MelleVel.Trails;
 /// distances and speeds are in DIPs times the scale; "per frame" numbers of the schema are per
 /// 1/60 s.
 /// </summary>
-internal sealed class ParticleTrail : ITrailEffect2
+internal sealed class ParticleTrail : ITrailInputEffect
 {
     private struct Particle
     {
@@ -75,6 +75,8 @@ internal sealed class ParticleTrail : ITrailEffect2
         buffer[0] = dirty;
         return 1;
     }
+
+    public void Update(TrailInput2 input, double dtSeconds) => Update(input.Pointer, dtSeconds);
 
     public void Update(TrailInput input, double dtSeconds)
     {

@@ -24,6 +24,14 @@ public sealed class TrailFrameDriver
         return Draw();
     }
 
+    /// <summary>The same with click, drag and wheel events for effects that take them.</summary>
+    public PixelRect Step(TrailInput2 input, double dtSeconds)
+    {
+        if (_effect is ITrailInputEffect withEvents) withEvents.Update(input, dtSeconds);
+        else _effect.Update(input.Pointer, dtSeconds);
+        return Draw();
+    }
+
     private PixelRect Draw()
     {
         PixelRect next = _effect.Bounds;

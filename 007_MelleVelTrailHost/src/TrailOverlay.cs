@@ -42,7 +42,8 @@ internal sealed unsafe class TrailOverlay : NativeWindow, IDisposable
     private ExceptionDispatchInfo? _failure;
     private int _x, _y;
     private bool _leftDown, _locked, _displayOff, _paused, _quit;
-    private double _last, _movedAt;
+    private TrailInputEvents _events;
+    private double _wheel, _last, _movedAt;
 
     public TrailOverlay(TrailHostState state, TrailHostOptions options, WaitHandle stop, CancellationToken token)
     {
@@ -134,7 +135,10 @@ internal sealed unsafe class TrailOverlay : NativeWindow, IDisposable
         if (_driver is null || _effect is null || _paused) { _frame.Stop(); return; }
         double now = _clock.Elapsed.TotalSeconds, dt = now - _last;
         _last = now;
-        PixelRect dirty = _driver.Step(new TrailInput(now, _x, _y, CursorVisible(), _leftDown), dt).Intersect(_surface!.ScreenBounds);
+        var input = new TrailInput2(new TrailInput(now, _x, _y, CursorVisible(), _leftDown), _events, _wheel);
+        _events = TrailInputEvents.None;
+        _wheel = 0;
+        PixelRect dirty = _driver.Step(input, dt).Intersect(_surface!.ScreenBounds);
         if (!dirty.IsEmpty) Present(dirty);
         // The clock stops while the mouse rests and nothing is left to animate.
         if (_effect.IsIdle && now - _movedAt > 0.25) _frame.Stop();
@@ -145,8 +149,13 @@ internal sealed unsafe class TrailOverlay : NativeWindow, IDisposable
         if (code >= 0)
         {
             var info = (Native.MSLLHOOKSTRUCT*)data;
-            if ((int)message == 0x0201) _leftDown = true;       // WM_LBUTTONDOWN
-            else if ((int)message == 0x0202) _leftDown = false; // WM_LBUTTONUP
+            switch ((int)message)
+            {
+                case 0x0201: _leftDown = true; break;                                           // WM_LBUTTONDOWN
+                case 0x0202: _leftDown = false; _events |= TrailInputEvents.LeftRelease; break; // WM_LBUTTONUP
+                case 0x0205: _events |= TrailInputEvents.RightRelease; break;                   // WM_RBUTTONUP
+                case 0x020A: _events |= TrailInputEvents.Wheel; _wheel += (short)(info->mouseData >> 16) / 120.0; break; // WM_MOUSEWHEEL
+            }
             _x = info->x;
             _y = info->y;
             _movedAt = _clock.Elapsed.TotalSeconds;
