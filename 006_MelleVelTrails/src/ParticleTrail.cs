@@ -11,7 +11,7 @@ namespace MelleVel.Trails;
 /// distances and speeds are in DIPs times the scale; "per frame" numbers of the schema are per
 /// 1/60 s.
 /// </summary>
-internal sealed class ParticleTrail : ITrailInputEffect
+internal sealed class ParticleTrail : ITrailInputEffect, ITrailLifecycle
 {
     private struct Particle
     {
@@ -64,6 +64,8 @@ internal sealed class ParticleTrail : ITrailInputEffect
     public bool IsStatic => IsIdle;
     public double QualityScale => _quality;
     public int DirtyRegionCount => _previous.Union(_bounds).IsEmpty ? 0 : 1;
+    public bool IsFinishing { get; private set; }
+    public double FinishDeadline { get; private set; }
 
     public void SetQualityScale(double scale) => _quality = double.IsNaN(scale) ? 1 : Math.Max(0.25, Math.Min(1, scale));
 
@@ -84,7 +86,7 @@ internal sealed class ParticleTrail : ITrailInputEffect
         _previous = _bounds;
         _time = input.TimeSeconds;
         Age(dt);
-        bool emit = input.CursorVisible;
+        bool emit = !IsFinishing && input.CursorVisible;
         double x = input.CursorX, y = input.CursorY;
         if (!_hasPointer || !input.CursorVisible) { _px = x; _py = y; _hasPointer = input.CursorVisible; }
         double dx = x - _px, dy = y - _py, dist = Math.Sqrt(dx * dx + dy * dy);
@@ -104,6 +106,35 @@ internal sealed class ParticleTrail : ITrailInputEffect
         _target = surface;
         try { Paint(); }
         finally { _target = null; }
+    }
+
+    /// <summary>The first call starts the finish: nothing new is emitted and the deadline is when the
+    /// longest-lived particle would end.</summary>
+    public bool Expire(double timeSeconds)
+    {
+        if (!IsFinishing)
+        {
+            IsFinishing = true;
+            double left = _effect == "spring" ? _chainAlpha * N("idle_fade") : _particles.Count == 0 ? 0 : _particles.Max(p => p.Life - p.Age);
+            FinishDeadline = timeSeconds + left;
+        }
+        if (timeSeconds >= FinishDeadline) Clear();
+        return IsIdle;
+    }
+
+    public void CancelImmediately()
+    {
+        IsFinishing = true;
+        FinishDeadline = _time;
+        Clear();
+    }
+
+    private void Clear()
+    {
+        _particles.Clear();
+        _chainAlpha = 0;
+        _previous = _previous.Union(_bounds);
+        _bounds = PixelRect.Empty;
     }
 
     private double N(string key) => _n[key];
