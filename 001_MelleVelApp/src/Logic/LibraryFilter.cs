@@ -20,11 +20,6 @@ namespace MelleVel.App.Logic
         /// </summary>
         public static bool InCategory(LibraryEntry entry, long? collectionId, bool isLatest)
         {
-            if (entry == null)
-            {
-                throw new ArgumentNullException(nameof(entry));
-            }
-
             if (isLatest)
             {
                 return true;
@@ -41,11 +36,6 @@ namespace MelleVel.App.Logic
         /// </summary>
         public static bool Matches(LibraryEntry entry, string query)
         {
-            if (entry == null)
-            {
-                throw new ArgumentNullException(nameof(entry));
-            }
-
             if (string.IsNullOrWhiteSpace(query))
             {
                 return true;
@@ -68,9 +58,9 @@ namespace MelleVel.App.Logic
         {
             var result = new List<CollectionInfo>();
             var seen = new HashSet<long>();
-            foreach (LibraryEntry entry in entries ?? new LibraryEntry[0])
+            foreach (LibraryEntry entry in entries)
             {
-                if (entry?.Collection != null && seen.Add(entry.Collection.Id))
+                if (entry.Collection != null && seen.Add(entry.Collection.Id))
                 {
                     result.Add(entry.Collection);
                 }
