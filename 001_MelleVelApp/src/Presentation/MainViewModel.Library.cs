@@ -271,6 +271,7 @@ internal sealed partial class MainViewModel
         if (_selectedItem == null)
         {
             OnPropertyChanged(nameof(SelectedItem));
+            OnPropertyChanged(nameof(SelectedItemTitle));
         }
     }
 
