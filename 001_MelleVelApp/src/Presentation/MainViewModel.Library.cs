@@ -62,10 +62,7 @@ internal sealed partial class MainViewModel
         get => _selectedCategory;
         set
         {
-            var old = _selectedCategory;
             if (!SetProperty(ref _selectedCategory, value)) return;
-            if (old != null) old.IsSelected = false;
-            if (value != null) value.IsSelected = true;
             _shownCount = LibraryFilter.PageSize;
             Refilter();
         }
@@ -113,15 +110,10 @@ internal sealed partial class MainViewModel
             if (!SetProperty(ref _selectedItem, value)) return;
             if (old != null)
             {
-                old.IsSelected = false;
                 old.ArrowPreview = null;
                 old.HandPreview = null;
             }
-            if (value != null)
-            {
-                value.IsSelected = true;
-                BuildPreviews(value);
-            }
+            if (value != null) BuildPreviews(value);
             OnPropertyChanged(nameof(SelectedItemTitle));
         }
     }
@@ -323,15 +315,12 @@ internal sealed partial class MainViewModel
         foreach (var category in Categories)
         {
             category.Count = visible.Count(e => LibraryFilter.InCategory(e, category.CollectionId, category.IsLatest));
-            var first = visible.FirstOrDefault(e => LibraryFilter.InCategory(e, category.CollectionId, category.IsLatest));
-            category.Artwork = first == null ? null : Find(first.Id)?.ArrowThumb ?? Find(first.Id)?.HandThumb;
         }
         // The same category stays chosen across a reread, else Latest.
         var again = selected == null
             ? null
             : Categories.FirstOrDefault(c => c.CollectionId == selected.CollectionId && c.IsLatest == selected.IsLatest);
         _selectedCategory = again ?? Categories[0];
-        _selectedCategory.IsSelected = true;
         OnPropertyChanged(nameof(SelectedCategory));
     }
 
