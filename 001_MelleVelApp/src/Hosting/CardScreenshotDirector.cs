@@ -42,7 +42,6 @@ namespace MelleVel.App.Hosting
         /// <summary>For a card page that raises no CardShown (Loading): capture once it has rendered.</summary>
         internal void CaptureWhenRendered(Window window)
         {
-            if (window == null) throw new ArgumentNullException(nameof(window));
             if (window.IsLoaded)
             {
                 _ = CaptureAsync(window);

@@ -488,7 +488,7 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
 
     private void OpenFolder(string folder)
     {
-        if (_env.IsScreenshotMode || string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) return;
+        if (_env.IsScreenshotMode || !Directory.Exists(folder)) return;
         AppSession.Launch(folder);
     }
 }
