@@ -51,7 +51,7 @@ public sealed class SchemeTests : IDisposable
             Registry = _registry,
             Reloader = _reloader,
             Verifier = _verifier,
-            Builder = new FakeBuilder(),
+            Builder = new CursorFileBuilder(),
             Png = codec,
             Paths = _paths,
             Clock = clock,
@@ -91,6 +91,24 @@ public sealed class SchemeTests : IDisposable
         Assert.True(File.Exists(Path.Combine(_paths.StateDir, AppliedJournalStore.FileName)));
         Assert.Equal(1, _reloader.Calls);
         Assert.Equal(SchemeState.Ours, _service.GetStatus().State);
+    }
+
+    [Fact]
+    public void ASavedEditMovesTheClickPointOfTheWrittenCursor()
+    {
+        var original = CursorEdit.Original(_entry.Cursors[CursorRole.Arrow].Hotspot);
+        var edit = original.WithOrientation(90, true, false);
+        new CursorEditStore(_paths).Save(_entry, CursorRole.Arrow, edit);
+
+        var result = _service.Apply(new ApplyRequest(_entry, new[] { CursorRole.Arrow }, 1.0));
+
+        Assert.Equal(ApplyStatus.Applied, result.Status);
+        var written = CurHotspot(File.ReadAllBytes(result.Files[CursorRole.Arrow]), 64);
+        var options = new CursorBuildOptions();
+        var moved = ExpectedCursorHotspot.ForLoad(edit.Hotspot, options, 64).Hotspot;
+        var unedited = ExpectedCursorHotspot.ForLoad(_entry.Cursors[CursorRole.Arrow].Hotspot, options, 64).Hotspot;
+        Assert.Equal((moved.X, moved.Y), written);
+        Assert.NotEqual((unedited.X, unedited.Y), written);
     }
 
     [Fact]
@@ -189,23 +207,22 @@ public sealed class SchemeTests : IDisposable
         public IDisposable TryAcquire(TimeSpan timeout) => new MemoryStream();
     }
 
-    /// <summary>Writes the hotspot and art scale as text, so the verifier can answer as Windows would.</summary>
-    private sealed class FakeBuilder : ICursorFileBuilder
-    {
-        public byte[] BuildCur(RgbaImage master, GridHotspot hotspot, CursorBuildOptions options) =>
-            System.Text.Encoding.ASCII.GetBytes(FormattableString.Invariant($"{hotspot.X},{hotspot.Y},{hotspot.Grid},{options.ArtScale}"));
-    }
-
     private sealed class FakeVerifier : ICursorFileVerifier
     {
         public int HotspotShift { get; set; }
 
+        /// <summary>Answers as Windows would: the hotspot the .cur holds for the frame of that size.</summary>
         public CursorFileCheck Verify(string path, int size)
         {
-            var parts = File.ReadAllText(path).Split(',');
-            var options = new CursorBuildOptions { ArtScale = double.Parse(parts[3], System.Globalization.CultureInfo.InvariantCulture) };
-            var hotspot = ExpectedCursorHotspot.ForLoad(new GridHotspot(int.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2])), options, size).Hotspot;
-            return new CursorFileCheck { RequestedSize = size, Loaded = true, Width = size, Height = size, HotspotX = hotspot.X + HotspotShift, HotspotY = hotspot.Y };
+            var (x, y) = CurHotspot(File.ReadAllBytes(path), size);
+            return new CursorFileCheck { RequestedSize = size, Loaded = true, Width = size, Height = size, HotspotX = x + HotspotShift, HotspotY = y };
         }
+    }
+
+    private static (int X, int Y) CurHotspot(byte[] cur, int size)
+    {
+        int entry = 6;
+        while ((cur[entry] == 0 ? 256 : cur[entry]) != size) entry += 16;
+        return (BitConverter.ToUInt16(cur, entry + 4), BitConverter.ToUInt16(cur, entry + 6));
     }
 }

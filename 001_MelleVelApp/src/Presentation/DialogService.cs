@@ -28,6 +28,12 @@ namespace MelleVel.App.Presentation
             ShowModal(new AboutWindow(viewModel));
         }
 
+        public void ShowCursorEditor(CursorArtEditor editor)
+        {
+            if (editor == null) throw new ArgumentNullException(nameof(editor));
+            ShowModal(new CursorArtEditorWindow(editor));
+        }
+
         private void ShowModal(Window window)
         {
             Window owner = _owner();

@@ -50,6 +50,7 @@ internal sealed partial class MainViewModel
         ApplyHandCommand = new RelayCommand(p => Confirm(p, ApplyMode.Hand));
         RemoveCommand = new RelayCommand(p => { if (ItemOf(p) is { } item) Remove(item); });
         OpenOnSiteCommand = new RelayCommand(p => { if (ItemOf(p)?.PageUri is { } page) OpenUrl(page.AbsoluteUri); });
+        EditCursorCommand = new RelayCommand(p => { if (p is CursorRole role && _selectedItem is { } item) EditCursor(item.Entry, role); });
     }
 
     // -------------------------------------------------------- catalogue ---
@@ -136,6 +137,9 @@ internal sealed partial class MainViewModel
 
     public ICommand OpenOnSiteCommand { get; private set; } = null!;
 
+    /// <summary>Parameter: the role; opens the art editor for that cursor of the pair on the item page.</summary>
+    public ICommand EditCursorCommand { get; private set; } = null!;
+
     private void OpenItem(LibraryItemViewModel item)
     {
         SelectedItem = item;
@@ -149,6 +153,28 @@ internal sealed partial class MainViewModel
     {
         // The card works out the roles, and says so when the pair lacks the one asked for.
         if (ItemOf(parameter) is { } item) _env.Cards.ConfirmEntry(item.Entry, mode);
+    }
+
+    private void EditCursor(LibraryEntry entry, CursorRole role)
+    {
+        if (!entry.Cursors.ContainsKey(role)
+            || PreviewImages.TryLoadMaster(_services.Library, _services.Png, entry, role) is not { } master) return;
+        var store = new CursorEditStore(_services.Paths);
+        // Apply saves the edit, then the usual card shows the edited cursor and Yes writes it.
+        _env.Dialogs.ShowCursorEditor(new CursorArtEditor(entry, role, master, store.Load(entry, role), S, editor =>
+        {
+            try
+            {
+                store.Save(entry, role, editor.Edit);
+            }
+            catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+            {
+                ShowMessage(OutcomePresenter.ForException(ex, S));
+                return;
+            }
+            editor.MarkSaved();
+            _env.Cards.ConfirmEntry(entry, role == CursorRole.Arrow ? ApplyMode.Arrow : ApplyMode.Hand);
+        }));
     }
 
     private LibraryItemViewModel? Find(long? id) =>
