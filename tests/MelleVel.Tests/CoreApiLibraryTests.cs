@@ -201,16 +201,4 @@ public sealed class CoreApiLibraryTests : IDisposable
         Assert.Null(loaded.Language);
         Assert.Empty(loaded.RecentPairIds);
     }
-
-    private sealed class FakeFetcher : IHttpFetcher
-    {
-        public Dictionary<string, HttpFetchResult> Responses { get; } = new Dictionary<string, HttpFetchResult>();
-
-        public Task<HttpFetchResult> GetAsync(HttpFetchRequest request, CancellationToken cancellationToken)
-            => Task.FromResult(Responses.TryGetValue(request.Uri.AbsoluteUri, out var result)
-                ? result
-                : HttpFetchResult.Failure(HttpFetchError.Network, "offline"));
-
-        public void Dispose() { }
-    }
 }

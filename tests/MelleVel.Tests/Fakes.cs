@@ -1,3 +1,5 @@
+using MelleVel.Core.Api;
+
 namespace MelleVel.Tests;
 
 /// <summary>A new folder under the temp path, deleted with everything in it on Dispose.</summary>
@@ -57,4 +59,17 @@ internal sealed class MemoryRegistry : IUserRegistry, IMachineRegistryReader
         Name = v.Name, Kind = v.Kind, Text = v.Text, Number = v.Number,
         Bytes = (byte[])v.Bytes?.Clone(), Lines = (string[])v.Lines?.Clone(),
     };
+}
+
+/// <summary>Answers the URLs it was given; any other fails as if there were no network.</summary>
+internal sealed class FakeFetcher : IHttpFetcher
+{
+    public Dictionary<string, HttpFetchResult> Responses { get; } = new Dictionary<string, HttpFetchResult>();
+
+    public Task<HttpFetchResult> GetAsync(HttpFetchRequest request, CancellationToken cancellationToken)
+        => Task.FromResult(Responses.TryGetValue(request.Uri.AbsoluteUri, out var result)
+            ? result
+            : HttpFetchResult.Failure(HttpFetchError.Network, "offline"));
+
+    public void Dispose() { }
 }

@@ -81,6 +81,18 @@ public sealed class TrailHostTests : IDisposable
     }
 
     [Fact]
+    public async Task ATrailFetchWithNoNetworkIsOfflineNotAnError()
+    {
+        using var services = WindowsServices.Create(new WindowsServicesOptions { DataRoot = _paths.DataRoot, ClientVersion = "1.0.0", Fetcher = new FakeFetcher() });
+        using var trails = new TrailController(services, "/bin/true", "tests");
+
+        TrailFetch fetched = await trails.GetPresetAsync("9001", UiLanguage.English, CancellationToken.None);
+
+        Assert.Equal(ApiStatus.Offline, fetched.Status);
+        Assert.True(fetched.IsOffline);
+    }
+
+    [Fact]
     public void HostFollowsTheStateFiles()
     {
         _store.UpdateDesired(s => s.TurnOn(1));

@@ -48,9 +48,10 @@ public sealed class TrailFetch
     public bool IsOk => Manifest is not null;
 
     /// <summary>
-    /// The service was unavailable and no manifest was resolved. Not an empty gallery.
+    /// No network, a timeout, or the service unavailable, and no manifest was resolved. Not an
+    /// empty gallery.
     /// </summary>
-    public bool IsOffline => Manifest is null && Status == ApiStatus.Unavailable;
+    public bool IsOffline => Manifest is null && Status is ApiStatus.Offline or ApiStatus.Unavailable;
 
     /// <summary>
     /// The server's answer could not be used — an unsupported contract or a response error.

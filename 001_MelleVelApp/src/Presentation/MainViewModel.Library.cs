@@ -322,7 +322,11 @@ internal sealed partial class MainViewModel
     {
         var visible = _entries.Where(e => !_pendingRemovals.Contains(e.Id)).ToList();
         var selected = _selectedCategory;
+        // Clearing makes the list write null into SelectedCategory, which starts the first page
+        // again; a reread keeps the pages already loaded.
+        var shown = _shownCount;
         Categories.Clear();
+        _shownCount = shown;
         if (visible.Count == 0)
         {
             _selectedCategory = null;

@@ -273,9 +273,15 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
+    /// <summary>A machine policy, when set, decides; else the saved choice.</summary>
     public bool TrailsAllowed
     {
-        get => _settings.TrailsAllowed;
+        get => _trails.Policies.TrailsAllowed switch
+        {
+            MelleVel.Core.Trails.PolicySetting.Enabled => true,
+            MelleVel.Core.Trails.PolicySetting.Disabled => false,
+            _ => _settings.TrailsAllowed,
+        };
         set
         {
             if (value == _settings.TrailsAllowed) return;
@@ -285,6 +291,9 @@ internal sealed partial class MainViewModel : ObservableObject, IDisposable
             RefreshTrail();
         }
     }
+
+    /// <summary>What a trail cannot do, for the settings' trails section.</summary>
+    public string[] TrailLimits => S.TrailLimits();
 
     /// <summary>False while a change runs, and when a policy decides for the whole computer.</summary>
     public bool CanChangeTrailsAllowed =>

@@ -501,7 +501,9 @@ internal sealed partial class TrailEditorPage
         var idle = !_queue.IsBusy;
         // Do not lock the effect list during autosave; only a user toggle/apply must queue.
         EditorPanel.IsEnabled = Catalogue.IsEnabled = idle || _autoSaving;
-        EnableTrail.IsEnabled = idle && !_screenshot && _home.CanChangeTrailsAllowed;
+        // A policy that allows trails locks the Allow switch but not this one.
+        EnableTrail.IsEnabled = idle && !_screenshot && !_home.IsChangingSystem
+            && (_home.CanChangeTrailsAllowed || _home.TrailsAllowed);
         // Hidden keeps the bar's slot, so the page height does not change.
         Progress.Visibility = idle ? Visibility.Hidden : Visibility.Visible;
     }
