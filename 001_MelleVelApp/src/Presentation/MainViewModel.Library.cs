@@ -157,8 +157,8 @@ internal sealed partial class MainViewModel
 
     private void EditCursor(LibraryEntry entry, CursorRole role)
     {
-        if (!entry.Cursors.ContainsKey(role)
-            || PreviewImages.TryLoadMaster(_services.Library, _services.Png, entry, role) is not { } master) return;
+        // No master also covers a role the pair does not have.
+        if (PreviewImages.TryLoadMaster(_services.Library, _services.Png, entry, role) is not { } master) return;
         var store = new CursorEditStore(_services.Paths);
         // Apply saves the edit, then the usual card shows the edited cursor and Yes writes it.
         _env.Dialogs.ShowCursorEditor(new CursorArtEditor(entry, role, master, store.Load(entry, role), S, editor =>

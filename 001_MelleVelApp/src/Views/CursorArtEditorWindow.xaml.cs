@@ -14,7 +14,6 @@ internal partial class CursorArtEditorWindow : Window
 
     private readonly CursorArtEditor _editor;
     private bool _movingDot;
-    private bool _turning;
     private double _startAngle;
     private double _startPointer;
 
@@ -34,7 +33,6 @@ internal partial class CursorArtEditorWindow : Window
         var dx = point.X - edit.HotspotX * Stage.ActualWidth;
         var dy = point.Y - edit.HotspotY * Stage.ActualHeight;
         _movingDot = dx * dx + dy * dy <= DotReach * DotReach;
-        _turning = !_movingDot;
         _startAngle = edit.Angle;
         _startPointer = PointerAngle(point);
         Stage.CaptureMouse();
@@ -44,6 +42,8 @@ internal partial class CursorArtEditorWindow : Window
 
     private void OnStageMove(object sender, MouseEventArgs e)
     {
+        // Only a press on the picture starts a drag; it holds the mouse until release.
+        if (!Stage.IsMouseCaptured) return;
         var edit = _editor.Edit;
         var point = e.GetPosition(Stage);
         if (_movingDot)
@@ -51,17 +51,13 @@ internal partial class CursorArtEditorWindow : Window
             _editor.SetEdit(new CursorEdit(edit.Angle, edit.FlipX, edit.FlipY,
                 Clamp(point.X / Stage.ActualWidth), Clamp(point.Y / Stage.ActualHeight)));
         }
-        else if (_turning)
+        else
         {
             Turn(_startAngle + PointerAngle(point) - _startPointer);
         }
     }
 
-    private void OnStageUp(object sender, MouseButtonEventArgs e)
-    {
-        _movingDot = _turning = false;
-        Stage.ReleaseMouseCapture();
-    }
+    private void OnStageUp(object sender, MouseButtonEventArgs e) => Stage.ReleaseMouseCapture();
 
     private void OnStageKey(object sender, KeyEventArgs e)
     {
