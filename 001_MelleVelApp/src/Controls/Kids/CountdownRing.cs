@@ -208,14 +208,19 @@ internal sealed class CountdownRing : FrameworkElement
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
         AttachPauseSource();
-        // AutoStart only starts a fresh ring; after a reload an existing clock is kept and only
-        // the rendering hook is restored.
+        // AutoStart only starts a fresh ring; after a reload an existing clock is kept and the
+        // tick and rendering hook are restored while it is still running.
         if (AutoStart && _clock == null)
         {
             Start();
         }
         else
         {
+            if (IsRunning)
+            {
+                _tick.Start();
+            }
+
             UpdateRendering();
         }
     }
