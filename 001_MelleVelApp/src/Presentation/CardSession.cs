@@ -721,7 +721,14 @@ internal sealed class CardSession : IDisposable
                 // RolledBack records whether that worked.
                 var rollback = new UndoAction(UndoPlan.ForApply(before.Status, roles, before.LibraryIds),
                     before.Scales, scale);
-                outcome.RolledBack = await RunUndoAsync(rollback).ConfigureAwait(true);
+                try
+                {
+                    outcome.RolledBack = await RunUndoAsync(rollback).ConfigureAwait(true);
+                }
+                catch (Exception)
+                {
+                    outcome.RolledBack = false;
+                }
             }
         }).ConfigureAwait(true);
         SchemeChanged?.Invoke(this, EventArgs.Empty);
