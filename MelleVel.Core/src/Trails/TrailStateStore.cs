@@ -1,394 +1,218 @@
-using MelleVel.Core.Api;
 using System;
+using System.Diagnostics;
 using System.IO;
-using System.Text.Json;
+using System.Security;
+using System.Threading;
+using MelleVel.Core.IO;
 
 namespace MelleVel.Core.Trails
 {
     /// <summary>
-    /// The JSON shapes of the trail's desired state and status. The desired-state reader refuses
-    /// versions it does not know and ignores unknown keys; the status reader falls back to
-    /// "not running" on anything it cannot use.
+    /// The trail desired state and status files. Desired-state updates are
+    /// made under a cross-process lock.
     /// </summary>
-    internal static class TrailStateSerializer
+    public sealed class TrailStateStore
     {
-        private delegate bool Reader<T>(byte[] json, int maxBytes, out T value, out string error);
+        /// <summary>
+        /// The desired intent is written only through UpdateDesired under the lock; readers never
+        /// take the lock and rely on AtomicFile replacing the file whole.
+        /// </summary>
+        public const string DesiredFileName = "trail.json";
+        public const string StatusFileName = "trail-status.json";
+
+        /// <summary>Logical cross-process lock file. Never the state file itself.</summary>
+        public const string LockFileName = "trail.lock";
+        /// <summary>
+        /// Reads reject anything empty or above this size before parsing, so a huge or truncated
+        /// file falls back to the default state.
+        /// </summary>
+        public const int MaxFileBytes = 16384;
+
+        /// <summary>How long to keep retrying a busy lock before failing.</summary>
+        public static readonly TimeSpan DefaultLockTimeout = TimeSpan.FromSeconds(2);
 
         /// <summary>
-        /// A reason is stored as its index in this array. Index 0 means none and is written as
-        /// null, so entries may only be appended at the end.
+        /// Only IOException is retried, up to this many attempts with a 20 ms pause between them;
+        /// access and security errors fail at once.
         /// </summary>
-        private static readonly string[] PauseNames =
-        [
-            "", "fullscreen", "presentation", "cursor_hidden", "session_locked",
-            "remote_session", "display_off", "battery_saver", "animations_off", "high_contrast", "user",
-        ];
+        private const int ReadAttempts = 3;
+        private readonly string _stateDir;
+        private readonly IClock _clock;
+        private readonly TimeSpan _lockTimeout;
 
-        /// <summary>
-        /// Same rule as PauseNames: index 0 means none, and the order must not change.
-        /// </summary>
-        private static readonly string[] ExitNames =
-        [
-            "", "turned_off", "stop_requested", "policy", "animations_off", "preset_invalid", "effect_unsupported", "error",
-        ];
-
-        public const int DesiredSchema = 1;
-        public const int StatusSchema = 1;
-
-        public static byte[] WriteDesired(TrailDesiredState state) => Write(writer =>
+        public TrailStateStore(IAppPaths paths, IClock clock, TimeSpan? lockTimeout = null)
         {
-            writer.WriteNumber("trail_schema", DesiredSchema);
-            writer.WriteNumber("revision", state.Revision);
-            writer.WriteBoolean("enabled", state.Enabled);
-            WriteNullableId(writer, "preset", state.PresetId);
-            WriteNullableTime(writer, "paused_until", state.PausedUntil);
-            WriteNullableTime(writer, "updated_at", state.UpdatedAt);
-        });
-
-        /// <summary>
-        /// An unknown <c>trail_schema</c> is refused, while unknown keys are ignored.
-        /// </summary>
-        public static bool TryReadDesired(byte[] json, int maxBytes, out TrailDesiredState state, out string error)
-        {
-            // Any failure, including an exception thrown while reading the document shape, yields
-            // the Off state.
-            return Guard(json, maxBytes, TrailDesiredState.Off, TryReadDesiredCore, out state, out error);
+            if (paths == null) throw new ArgumentNullException(nameof(paths));
+            _clock = clock ?? throw new ArgumentNullException(nameof(clock));
+            _lockTimeout = lockTimeout ?? DefaultLockTimeout;
+            if (_lockTimeout < TimeSpan.Zero) throw new ArgumentOutOfRangeException(nameof(lockTimeout));
+            // Resolved once here, so a later change of current directory cannot move the files.
+            _stateDir = Path.GetFullPath(paths.StateDir);
         }
 
-        private static bool TryReadDesiredCore(byte[] json, int maxBytes, out TrailDesiredState state, out string error)
+        public string DesiredPath { get { return Path.Combine(_stateDir, DesiredFileName); } }
+        public string StatusPath { get { return Path.Combine(_stateDir, StatusFileName); } }
+        public string LockPath { get { return Path.Combine(_stateDir, LockFileName); } }
+
+        /// <summary>Desired settings. Missing or unreadable yields off.</summary>
+        public TrailDesiredState LoadDesired() { string ignored; return LoadDesired(out ignored); }
+
+        public TrailDesiredState LoadDesired(out string problem)
         {
-            state = TrailDesiredState.Off;
-            if (!JsonRead.TryParseDocument(json, maxBytes, out JsonDocument document, out error))
+            byte[] content;
+            // A failed read still reports off, with the reason set in problem; a missing file
+            // leaves problem empty.
+            if (!TryReadFile(DesiredPath, out content, out problem)) return TrailDesiredState.Off;
+            // A null content with a true result means the file or its directory does not exist,
+            // which is a normal first run.
+            if (content == null) return TrailDesiredState.Off;
+            TrailDesiredState state;
+            string parseProblem;
+            if (TrailStateSerializer.TryReadDesired(content, MaxFileBytes, out state, out parseProblem)) return state;
+            problem = DesiredFileName + " is invalid: " + parseProblem;
+            return TrailDesiredState.Off;
+        }
+
+        /// <summary>
+        /// Applies a change under the lock; a repeated desired intent returns
+        /// unchanged with the old revision and writes nothing.
+        /// </summary>
+        public TrailStateUpdate UpdateDesired(Func<TrailDesiredState, TrailDesiredState> change)
+        {
+            if (change == null) throw new ArgumentNullException(nameof(change));
+            // The lock spans load, change and write, so two processes cannot both read revision N
+            // and both write N+1.
+            using (AcquireLock())
             {
-                return false;
-            }
-            using (document)
-            {
-                JsonElement root = document.RootElement;
-                if (!JsonRead.TryGetInteger(root, "trail_schema", out long schema) || schema != DesiredSchema)
-                {
-                    error = "unsupported trail_schema";
-                    return false;
-                }
-                // A missing or null revision is read as 0.
-                if (!TryGetOptionalInteger(root, "revision", 0, long.MaxValue, out long? revision))
-                {
-                    error = "revision must be a non-negative integer";
-                    return false;
-                }
-                if (!TryGetBoolean(root, "enabled", out bool enabled))
-                {
-                    error = "enabled must be a boolean";
-                    return false;
-                }
-                // Preset ids are positive numbers of at most 10 digits.
-                if (!TryGetOptionalInteger(root, "preset", 1L, 9999999999L, out long? preset))
-                {
-                    error = "preset must be null or an id of at most 10 digits";
-                    return false;
-                }
-                if (!TryGetOptionalTime(root, "paused_until", out DateTimeOffset? pausedUntil))
-                {
-                    error = "paused_until must be null or an ISO 8601 time";
-                    return false;
-                }
-                if (!TryGetOptionalTime(root, "updated_at", out DateTimeOffset? updatedAt))
-                {
-                    error = "updated_at must be null or an ISO 8601 time";
-                    return false;
-                }
-                // Enabled with no preset is rejected; disabled with a preset is allowed.
-                if (enabled && preset is null)
-                {
-                    error = "enabled without a preset";
-                    return false;
-                }
-                state = new TrailDesiredState(enabled, preset, pausedUntil, updatedAt, revision ?? 0);
-                error = "";
-                return true;
+                // Unreadable or invalid content loads as Off, so an update over a corrupt file
+                // starts again from Off.
+                TrailDesiredState current = LoadDesired();
+                TrailDesiredState desired = change(current) ?? throw new InvalidOperationException("The change returned null.");
+                // Idempotent repeats keep the old revision and write nothing.
+                if (desired.HasSameIntent(current)) return new TrailStateUpdate(current, current, false);
+                // Revision wraps from long.MaxValue to 1 instead of overflowing; for example
+                // revision 7 becomes 8.
+                long revision = current.Revision == long.MaxValue ? 1 : current.Revision + 1;
+                TrailDesiredState stamped = desired.Stamped(revision, _clock.UtcNow);
+                AtomicFile.WriteAllBytes(DesiredPath, TrailStateSerializer.WriteDesired(stamped));
+                return new TrailStateUpdate(current, stamped, true);
             }
         }
 
-        public static byte[] WriteStatus(TrailStatus status) => Write(writer =>
-        {
-            writer.WriteNumber("trail_status_schema", StatusSchema);
-            writer.WriteBoolean("running", status.IsRunning);
-            WriteNullableName(writer, "paused_reason", PauseNames, (int)status.PausedReason);
-            WriteNullableId(writer, "preset", status.PresetId);
-            // pid is written only while running and is null otherwise, matching what the reader
-            // requires.
-            if (status.IsRunning)
-            {
-                writer.WriteNumber("pid", status.Pid);
-            }
-            else
-            {
-                writer.WriteNull("pid");
-            }
-            WriteNullableTime(writer, "started_at", status.StartedAt);
-            WriteNullableTime(writer, "updated_at", status.UpdatedAt);
-            WriteNullableName(writer, "exit_reason", ExitNames, (int)status.ExitReason);
-        });
+        /// <summary>Runtime status. Missing or unreadable yields not running.</summary>
+        public TrailStatus LoadStatus() { string ignored; return LoadStatus(out ignored); }
 
-        /// <summary>
-        /// Lenient by design: a newer schema, an unreadable file or a shape that does not fit
-        /// the running flag yields <see cref="TrailStatus.NotRunning"/> with an error message.
-        /// </summary>
-        public static bool TryReadStatus(byte[] json, int maxBytes, out TrailStatus status, out string error)
+        public TrailStatus LoadStatus(out string problem)
         {
-            // Any failure yields NotRunning, so a caller can never mistake a bad file for a
-            // running host.
-            return Guard(json, maxBytes, TrailStatus.NotRunning, TryReadStatusCore, out status, out error);
+            byte[] content;
+            // Same contract as LoadDesired: any failure reads as not running, with the reason in
+            // problem.
+            if (!TryReadFile(StatusPath, out content, out problem)) return TrailStatus.NotRunning;
+            if (content == null) return TrailStatus.NotRunning;
+            TrailStatus status;
+            string parseProblem;
+            if (TrailStateSerializer.TryReadStatus(content, MaxFileBytes, out status, out parseProblem)) return status;
+            problem = StatusFileName + " is invalid: " + parseProblem;
+            return TrailStatus.NotRunning;
         }
 
-        private static bool TryReadStatusCore(byte[] json, int maxBytes, out TrailStatus status, out string error)
+        /// <summary>
+        /// Stamps the status with the current time, writes it and returns the
+        /// stamped status.
+        /// </summary>
+        public TrailStatus SaveStatus(TrailStatus status)
         {
-            status = TrailStatus.NotRunning;
-            if (!JsonRead.TryParseDocument(json, maxBytes, out JsonDocument document, out error))
-            {
-                return false;
-            }
-            using (document)
-            {
-                JsonElement root = document.RootElement;
-                if (!JsonRead.TryGetInteger(root, "trail_status_schema", out long schema) || schema != StatusSchema)
-                {
-                    error = "unsupported trail_status_schema";
-                    return false;
-                }
-                if (!TryGetBoolean(root, "running", out bool running))
-                {
-                    error = "running must be a boolean";
-                    return false;
-                }
-                if (!TryGetOptionalInteger(root, "preset", 1L, 9999999999L, out long? preset))
-                {
-                    error = "preset must be null or an id of at most 10 digits";
-                    return false;
-                }
-                if (!TryGetOptionalTime(root, "updated_at", out DateTimeOffset? updatedAt))
-                {
-                    error = "updated_at must be null or an ISO 8601 time";
-                    return false;
-                }
-                // Unknown reasons are tolerated.
-                if (!TryGetOptionalName(root, "paused_reason", PauseNames, out int pauseIndex))
-                {
-                    error = "paused_reason must be null or a string";
-                    return false;
-                }
-                if (!TryGetOptionalName(root, "exit_reason", ExitNames, out int exitIndex))
-                {
-                    error = "exit_reason must be null or a string";
-                    return false;
-                }
+            if (status == null) throw new ArgumentNullException(nameof(status));
+            // Unknown only comes from reading a file with an unrecognized value; writing it would
+            // lose the original value.
+            if (status.PausedReason == TrailPauseReason.Unknown || status.ExitReason == TrailExitReason.Unknown)
+                throw new ArgumentException("Unknown reasons are read-only.", nameof(status));
+            TrailStatus stamped = status.WithUpdatedAt(_clock.UtcNow);
+            // The status file is written without the lock; each write replaces the whole file, so
+            // the last writer wins.
+            AtomicFile.WriteAllBytes(StatusPath, TrailStateSerializer.WriteStatus(stamped));
+            return stamped;
+        }
 
-                int pid = 0;
-                DateTimeOffset? startedAt = null;
-                if (running)
+        private FileStream AcquireLock()
+        {
+            // The lock file lives in the state directory, so the directory is created first on a
+            // fresh install.
+            Directory.CreateDirectory(_stateDir);
+            var timer = Stopwatch.StartNew();
+            while (true)
+            {
+                try
                 {
-                    // pid and started_at are required only when running; when not running they are
-                    // ignored and pid stays 0.
-                    if (!JsonRead.TryGetIntegerInRange(root, "pid", 1, int.MaxValue, out long number))
+                    // FileShare.None makes the open itself the lock; it is released when the
+                    // returned stream is disposed, and the file is left on disk.
+                    return new FileStream(LockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 1, FileOptions.None);
+                }
+                catch (IOException) when (timer.Elapsed < _lockTimeout)
+                {
+                    // Polls about every 15 ms, so the default 2 s timeout allows roughly 130
+                    // attempts.
+                    Thread.Sleep(15);
+                }
+                catch (IOException ex)
+                {
+                    throw new IOException("trail state is locked by another process", ex);
+                }
+            }
+        }
+
+        private static bool TryReadFile(string path, out byte[] content, out string problem)
+        {
+            content = null;
+            problem = "";
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    // Sharing write and delete lets a writer replace the file during the read; a
+                    // short read then throws and is retried.
+                    using (var handle = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete))
                     {
-                        error = "a running host needs a positive pid";
-                        return false;
+                        long length = handle.Length;
+                        // Length is checked before allocating, so the cast to int cannot overflow
+                        // and memory use stays at most 16384 bytes.
+                        if (length == 0 || length > MaxFileBytes)
+                        {
+                            problem = Path.GetFileName(path) + " is empty or larger than " + MaxFileBytes + " bytes";
+                            return false;
+                        }
+                        var buffer = new byte[(int)length];
+                        int offset = 0;
+                        int read;
+                        while (offset < buffer.Length && (read = handle.Read(buffer, offset, buffer.Length - offset)) > 0)
+                            offset += read;
+                        // A short read means the file changed underneath; throwing IOException
+                        // sends it to the retry path.
+                        if (offset != buffer.Length) throw new IOException("file shrank while being read");
+                        content = buffer;
+                        return true;
                     }
-                    if (!TryGetOptionalTime(root, "started_at", out startedAt) || startedAt is null)
-                    {
-                        error = "a running host needs started_at";
-                        return false;
-                    }
-                    // The cast is safe because the range check above caps the value at
-                    // int.MaxValue.
-                    pid = (int)number;
                 }
-
-                status = TrailStatus.FromFile(
-                    running, pauseIndex >= 0 ? (TrailPauseReason)pauseIndex : TrailPauseReason.Unknown,
-                    preset, pid, startedAt, updatedAt,
-                    exitIndex >= 0 ? (TrailExitReason)exitIndex : TrailExitReason.Unknown);
-                error = "";
-                return true;
-            }
-        }
-
-        /// <summary>
-        /// Parser results are <b>untrusted input</b>: an <see cref="InvalidOperationException"/>
-        /// from reading an unexpected document shape becomes a soft refusal with the given
-        /// fallback instead of a thrown exception.
-        /// </summary>
-        private static bool Guard<T>(byte[] json, int maxBytes, T fallback, Reader<T> reader,
-            out T value, out string error)
-        {
-            try
-            {
-                if (reader(json, maxBytes, out value, out error))
+                catch (FileNotFoundException)
+                {
+                    // A missing file is success with null content, so callers can tell absent from
+                    // broken.
+                    return true;
+                }
+                catch (DirectoryNotFoundException)
                 {
                     return true;
                 }
-            }
-            catch (InvalidOperationException ex)
-            {
-                // Only InvalidOperationException is caught, which is what JsonElement accessors
-                // throw on a value of the wrong kind.
-                error = $"unexpected JSON content: {ex.Message}";
-            }
-            value = fallback;
-            return false;
-        }
-
-        private static byte[] Write(Action<Utf8JsonWriter> body)
-        {
-            using MemoryStream stream = new();
-            using (Utf8JsonWriter writer = new(stream, new JsonWriterOptions { Indented = true }))
-            {
-                writer.WriteStartObject();
-                body(writer);
-                writer.WriteEndObject();
-            }
-            return stream.ToArray();
-        }
-
-        private static void WriteNullableId(Utf8JsonWriter writer, string name, long? value)
-        {
-            if (value is { } id)
-            {
-                writer.WriteNumber(name, id);
-            }
-            else
-            {
-                writer.WriteNull(name);
-            }
-        }
-
-        private static void WriteNullableTime(Utf8JsonWriter writer, string name, DateTimeOffset? value)
-        {
-            if (value is { } time)
-            {
-                writer.WriteString(name, time.ToUniversalTime());
-            }
-            else
-            {
-                writer.WriteNull(name);
-            }
-        }
-
-        /// <summary>
-        /// Reason 0 and reasons without a known name are written as null.
-        /// </summary>
-        private static void WriteNullableName(Utf8JsonWriter writer, string name, string[] names, int index)
-        {
-            // Index 0 means no reason, and an out-of-range index has no name, so both are written
-            // as null.
-            if (index > 0 && index < names.Length)
-            {
-                writer.WriteString(name, names[index]);
-            }
-            else
-            {
-                writer.WriteNull(name);
-            }
-        }
-
-        /// <summary>Only an actual JSON boolean counts ("true" as a string is rejected).</summary>
-        private static bool TryGetBoolean(JsonElement parent, string name, out bool value)
-        {
-            value = false;
-            if (!parent.TryGetProperty(name, out JsonElement property))
-            {
-                return false;
-            }
-            if (property.ValueKind == JsonValueKind.True)
-            {
-                value = true;
-            }
-            else if (property.ValueKind != JsonValueKind.False)
-            {
-                return false;
-            }
-            return true;
-        }
-
-        private static bool TryGetOptionalInteger(JsonElement parent, string name,
-            long min, long max, out long? value)
-        {
-            value = null;
-            // A missing key and an explicit null are treated alike, as absent.
-            if (!parent.TryGetProperty(name, out JsonElement property) || property.ValueKind == JsonValueKind.Null)
-            {
-                return true;
-            }
-            if (!JsonRead.TryGetIntegerInRange(parent, name, min, max, out long number))
-            {
-                return false;
-            }
-            value = number;
-            return true;
-        }
-
-        private static bool TryGetOptionalTime(JsonElement parent, string name, out DateTimeOffset? value)
-        {
-            value = null;
-            if (!parent.TryGetProperty(name, out JsonElement property) || property.ValueKind == JsonValueKind.Null)
-            {
-                return true;
-            }
-            if (property.ValueKind != JsonValueKind.String || !property.TryGetDateTimeOffset(out DateTimeOffset time))
-            {
-                return false;
-            }
-            // Times are normalized to UTC so comparisons do not depend on the offset stored in the
-            // file.
-            value = time.ToUniversalTime();
-            return true;
-        }
-
-        /// <summary>
-        /// A missing or null value gives index 0, a known name its index, and an unknown name
-        /// is tolerated as -1.
-        /// </summary>
-        private static bool TryGetOptionalName(JsonElement parent, string name, string[] names, out int index)
-        {
-            index = 0;
-            if (!parent.TryGetProperty(name, out JsonElement property) || property.ValueKind == JsonValueKind.Null)
-            {
-                return true;
-            }
-            string? text = JsonRead.GetStringValue(property);
-            if (text is null)
-            {
-                return false;
-            }
-            index = -1;
-            // The search starts at 1 so an empty string is never taken as a known name; it gives
-            // -1.
-            for (int i = 1; i < names.Length; i++)
-            {
-                if (string.Equals(names[i], text, StringComparison.Ordinal))
+                catch (IOException) when (attempt < ReadAttempts)
                 {
-                    index = i;
-                    break;
+                    Thread.Sleep(20);
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is SecurityException || ex is NotSupportedException)
+                {
+                    problem = "cannot be read: " + ex.Message;
+                    return false;
                 }
             }
-            return true;
         }
-    }
-
-    /// <summary>The result of a desired-state change: the previous and current state.</summary>
-    public sealed class TrailStateUpdate
-    {
-        internal TrailStateUpdate(TrailDesiredState previous, TrailDesiredState current, bool changed)
-        {
-            Previous = previous;
-            Current = current;
-            Changed = changed;
-        }
-
-        public TrailDesiredState Previous { get; }
-
-        public TrailDesiredState Current { get; }
-
-        public bool Changed { get; }
     }
 }
