@@ -77,8 +77,7 @@ namespace MelleVel.Windows
         /// <returns><c>"&lt;exe&gt;"</c></returns>
         public static string BuildCommand(string exePath)
         {
-            var exe = ValidateExePath(exePath);
-            return "\"" + exe + "\"";
+            return "\"" + ValidateExePath(exePath) + "\"";
         }
 
         /// <summary>

@@ -23,14 +23,14 @@ namespace MelleVel.Windows
         /// Resolved once at type initialisation; changing the variable later has no effect in a
         /// running process.
         /// </summary>
-        static readonly string File = ResolvePath();
+        static readonly string LogPath = ResolvePath();
 
-        public static bool IsEnabled { get { return File != null; } }
+        public static bool IsEnabled { get { return LogPath != null; } }
 
         public static void Write(string stage, string detail = null)
         {
             // Copied to a local so the null check and the use see the same value.
-            string path = File;
+            string path = LogPath;
             if (path == null) return;
             var line = new StringBuilder(128);
             // Fixed UTC, invariant format keeps lines from the two processes comparable and

@@ -68,8 +68,7 @@ namespace MelleVel.Windows
         {
             // Validating again here means every public builder rejects a bad path on its own, even
             // when a caller skips Register.
-            var exe = ValidateExePath(exePath);
-            return "\"" + exe + "\" --uri \"%1\"";
+            return "\"" + ValidateExePath(exePath) + "\" --uri \"%1\"";
         }
 
         /// <summary>
@@ -77,8 +76,7 @@ namespace MelleVel.Windows
         /// </summary>
         public static string BuildIcon(string exePath)
         {
-            var exe = ValidateExePath(exePath);
-            return "\"" + exe + "\",0";
+            return "\"" + ValidateExePath(exePath) + "\",0";
         }
 
         /// <summary>

@@ -55,10 +55,9 @@ namespace MelleVel.Windows
             using (var identity = WindowsIdentity.GetCurrent())
             {
                 var user = identity.User ?? throw new InvalidOperationException("The current Windows user has no SID.");
-                bool created;
                 // Opens the existing mutex if another process made it; initial ownership is not
                 // requested, so WaitOne decides.
-                return new Mutex(false, MutexName, out created, InstanceSecurity.CreateMutexSecurity(user));
+                return new Mutex(false, MutexName, out _, InstanceSecurity.CreateMutexSecurity(user));
             }
         }
 

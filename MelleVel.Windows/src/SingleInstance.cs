@@ -102,15 +102,15 @@ namespace MelleVel.Windows
                 Mutex candidate = null;
                 try
                 {
-                    bool minted;
+                    bool createdNew;
                     // Secured to the current user's SID so another account cannot open and hold
                     // it.
-                    candidate = new Mutex(true, MutexName, out minted, InstanceSecurity.CreateMutexSecurity(CurrentUserIdentifier()));
-                    // `minted` is true exactly when this process created the
+                    candidate = new Mutex(true, MutexName, out createdNew, InstanceSecurity.CreateMutexSecurity(CurrentUserIdentifier()));
+                    // `createdNew` is true exactly when this process created the
                     // mutex with initial ownership. The creating constructor
                     // already holds it; WaitOne stays as a backstop for a
                     // mutex left abandoned.
-                    bool held = minted;
+                    bool held = createdNew;
                     if (!held)
                     {
                         // Zero timeout: a live primary means this process loses at once rather
@@ -354,15 +354,15 @@ namespace MelleVel.Windows
                 // The server object is handed to the `using` only on a clean
                 // creation; a failed creation is retried after a delay instead
                 // of letting an exception escape and leave `Task.Run` Faulted.
-                int outcome = 0;
+                bool creationFailed = false;
                 // One pipe instance at a time, created fresh for each connection.
                 try { server = CreateServer(); }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
-                    outcome = 1;
+                    creationFailed = true;
                 }
 
-                if (outcome == 1)
+                if (creationFailed)
                 {
                     // Returns when cancelled during the retry delay, ending the listener.
                     if (!await DelayAsync(ServerRetryDelay, token).ConfigureAwait(false)) return;

@@ -18,7 +18,7 @@ namespace MelleVel.Windows
             RegistrySubKey.Validate(subKey, nameof(subKey));
             using (var hive = RegistryValueReader.OpenHive(RegistryHive.LocalMachine))
             using (var key = hive.OpenSubKey(subKey, writable: false))
-                return key == null ? (IReadOnlyList<RegValue>)Array.Empty<RegValue>() : RegistryValueReader.ReadAll(key);
+                return key == null ? Array.Empty<RegValue>() : RegistryValueReader.ReadAll(key);
         }
 
         public RegValue ReadValue(string subKey, string name)

@@ -32,7 +32,7 @@ namespace MelleVel.Windows
             RegistrySubKey.Validate(subKey, nameof(subKey));
             using (var root = RegistryValueReader.OpenHive(RegistryHive.CurrentUser))
             using (var key = root.OpenSubKey(subKey, writable: false))
-                return key == null ? (IReadOnlyList<RegValue>)Array.Empty<RegValue>() : RegistryValueReader.ReadAll(key);
+                return key == null ? Array.Empty<RegValue>() : RegistryValueReader.ReadAll(key);
         }
 
         public RegValue ReadValue(string subKey, string name)
