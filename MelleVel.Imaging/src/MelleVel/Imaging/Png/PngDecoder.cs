@@ -9,7 +9,7 @@ namespace MelleVel.Imaging.Png
         /// Upper bound on any single buffer this decoder allocates, for both the inflated scanlines
         /// and the RGBA output.
         /// </summary>
-        private const long MaxBufferBytes = 2146435071L;
+        internal const long MaxBufferBytes = 2146435071L;
 
         /// <summary>
         /// Adam7 pass origins and steps. For example, pass 0 takes every 8th pixel from (0,0), and

@@ -15,7 +15,7 @@ namespace MelleVel.Imaging.Png
             // The check adds one filter byte per row, matching the scanline buffer FilterRows
             // allocates.
             long rowBytesLong = (long)width * 4;
-            if ((rowBytesLong + 1) * height > 2146435071L)
+            if ((rowBytesLong + 1) * height > PngDecoder.MaxBufferBytes)
             {
                 throw new System.ArgumentException("Image is too large to encode as PNG.", "image");
             }
@@ -62,12 +62,12 @@ namespace MelleVel.Imaging.Png
                 // it uses -1.
                 int previousOffset = y == 0 ? -1 : rowOffset - rowBytes;
 
-                int bestType = 0;
+                int bestType = PngFilters.None;
                 // Starting at MaxValue makes filter None the first candidate. The strict
                 // comparison keeps the lowest filter type on ties.
                 long bestScore = long.MaxValue;
 
-                for (int filterType = 0; filterType <= PngFilters.Paeth; filterType++)
+                for (int filterType = PngFilters.None; filterType <= PngFilters.Paeth; filterType++)
                 {
                     long score = PngFilters.Apply(filterType, pixels, rowOffset, previousOffset, rowBytes, 4, current, 0);
                     if (score < bestScore)
