@@ -24,7 +24,7 @@ namespace MelleVel.App.Logic
         {
             // Out-of-set values fall back to 1.0 rather than to the nearest preset, so a
             // hand-edited file never lands on a size nobody picked.
-            return AppSettings.IsValidArtScale(scale) ? scale : 1.0;
+            return AppSettings.IsValidArtScale(scale) ? scale : AppSettings.DefaultArtScale;
         }
 
         /// <summary>
@@ -35,7 +35,7 @@ namespace MelleVel.App.Logic
         {
             if (double.IsNaN(percent) || double.IsInfinity(percent))
             {
-                return 1.0;
+                return AppSettings.DefaultArtScale;
             }
 
             // Math.Round's default rounds midpoints to even, so 77.5 becomes 75 and 82.5 becomes
@@ -51,7 +51,7 @@ namespace MelleVel.App.Logic
             // An invalid value snaps to 100% rather than to the closest preset.
             if (!AppSettings.IsValidArtScale(scale))
             {
-                return 1.0;
+                return AppSettings.DefaultArtScale;
             }
 
             double best = 1.0;

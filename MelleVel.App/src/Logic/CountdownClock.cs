@@ -112,7 +112,7 @@ namespace MelleVel.App.Logic
                 return 0;
             }
 
-            const long second = 10000000L;
+            const long second = TimeSpan.TicksPerSecond;
             // Ceiling division: 1.2 s left shows 2, and 0.0001 s left shows 1.
             return (int)((ticks + second - 1) / second);
         }

@@ -39,7 +39,7 @@ namespace MelleVel.App.Logic
         public bool AllowsLoops { get { return !ReduceMotion; } }
         public bool AllowsMovingRing { get { return !ReduceMotion; } }
         // The hold-to-save delay is the same with or without reduced motion.
-        public TimeSpan ArmingDelay { get { return TimeSpan.FromMilliseconds(800); } }
+        public TimeSpan ArmingDelay { get { return TimeSpan.FromMilliseconds(MotionSpec.ArmingMs); } }
         public bool AnimatesArmingFill { get { return !ReduceMotion; } }
 
         public static MotionPolicy From(bool clientAreaAnimation, bool highContrast, bool forceReduced = false)
@@ -63,12 +63,12 @@ namespace MelleVel.App.Logic
                 case MotionInteraction.CardEnter: return 120;
                 case MotionInteraction.TileHover: return 100;
                 // Same value as the full duration, so the hold-to-save delay is unchanged.
-                case MotionInteraction.Arming: return 800;
+                case MotionInteraction.Arming: return MotionSpec.ArmingMs;
                 case MotionInteraction.Success: return 120;
                 case MotionInteraction.ToastEnter: return 120;
                 case MotionInteraction.ToastExit: return 100;
                 // The undo window keeps its length; only the ring motion is dropped.
-                case MotionInteraction.UndoRing: return 10000;
+                case MotionInteraction.UndoRing: return MotionSpec.UndoRingMs;
                 case MotionInteraction.Toggle: return 100;
                 case MotionInteraction.Thinking: return 0; // static pose, never animates
                 case MotionInteraction.PageTransition: return 120;

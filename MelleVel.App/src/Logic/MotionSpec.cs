@@ -89,10 +89,6 @@ namespace MelleVel.App.Logic
         /// Equals the last TileWiggle keyframes at 240 ms.
         /// </summary>
         public const int TileWiggleMs = 240;
-        /// <summary>
-        /// MotionPolicy.ArmingDelay hardcodes 800 ms instead of reading this value, so change both
-        /// together.
-        /// </summary>
         public const int ArmingMs = 800; // hold to save
         /// <summary>
         /// Upper bound for the success sequence; SuccessMascotY ends at 400 ms, well inside it.

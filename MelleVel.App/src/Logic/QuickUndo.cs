@@ -13,7 +13,7 @@ namespace MelleVel.App.Logic
         /// <summary>
         /// 10 000 ms, the same as MotionSpec.UndoRingMs.
         /// </summary>
-        public static TimeSpan DefaultWindow { get { return TimeSpan.FromMilliseconds(10000); } }
+        public static TimeSpan DefaultWindow { get { return TimeSpan.FromMilliseconds(MotionSpec.UndoRingMs); } }
 
         private readonly CountdownClock _clock;
         private UndoPause _paused;

@@ -34,12 +34,12 @@ public readonly struct TrailDemoParticle
 public static class TrailDemoTimeline
 {
     /// <summary>Length of one demo cycle, in milliseconds.</summary>
-    public static int CycleMs => 3600;
+    public static int CycleMs => MotionSpec.TrailDemoMs + MotionSpec.TrailDemoPauseMs;
 
     /// <summary>
     /// Milliseconds the demo is on screen: two cycles.
     /// </summary>
-    public static int TotalMs => CycleMs * 2;
+    public static int TotalMs => CycleMs * MotionSpec.TrailDemoMaxCycles;
 
     /// <summary>
     /// Whether the demo has run its course. On or after <see cref="TotalMs"/> the animation has
@@ -60,11 +60,11 @@ public static class TrailDemoTimeline
 
         // Time within the current cycle: 4000ms is 400ms into the second cycle.
         double phase = elapsedMs % CycleMs;
-        if (phase >= 2400)
+        if (phase >= MotionSpec.TrailDemoMs)
             return null;
 
         // For the first 2400ms of each cycle, the elapsed time is mapped to 0..1 before easing.
-        return Ease(Easing, phase / 2400);
+        return Ease(Easing, phase / MotionSpec.TrailDemoMs);
     }
 
     /// <summary>
@@ -79,22 +79,22 @@ public static class TrailDemoTimeline
             return live;
 
         double phase = elapsedMs % CycleMs;
-        const int total = 12;
+        const int total = MotionSpec.TrailDemoMaxParticles;
         // 2400 / 12 = 200ms between births. The last particle, born at 2200ms, is gone at 2800ms,
         // well inside the 3600ms cycle.
-        double emitMs = 2400.0 / total;
+        double emitMs = (double)MotionSpec.TrailDemoMs / total;
 
         for (int i = 0; i < total; i++)
         {
             double birth = i * emitMs;
             double age = phase - birth;
             // A particle of age exactly 600 is dropped, so its opacity never reaches 0 on screen.
-            if (age < 0 || age >= 600)
+            if (age < 0 || age >= MotionSpec.TrailDemoParticleFadeMs)
                 continue;
 
             // The position is eased from i/12, so particles sit where the head was when each one
             // was born; the last is at Ease(11/12), short of the path's end.
-            live.Add(new TrailDemoParticle(i, Ease(Easing, i / (double)total), 1 - age / 600));
+            live.Add(new TrailDemoParticle(i, Ease(Easing, i / (double)total), 1 - age / MotionSpec.TrailDemoParticleFadeMs));
         }
 
         return live;
@@ -106,7 +106,7 @@ public static class TrailDemoTimeline
     /// </summary>
     public static IReadOnlyList<TrailDemoParticle> StaticShapes()
     {
-        const int count = 5;
+        const int count = MotionSpec.TrailDemoStaticShapes;
         var shapes = new List<TrailDemoParticle>(count);
         for (int i = 0; i < count; i++)
         {

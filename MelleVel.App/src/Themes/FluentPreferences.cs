@@ -13,7 +13,7 @@ internal static class FluentPreferences
     {
         get
         {
-            var configured = Environment.GetEnvironmentVariable("MELLEVEL_DATA_ROOT");
+            var configured = Environment.GetEnvironmentVariable(Logic.DevEnvironment.DataRootVariable);
             // A blank or whitespace MELLEVEL_DATA_ROOT falls back to LocalApplicationData;
             // otherwise its %VARS% are expanded.
             return Path.Combine(string.IsNullOrWhiteSpace(configured)
