@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Media.Imaging;
+using MelleVel.Core.Api;
 using MelleVel.Core.Library;
 using MelleVel.Imaging;
 
@@ -40,7 +41,7 @@ namespace MelleVel.App.Imaging
             {
                 // The decoder is asked to cap the image at 1024. A bad PNG throws FormatException,
                 // which is treated as no preview.
-                RgbaImage master = png.Decode(bytes, 1024);
+                RgbaImage master = png.Decode(bytes, ApiLimits.MaxImageDimension);
 
                 return master.Width == master.Height ? master : null;
             }
@@ -130,14 +131,14 @@ namespace MelleVel.App.Imaging
             int side = inked + pad * 2;
             // Centres the frame on the inked box, and the value can be negative. Example: ink from
             // 10 to 109 with side 130 gives (120-130)/2 = -5.
-            int screenLeft = ((left + right + 1) - side) / 2;
-            int screenTop = ((top + bottom + 1) - side) / 2;
-            int copyOffX = Math.Max(0, screenLeft);
-            int copyOffY = Math.Max(0, screenTop);
+            int frameLeft = ((left + right + 1) - side) / 2;
+            int frameTop = ((top + bottom + 1) - side) / 2;
+            int copyOffX = Math.Max(0, frameLeft);
+            int copyOffY = Math.Max(0, frameTop);
             // A negative origin means the frame reaches past the master's edge. Copying then
             // starts inside the frame, and that part stays transparent.
-            int cropX = Math.Max(0, -screenLeft);
-            int cropY = Math.Max(0, -screenTop);
+            int cropX = Math.Max(0, -frameLeft);
+            int cropY = Math.Max(0, -frameTop);
             // The copy is clipped on both sides, so BlockCopy never reads past the master or
             // writes past the frame.
             int copyW = Math.Max(0, Math.Min(master.Width - copyOffX, side - cropX));

@@ -96,25 +96,25 @@ namespace MelleVel.App.Logic
                 throw new ArgumentOutOfRangeException(nameof(pieceSize));
             }
 
-            var pieces = new List<ConfettiPiece>(6);
+            var pieces = new List<ConfettiPiece>(MotionSpec.ConfettiCount);
             // Setting the low bit keeps the state nonzero, because xorshift never leaves zero,
             // which would otherwise give identical pieces.
             uint state = unchecked((uint)seed | 1u);
             // Jitter is 3% of the width, capped at 6: a 100-wide mascot gets ±3, and anything 200
             // wide or more gets ±6.
             double jitter = Math.Min(6.0, mascot.Width * 0.03);
-            for (int slot = 0; slot < 6; slot++)
+            for (int slot = 0; slot < MotionSpec.ConfettiCount; slot++)
             {
                 // Three random draws per piece in a fixed order; adding or reordering a draw moves
                 // every later piece for the same seed.
                 double cx = mascot.X + Anchors[slot, 0] * mascot.Width + (Next(ref state) * 2.0 - 1.0) * jitter;
                 double cy = mascot.Y + Anchors[slot, 1] * mascot.Height + (Next(ref state) * 2.0 - 1.0) * jitter;
                 // Each turn is 15 to 35 degrees; even slots turn one way and odd slots the other.
-                double up = 15.0 + Next(ref state) * 20.0;
-                double half = (slot % 2 == 0 ? 1.0 : -1.0) * up;
+                double turn = 15.0 + Next(ref state) * 20.0;
+                double endRotation = (slot % 2 == 0 ? 1.0 : -1.0) * turn;
                 // The slot index becomes the shape, so ConfettiShape needs six values, numbered 0
                 // to 5.
-                pieces.Add(new ConfettiPiece((ConfettiShape)slot, cx, cy, pieceSize, half));
+                pieces.Add(new ConfettiPiece((ConfettiShape)slot, cx, cy, pieceSize, endRotation));
             }
 
             return pieces;

@@ -103,8 +103,7 @@ namespace MelleVel.App.Logic
                 options.Page = result;
             }
 
-            string state = Get(getVariable, StateVariable);
-            options.SimulatedStatus = ParseState(state);
+            options.SimulatedStatus = ParseState(Get(getVariable, StateVariable));
             options.SimulatedTrail = ParseTrail(Get(getVariable, TrailVariable));
             // Only the exact text "1" turns a scene on; "true" or "yes" leave it off.
             options.EmptyLibrary = string.Equals(

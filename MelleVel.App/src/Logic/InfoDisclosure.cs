@@ -62,11 +62,10 @@ namespace MelleVel.App.Logic
                 return result;
             }
 
-            string clean = text;
             var sentence = new StringBuilder();
-            for (int i = 0; i < clean.Length; i++)
+            for (int i = 0; i < text.Length; i++)
             {
-                char c = clean[i];
+                char c = text[i];
                 sentence.Append(c);
                 if (Terminators.IndexOf(c) < 0)
                 {
@@ -75,7 +74,7 @@ namespace MelleVel.App.Logic
 
                 // A terminator followed by a non-space, as in "3.5" or "a.b", does not end the
                 // sentence.
-                if (i + 1 < clean.Length && !char.IsWhiteSpace(clean[i + 1]))
+                if (i + 1 < text.Length && !char.IsWhiteSpace(text[i + 1]))
                 {
                     continue;
                 }
@@ -160,10 +159,9 @@ namespace MelleVel.App.Logic
 
         private static bool HasLetterOrDigit(string token)
         {
-            string text = token;
-            for (int i = 0; i < text.Length; i++)
+            for (int i = 0; i < token.Length; i++)
             {
-                char c = text[i];
+                char c = token[i];
                 if (char.IsLetterOrDigit(c) ||
                     CharUnicodeInfo.GetUnicodeCategory(c) == UnicodeCategory.OtherNumber)
                 {

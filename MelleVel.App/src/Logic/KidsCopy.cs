@@ -254,10 +254,9 @@ namespace MelleVel.App.Logic
 
         private static bool HasLetterOrDigit(string token)
         {
-            string value = token;
-            for (int i = 0; i < value.Length; i++)
+            for (int i = 0; i < token.Length; i++)
             {
-                if (char.IsLetterOrDigit(value[i]))
+                if (char.IsLetterOrDigit(token[i]))
                 {
                     return true;
                 }

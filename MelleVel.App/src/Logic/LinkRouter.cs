@@ -19,7 +19,7 @@ namespace MelleVel.App.Logic
         /// <summary>
         /// Holds the last time each link kind fired; entries are never removed.
         /// </summary>
-        private readonly Dictionary<MelleVelLinkKind, TimeSpan> _lastSafe =
+        private readonly Dictionary<MelleVelLinkKind, TimeSpan> _lastFired =
             new Dictionary<MelleVelLinkKind, TimeSpan>();
         /// <summary>
         /// Keyed by pair id, so applying pair A does not suppress a prompt link for pair B within
@@ -90,8 +90,8 @@ namespace MelleVel.App.Logic
         private bool Debounced(MelleVelLinkKind kind, TimeSpan window, TimeSpan now)
         {
             TimeSpan last;
-            if (_lastSafe.TryGetValue(kind, out last) && now - last < window) return true;
-            _lastSafe[kind] = now;
+            if (_lastFired.TryGetValue(kind, out last) && now - last < window) return true;
+            _lastFired[kind] = now;
             return false;
         }
 

@@ -3,6 +3,7 @@ namespace MelleVel.App.Logic
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using MelleVel.Core.Settings;
 
     /// <summary>
     /// Recently used cursors for Home. The row shows 4 at a time.
@@ -15,7 +16,7 @@ namespace MelleVel.App.Logic
         public static IReadOnlyList<long> Touch(
             IEnumerable<long> recent,
             long id,
-            int max = 12)
+            int max = AppSettings.MaxRecentPairs)
         {
             if (max <= 0)
             {
@@ -117,7 +118,7 @@ namespace MelleVel.App.Logic
 
             // 1. What is in use right now, as long as it is still on this
             //    computer.
-            foreach (long id in Ordered(appliedNow))
+            foreach (long id in OrEmpty(appliedNow))
             {
                 // Each step fills only what the earlier ones left; once the row holds count ids
                 // every later Add returns at once.
@@ -125,14 +126,14 @@ namespace MelleVel.App.Logic
             }
 
             // 2. Recently used ones.
-            foreach (long id in Ordered(recent))
+            foreach (long id in OrEmpty(recent))
             {
                 Add(id, count, inLibrary, row);
             }
 
             // 3. Anything kept on this computer. A fresh install has an empty
             //    `recent` briefly, and the row must not be empty then either.
-            foreach (long id in Ordered(libraryOrder))
+            foreach (long id in OrEmpty(libraryOrder))
             {
                 // Library ids always pass the membership test, so the row comes up short only when
                 // the library has fewer than count distinct cursors.
@@ -142,7 +143,7 @@ namespace MelleVel.App.Logic
             return row;
         }
 
-        private static IEnumerable<long> Ordered(IEnumerable<long> ids)
+        private static IEnumerable<long> OrEmpty(IEnumerable<long> ids)
         {
             if (ids == null)
             {

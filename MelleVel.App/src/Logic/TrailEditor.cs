@@ -58,7 +58,7 @@ internal sealed class TrailEditor
         if (Colors.Count > 16) throw new FormatException("A palette supports up to 16 colors.");
         // Throws FormatException on the first bad entry; every palette colour ends up fully
         // opaque.
-        var parsed = Colors.Select(ParseColor).Select(c => c | unchecked((uint)0xFF000000)).ToList();
+        var parsed = Colors.Select(ParseColor).Select(c => c | 0xFF000000U).ToList();
         // The outline is only stored for effects that draw one, and only when it was stored before
         // or moved off the default.
         if (HasOutline && (options.ContainsKey("outline_color") || Outline != "e3000000")) options["outline_color"] = ParseColor(Outline).ToString("x8", CultureInfo.InvariantCulture);

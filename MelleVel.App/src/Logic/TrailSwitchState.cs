@@ -29,19 +29,19 @@ namespace MelleVel.App.Logic
                 string name = DisplayText.Clean(current.PresetName, 60);
                 // An empty name leaves no trailing space after the status words.
                 string nameSuffix = name.Length == 0 ? string.Empty : " " + name;
-                string line;
-                string button;
+                string help;
+                string statusText;
                 if (current.IsPaused)
                 {
                     string reason = s.PauseReasonText(current.PauseReason);
-                    line = reason + nameSuffix;
+                    help = reason + nameSuffix;
                     // While paused the reason stands in for the short name on the status line.
-                    button = reason;
+                    statusText = reason;
                 }
                 else
                 {
-                    line = s.KidsTrailOn + nameSuffix;
-                    button = KidsCopy.ShortName(name);
+                    help = s.KidsTrailOn + nameSuffix;
+                    statusText = KidsCopy.ShortName(name);
                 }
 
                 return new TrailSwitchState(
@@ -49,8 +49,8 @@ namespace MelleVel.App.Logic
                     TrailAvailability.Available,
                     true,
                     true,
-                    line,
-                    button,
+                    help,
+                    statusText,
                     current.PresetId,
                     name.Length == 0 ? null : name,
                     false);

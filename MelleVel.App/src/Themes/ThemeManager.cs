@@ -75,10 +75,10 @@ internal sealed class ThemeManager : IDisposable
     /// </summary>
     private void OnSystemParameterChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        var changed = SystemParameters.HighContrast;
-        if (changed == _highContrast && !changed)
+        var highContrast = SystemParameters.HighContrast;
+        if (highContrast == _highContrast && !highContrast)
             return;
-        _highContrast = changed;
+        _highContrast = highContrast;
         // The rebuild is queued on the UI thread because the event may be raised from another
         // thread and merged dictionaries belong to the dispatcher.
         _app.Dispatcher.BeginInvoke(new Action(ReplacePalette));
