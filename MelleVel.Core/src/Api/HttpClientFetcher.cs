@@ -237,7 +237,7 @@ namespace MelleVel.Core.Api
                     return false; // duplicate Location headers are ambiguous
                 raw = value;
             }
-            if (string.IsNullOrWhiteSpace(raw) || raw.Length > 2048)
+            if (string.IsNullOrWhiteSpace(raw) || raw.Length > ApiLimits.MaxUrlLength)
                 return false;
             string target = raw.Trim();
             if (target[0] == '/')

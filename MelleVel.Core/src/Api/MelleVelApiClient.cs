@@ -38,9 +38,9 @@ namespace MelleVel.Core.Api
             // The id is checked before any request is made, so an out-of-range id costs no network
             // call; 0, negative and 11-digit ids all give Invalid.
             if (!IsValidId(id))
-                return ApiResult<PairManifest>.Fail(ApiStatus.Invalid, "pair id must be between 1 and " + 9999999999L);
+                return ApiResult<PairManifest>.Fail(ApiStatus.Invalid, "pair id must be between 1 and " + ApiLimits.MaxId);
             Uri uri = BuildUri("/pairs/" + id.ToString(CultureInfo.InvariantCulture), lang);
-            var request = new HttpFetchRequest(uri, 256 * 1024, JsonMediaType, ifNoneMatch);
+            var request = new HttpFetchRequest(uri, ApiLimits.MaxJsonBytes, JsonMediaType, ifNoneMatch);
             HttpFetchResult response = await _fetcher.GetAsync(request, cancellationToken).ConfigureAwait(false);
 
             // The call counts as conditional only when an ETag was passed, so a 304 to an
@@ -62,9 +62,9 @@ namespace MelleVel.Core.Api
         public async Task<ApiResult<CollectionDetails>> GetCollectionAsync(long id, string lang, CancellationToken cancellationToken)
         {
             if (!IsValidId(id))
-                return ApiResult<CollectionDetails>.Fail(ApiStatus.Invalid, "collection id must be between 1 and " + 9999999999L);
+                return ApiResult<CollectionDetails>.Fail(ApiStatus.Invalid, "collection id must be between 1 and " + ApiLimits.MaxId);
             Uri uri = BuildUri("/collections/" + id.ToString(CultureInfo.InvariantCulture), lang);
-            var request = new HttpFetchRequest(uri, 256 * 1024, JsonMediaType);
+            var request = new HttpFetchRequest(uri, ApiLimits.MaxJsonBytes, JsonMediaType);
             HttpFetchResult response = await _fetcher.GetAsync(request, cancellationToken).ConfigureAwait(false);
 
             if (!TryMapFailure<CollectionDetails>(response, conditional: false, out ApiResult<CollectionDetails> failure))
@@ -83,7 +83,7 @@ namespace MelleVel.Core.Api
         {
             // No language query is sent: a null lang fails IsValidLanguage.
             Uri uri = BuildUri("/client", null);
-            var request = new HttpFetchRequest(uri, 256 * 1024, JsonMediaType);
+            var request = new HttpFetchRequest(uri, ApiLimits.MaxJsonBytes, JsonMediaType);
             HttpFetchResult response = await _fetcher.GetAsync(request, cancellationToken).ConfigureAwait(false);
 
             if (!TryMapFailure<ClientInfo>(response, conditional: false, out ApiResult<ClientInfo> failure))
@@ -117,7 +117,7 @@ namespace MelleVel.Core.Api
             return true;
         }
 
-        private static bool IsValidId(long id) => id >= 1L && id <= 9999999999L;
+        private static bool IsValidId(long id) => id >= 1L && id <= ApiLimits.MaxId;
 
         private Uri BuildUri(string relativePath, string lang)
         {
@@ -188,10 +188,10 @@ namespace MelleVel.Core.Api
         public async Task<ApiResult<TrailManifest>> GetTrailAsync(long id, string lang, string ifNoneMatch, CancellationToken cancellationToken)
         {
             if (!IsValidId(id))
-                return ApiResult<TrailManifest>.Fail(ApiStatus.Invalid, "trail id must be between 1 and " + 9999999999L);
+                return ApiResult<TrailManifest>.Fail(ApiStatus.Invalid, "trail id must be between 1 and " + ApiLimits.MaxId);
             Uri uri = BuildUri("/trails/" + id.ToString(CultureInfo.InvariantCulture), lang);
             // Trail documents get a 64 KiB cap, while the other documents get 256 KiB.
-            var request = new HttpFetchRequest(uri, 64 * 1024, JsonMediaType, ifNoneMatch);
+            var request = new HttpFetchRequest(uri, TrailLimits.MaxPresetJsonBytes, JsonMediaType, ifNoneMatch);
             HttpFetchResult response = await _fetcher.GetAsync(request, cancellationToken).ConfigureAwait(false);
 
             if (!TryMapFailure<TrailManifest>(response, conditional: ifNoneMatch != null, out ApiResult<TrailManifest> failure))
@@ -209,7 +209,7 @@ namespace MelleVel.Core.Api
         public async Task<ApiResult<IReadOnlyList<TrailSummary>>> GetTrailsAsync(string lang, CancellationToken cancellationToken)
         {
             Uri uri = BuildUri("/trails", lang);
-            var request = new HttpFetchRequest(uri, 256 * 1024, JsonMediaType);
+            var request = new HttpFetchRequest(uri, ApiLimits.MaxJsonBytes, JsonMediaType);
             HttpFetchResult response = await _fetcher.GetAsync(request, cancellationToken).ConfigureAwait(false);
 
             if (!TryMapFailure<IReadOnlyList<TrailSummary>>(response, conditional: false, out ApiResult<IReadOnlyList<TrailSummary>> failure))

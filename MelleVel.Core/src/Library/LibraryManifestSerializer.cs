@@ -185,8 +185,8 @@ namespace MelleVel.Core.Library
                     return false;
                 }
 
-                string name = JsonRead.GetDisplayText(root, "name", 200, false);
-                string nameEn = JsonRead.GetDisplayText(root, "name_en", 200, false);
+                string name = JsonRead.GetDisplayText(root, "name", ApiLimits.MaxNameLength, false);
+                string nameEn = JsonRead.GetDisplayText(root, "name_en", ApiLimits.MaxNameLength, false);
 
                 // Fallbacks: a missing name takes name_en, then "#" plus the id, e.g. "#12345";
                 // then an empty name_en copies name, so both end non-empty.
@@ -236,14 +236,14 @@ namespace MelleVel.Core.Library
             }
 
             // The byte bound 4194304 is 4 MiB; a zero-length file is rejected too.
-            if (!JsonRead.TryGetIntegerInRange(element, "bytes", 1, 4194304, out long bytes))
+            if (!JsonRead.TryGetIntegerInRange(element, "bytes", 1, ApiLimits.MaxImageBytes, out long bytes))
             {
                 error = key + ": invalid bytes";
                 return false;
             }
 
             // Height is bounded only by equality with width, which already lies in 16..1024.
-            if (!JsonRead.TryGetIntegerInRange(element, "width", 16, 1024, out long width)
+            if (!JsonRead.TryGetIntegerInRange(element, "width", ApiLimits.MinImageDimension, ApiLimits.MaxImageDimension, out long width)
                 || !JsonRead.TryGetInteger(element, "height", out long height)
                 || width != height)
             {
@@ -254,7 +254,7 @@ namespace MelleVel.Core.Library
             // Grid is read first because it sets the upper bound for x and y: with grid 32, x and
             // y must be 0..31.
             if (!JsonRead.TryGetObject(element, "hotspot", out JsonElement hotspot)
-                || !JsonRead.TryGetIntegerInRange(hotspot, "grid", 8, 1024, out long grid)
+                || !JsonRead.TryGetIntegerInRange(hotspot, "grid", ApiLimits.MinGrid, ApiLimits.MaxGrid, out long grid)
                 || !JsonRead.TryGetIntegerInRange(hotspot, "x", 0, grid - 1, out long x)
                 || !JsonRead.TryGetIntegerInRange(hotspot, "y", 0, grid - 1, out long y))
             {

@@ -26,7 +26,7 @@ namespace MelleVel.Core.Library
         /// The valid pair id range: 1 through 9999999999.
         /// </summary>
         public static bool IsValidId(long id)
-            => id >= 1 && id <= 9999999999L;
+            => id >= 1 && id <= ApiLimits.MaxId;
 
         /// <summary>Full path of the pairs/ root under the canonicalized library directory.</summary>
         public static string PairsRoot(IAppPaths paths)
@@ -43,7 +43,7 @@ namespace MelleVel.Core.Library
             {
                 // The range matches the link parser's 10-digit id, so any id accepted from a link
                 // gets a directory.
-                throw new System.ArgumentOutOfRangeException(nameof(id), "Pair id must be between 1 and " + 9999999999L + ".");
+                throw new System.ArgumentOutOfRangeException(nameof(id), "Pair id must be between 1 and " + ApiLimits.MaxId + ".");
             }
 
             return LibraryPaths.EnsureInside(

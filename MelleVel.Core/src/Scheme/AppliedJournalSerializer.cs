@@ -122,7 +122,7 @@ namespace MelleVel.Core.Scheme
                 // The pair name is not validated here; GetDisplayText below bounds it to 200
                 // characters.
                 if (!JsonRead.TryGetObject(root, "pair", out JsonElement pair)
-                    || !JsonRead.TryGetIntegerInRange(pair, "id", 1, 9_999_999_999L, out long pairId)
+                    || !JsonRead.TryGetIntegerInRange(pair, "id", 1, ApiLimits.MaxId, out long pairId)
                     || !PairManifestParser.IsValidVersion(JsonRead.GetString(pair, "version")))
                 {
                     error = "invalid pair";
@@ -159,7 +159,7 @@ namespace MelleVel.Core.Scheme
                     appliedAt.Value,
                     pairId,
                     JsonRead.GetString(pair, "version"),
-                    JsonRead.GetDisplayText(pair, "name", 200, false),
+                    JsonRead.GetDisplayText(pair, "name", ApiLimits.MaxNameLength, false),
                     roles,
                     artScale,
                     activeFolder,
@@ -287,7 +287,7 @@ namespace MelleVel.Core.Scheme
                 string file = JsonRead.GetString(item, "file");
                 DateTimeOffset? appliedAt = JsonRead.GetTimestamp(item, "applied_at");
                 if (!CursorRoles.TryFromApiKey(JsonRead.GetString(item, "role"), out CursorRole role)
-                    || !JsonRead.TryGetIntegerInRange(item, "pair_id", 1, 9_999_999_999L, out long pairId)
+                    || !JsonRead.TryGetIntegerInRange(item, "pair_id", 1, ApiLimits.MaxId, out long pairId)
                     || !PairManifestParser.IsValidVersion(pairVersion)
                     || !TryReadArtScale(item, out double artScale)
                     || !ApplyIds.IsValid(applyId)
@@ -298,7 +298,7 @@ namespace MelleVel.Core.Scheme
                     return false;
                 }
                 appliedRoles.Add(new AppliedRole(
-                    role, pairId, pairVersion, JsonRead.GetDisplayText(item, "pair_name", 200, false), artScale,
+                    role, pairId, pairVersion, JsonRead.GetDisplayText(item, "pair_name", ApiLimits.MaxNameLength, false), artScale,
                     applyId, file, appliedAt.Value));
             }
             error = "";

@@ -79,7 +79,7 @@ namespace MelleVel.Core.Scheme
                     problem = "The library record of the '" + CursorRoles.ApiKey(role) + "' image is invalid.";
                     return false;
                 }
-                if (cursor.Hotspot.Grid < 8 || cursor.Hotspot.Grid > 1024)
+                if (cursor.Hotspot.Grid < Api.ApiLimits.MinGrid || cursor.Hotspot.Grid > Api.ApiLimits.MaxGrid)
                 {
                     problem = "The '" + CursorRoles.ApiKey(role) + "' hotspot grid " + cursor.Hotspot.Grid + " is out of range.";
                     return false;

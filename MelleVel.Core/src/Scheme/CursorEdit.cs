@@ -207,7 +207,7 @@ namespace MelleVel.Core.Scheme
             // The hash becomes part of a path, so it must be plain lowercase hex.
             string sha = entry.Cursors[role].Sha256;
             // Throws rather than returning null, and Load turns that exception into no edit.
-            if (sha.Length != 64 || !Regex.IsMatch(sha, "\\A[0-9a-f]{64}\\z"))
+            if (sha.Length != Sha256Hex.Length || !Regex.IsMatch(sha, "\\A[0-9a-f]{64}\\z"))
             {
                 throw new ArgumentException("Invalid source image hash.");
             }

@@ -434,7 +434,7 @@ namespace MelleVel.Core.Scheme
                         return false;
                     }
                     // The decoder is given a limit of 1024.
-                    image = _d.Png.Decode(png, 1024);
+                    image = _d.Png.Decode(png, Api.ApiLimits.MaxImageDimension);
                 }
                 catch (Exception ex) when (SchemeErrors.IsRecoverable(ex))
                 {
@@ -444,9 +444,9 @@ namespace MelleVel.Core.Scheme
 
                 // Cursors are built from square images only, at least 16 px on a side. A null
                 // result from the decoder is rejected here as well.
-                if (image == null || image.Width != image.Height || image.Width < 16)
+                if (image == null || image.Width != image.Height || image.Width < Api.ApiLimits.MinImageDimension)
                 {
-                    problem = what + " must be a square PNG of at least " + 16 + " px.";
+                    problem = what + " must be a square PNG of at least " + Api.ApiLimits.MinImageDimension + " px.";
                     return false;
                 }
                 // The decoded size must equal the size the library records for this role, so a
@@ -788,7 +788,7 @@ namespace MelleVel.Core.Scheme
             string slot = text.Trim();
             if (kind == RegValueKind.String && slot.IndexOf('%') >= 0)
                 slot = Expand(slot) ?? slot;
-            if (slot.IndexOf(',') >= 0 || slot.Length > 1024 || matcher.IsInside(slot))
+            if (slot.IndexOf(',') >= 0 || slot.Length > JournalPlanner.MaxForeignSlotLength || matcher.IsInside(slot))
                 return null;
             return slot;
         }
@@ -836,10 +836,10 @@ namespace MelleVel.Core.Scheme
         // 0: no named scheme, 1: a user scheme, 2: a system scheme.
         private static long SchemeSourceFor(string schemeName, CursorKeyState state)
         {
-            if (string.IsNullOrEmpty(schemeName)) return 0L;
+            if (string.IsNullOrEmpty(schemeName)) return CursorRegistryPaths.SchemeSourceNone;
             // An empty or null name gives 0. Otherwise a matching user scheme gives 1 and anything
             // else is treated as a system scheme, 2.
-            return state.HasOtherUserScheme(schemeName) ? 1L : 2L;
+            return state.HasOtherUserScheme(schemeName) ? CursorRegistryPaths.SchemeSourceUser : CursorRegistryPaths.SchemeSourceSystem;
         }
 
         private string RemainingReferences(DataRootMatcher matcher)
@@ -896,7 +896,7 @@ namespace MelleVel.Core.Scheme
                 writer.Set("Control Panel\\Cursors", RegValue.Sz("", "Windows Default"));
                 values.Add(Handled("Control Panel\\Cursors", "", "reset-to-default"));
                 stage = "writing Scheme Source";
-                writer.Set("Control Panel\\Cursors", RegValue.DWord("Scheme Source", 2L));
+                writer.Set("Control Panel\\Cursors", RegValue.DWord("Scheme Source", CursorRegistryPaths.SchemeSourceSystem));
                 values.Add(Handled("Control Panel\\Cursors", "Scheme Source", "reset-to-default"));
                 stage = "removing the MelleVel scheme";
                 // The current registry is checked rather than the journal, so the scheme is

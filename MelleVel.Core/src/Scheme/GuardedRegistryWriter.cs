@@ -250,7 +250,7 @@ internal sealed class JournalPlanner
             "MelleVel",
             RegValue.ExpandSz("MelleVel", SchemeText(files)));
         var activation = Track("Control Panel\\Cursors", "", RegValue.Sz("", "MelleVel"));
-        var source = Track("Control Panel\\Cursors", "Scheme Source", RegValue.DWord("Scheme Source", 1));
+        var source = Track("Control Panel\\Cursors", "Scheme Source", RegValue.DWord("Scheme Source", CursorRegistryPaths.SchemeSourceUser));
         owned.Add(scheme);
         owned.Add(activation);
         owned.Add(source);
@@ -385,7 +385,7 @@ internal sealed class JournalPlanner
             return IsOurSchemeName(value);
         // A "Scheme Source" of 1 counts as ours only while the active scheme name is also this
         // app's.
-        return value.Kind == RegValueKind.DWord && value.Number == 1
+        return value.Kind == RegValueKind.DWord && value.Number == CursorRegistryPaths.SchemeSourceUser
                && IsOurSchemeName(_state.Get("Control Panel\\Cursors", ""));
     }
 
@@ -399,7 +399,7 @@ internal sealed class JournalPlanner
         if (CursorRegistryPaths.SameName(name, ""))
             return RegValue.Sz("", "Windows Default");
         // Anything else reaching here is the scheme source value, which reverts to 2.
-        return RegValue.DWord("Scheme Source", 2);
+        return RegValue.DWord("Scheme Source", CursorRegistryPaths.SchemeSourceSystem);
     }
 
     /// <summary>

@@ -108,7 +108,7 @@ namespace MelleVel.Core.Settings
             {
                 // Keeps the first occurrence of each id in the range 1 to 9999999999;
                 // result.Contains is linear, which is fine for at most 12 entries.
-                if (id < 1 || id > 9999999999L || result.Contains(id)) continue;
+                if (id < 1 || id > ApiLimits.MaxId || result.Contains(id)) continue;
                 result.Add(id);
                 if (result.Count == MaxRecentPairs) break;
             }
@@ -210,7 +210,7 @@ namespace MelleVel.Core.Settings
         private static long? ReadPairId(JsonElement root, string name)
         {
             if (!root.TryGetProperty(name, out JsonElement value) || value.ValueKind != JsonValueKind.Number ||
-                !value.TryGetInt64(out long id) || id < 1 || id > 9999999999L)
+                !value.TryGetInt64(out long id) || id < 1 || id > ApiLimits.MaxId)
                 return null;
             return id;
         }
@@ -246,9 +246,9 @@ namespace MelleVel.Core.Settings
                     // size or id that Load would reject.
                     if (settings.CursorBaseSize.HasValue && AppSettings.IsValidCursorBaseSize(settings.CursorBaseSize.Value))
                         w.WriteNumber("cursor_base_size", settings.CursorBaseSize.Value);
-                    if (settings.HomeArrowPairId.HasValue && settings.HomeArrowPairId.Value >= 1 && settings.HomeArrowPairId.Value <= 9999999999L)
+                    if (settings.HomeArrowPairId.HasValue && settings.HomeArrowPairId.Value >= 1 && settings.HomeArrowPairId.Value <= ApiLimits.MaxId)
                         w.WriteNumber("home_arrow_pair_id", settings.HomeArrowPairId.Value);
-                    if (settings.HomeHandPairId.HasValue && settings.HomeHandPairId.Value >= 1 && settings.HomeHandPairId.Value <= 9999999999L)
+                    if (settings.HomeHandPairId.HasValue && settings.HomeHandPairId.Value >= 1 && settings.HomeHandPairId.Value <= ApiLimits.MaxId)
                         w.WriteNumber("home_hand_pair_id", settings.HomeHandPairId.Value);
                     // Null language or override means the key is omitted, which Load reads back as
                     // unset.

@@ -82,9 +82,9 @@ namespace MelleVel.Core.Trails
             [NotNullWhen(true)] out TrailLibraryEntry? entry, out string error)
         {
             entry = null;
-            // 65536 bytes matches the size limit that TryLoad checks on the file before reading
+            // The same size limit that TryLoad checks on the file before reading
             // it.
-            if (!JsonRead.TryParseDocument(json, 65536, out JsonDocument document, out error))
+            if (!JsonRead.TryParseDocument(json, TrailLimits.MaxPresetJsonBytes, out JsonDocument document, out error))
             {
                 return false;
             }
@@ -381,7 +381,7 @@ namespace MelleVel.Core.Trails
                 }
                 // The size is checked before reading, so an oversized file is never loaded into
                 // memory.
-                if (presetFile.Length > 65536L)
+                if (presetFile.Length > TrailLimits.MaxPresetJsonBytes)
                 {
                     problem = "preset.json is too large";
                     return false;

@@ -82,7 +82,7 @@ namespace MelleVel.Core.Trails
                     return false;
                 }
                 // Preset ids are positive numbers of at most 10 digits.
-                if (!TryGetOptionalInteger(root, "preset", 1L, 9999999999L, out long? preset))
+                if (!TryGetOptionalInteger(root, "preset", 1L, ApiLimits.MaxId, out long? preset))
                 {
                     error = "preset must be null or an id of at most 10 digits";
                     return false;
@@ -161,7 +161,7 @@ namespace MelleVel.Core.Trails
                     error = "running must be a boolean";
                     return false;
                 }
-                if (!TryGetOptionalInteger(root, "preset", 1L, 9999999999L, out long? preset))
+                if (!TryGetOptionalInteger(root, "preset", 1L, ApiLimits.MaxId, out long? preset))
                 {
                     error = "preset must be null or an id of at most 10 digits";
                     return false;
