@@ -2,7 +2,7 @@ namespace MelleVel.Core
 {
     /// <summary>
     /// The clock that reads real time, always in UTC —
-    /// <c>DateTimeOffset.UtcNow</c>, never the local clock (CORE-1.12).
+    /// <c>DateTimeOffset.UtcNow</c>, never the local clock.
     /// </summary>
     public sealed class SystemClock : IClock
     {

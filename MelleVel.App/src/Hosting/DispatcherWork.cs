@@ -6,7 +6,7 @@ using MelleVel.App.Logic;
 
 namespace MelleVel.App.Hosting
 {
-    // The production `IPostedWork` (issue #108) — wraps a WPF
+    // The production `IPostedWork` — wraps a WPF
     // `DispatcherOperation` so the library-owned apply plan can be deferred to the
     // UI thread and cancelled if it has not started. `IPostedWork` is a library interface
     // (no WPF), which is why this adapter lives in the App assembly.

@@ -6,7 +6,7 @@ using WinPixelRect = MelleVel.App.Logic.ScreenRect;
 
 namespace MelleVel.App.Hosting
 {
-    // ADR-0034 kids-window placement (owner issue #180). The pure size and
+    // Kids-window placement. The pure size and
     // position calculation is in CardPlacement; this host only moves WPF un-virtualised
     // windows via CardNativeMethods and responds when their content size changes.
     internal sealed class KidsWindowPlacement
@@ -37,7 +37,7 @@ namespace MelleVel.App.Hosting
             // The page's content size is known only after first layout; a toggle
             // that shows/hides the event panel changes it, and the window follows.
             window.SizeChanged += (s, e) => Place();
-            // CS-0150: a DPI transition can only resize the WINDOW, never add
+            // A DPI transition can only resize the WINDOW, never add
             // pixels to the monitor's work area — so a card measured against the
             // departed monitor's maximum is too tall for the new one and the
             // DWM-clamped move parks its bottom edge past the taskbar. Re-derive
@@ -85,7 +85,7 @@ namespace MelleVel.App.Hosting
 
         // A card taller than its work area can compute a target top ABOVE the
         // taskbar edge on a multi-monitor desktop and the un-virtualised move
-        // then parks it half below the screen (CS-0147). MaxHeight keeps the
+        // then parks it half below the screen. MaxHeight keeps the
         // authored size out of reach of that overflow.
         private void ApplyWorkAreaLimit()
         {
@@ -95,7 +95,7 @@ namespace MelleVel.App.Hosting
                 return;
             _window.MaxHeight =
                 CardPlacement.MaxCardHeightDip(_area.Work, _area.Scale);
-            // CS-0150: keep a widened card inside the same target monitor.
+            // Keep a widened card inside the same target monitor.
             _window.MaxWidth =
                 CardPlacement.MaxCardWidthDip(_area.Work, _area.Scale);
         }

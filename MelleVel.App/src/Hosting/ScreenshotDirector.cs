@@ -11,7 +11,7 @@ using MelleVel.App.Views;
 
 namespace MelleVel.App.Hosting
 {
-    // ADR-0025: renders a dialog or the main window to a PNG for UI evaluation.
+    // Renders a dialog or the main window to a PNG for UI evaluation.
     internal sealed class ScreenshotDirector
     {
         /// <summary>

@@ -193,7 +193,7 @@ namespace MelleVel.Core.Api
         /// <summary>
         /// True when a redirect from <paramref name="from"/> to <paramref name="to"/> stays
         /// inside the policy: the target is allowed and an https request is never downgraded
-        /// to http. The HTTP-dispatch pass decides how many hops it follows.
+        /// to http. HttpClientFetcher decides how many hops it follows.
         /// </summary>
         public bool IsAllowedRedirect(Uri from, Uri to, out string reason)
         {

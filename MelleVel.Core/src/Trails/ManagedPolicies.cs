@@ -6,12 +6,12 @@ using System.Security;
 namespace MelleVel.Core.Trails
 {
     /// <summary>
-    /// The four managed-policy flags a work machine can stamp on us — TRL-6.0.
+    /// The four managed-policy flags a work machine can stamp on us.
     /// A company PC enforces policy in the registry and we do what it says.
     /// </summary>
     public sealed class ManagedPolicies
     {
-        /// <summary>The one key (TRL-6.0).</summary>
+        /// <summary>The one key.</summary>
         public const string RegistryKey = @"SOFTWARE\Policies\DalvaVo\MelleVel";
 
         public const string TrailsAllowedValue = "TrailsAllowed";
@@ -46,14 +46,14 @@ namespace MelleVel.Core.Trails
         /// <summary>
         /// Is turning a trail on permitted at all? Only an explicit "disabled"
         /// bans it — everything else defaults to allowed, so an ordinary home PC
-        /// (where this key does not exist) is never refused (TRL-6.2).
+        /// (where this key does not exist) is never refused.
         /// </summary>
         public bool AreTrailsAllowed => TrailsAllowed != PolicySetting.Disabled;
 
-        /// <summary>Account-specific and free-URL applying are allowed (TRL-6.2).</summary>
+        /// <summary>Account-specific and free-URL applying are allowed.</summary>
         public bool AreApplyLinksAllowed => LinkApply != PolicySetting.Disabled;
 
-        /// <summary>Bringing ourselves back after a sign-in is allowed (TRL-9.2).</summary>
+        /// <summary>Bringing ourselves back after a sign-in is allowed.</summary>
         public bool IsAutostartAllowed => AutostartAllowed != PolicySetting.Disabled;
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace MelleVel.Core.Trails
         /// Read the policy key from the machine hive. No reader means "no
         /// policy"; a value that cannot be read counts as disabled.
         /// Machine-scope only: HKCU is user-writable and would let anyone lift
-        /// a managed block (TRL-6.0).
+        /// a managed block.
         /// </summary>
         public static ManagedPolicies FromRegistry(IMachineRegistryReader machineRegistry)
         {
@@ -85,7 +85,7 @@ namespace MelleVel.Core.Trails
         }
 
         /// <summary>
-        /// Turn one raw value into the setting it means (TRL-6.0).
+        /// Turn one raw value into the setting it means.
         /// <list type="bullet">
         ///   <item>0 — explicitly turned off: the enforced state</item>
         ///   <item>non-zero — explicitly allowed</item>

@@ -3,8 +3,7 @@ using System;
 namespace MelleVel.Core.Trails
 {
     /// <summary>
-    /// Whether a trail is on, which one, and until when it stays off
-    /// (TRL-5.7).
+    /// Whether a trail is on, which one, and until when it stays off.
     /// </summary>
     public sealed class TrailDesiredState : IEquatable<TrailDesiredState>
     {
@@ -105,10 +104,10 @@ namespace MelleVel.Core.Trails
             new TrailDesiredState(Enabled, PresetId, PausedUntil, updatedAt, revision);
 
         /// <summary>
-        /// A preset is a 1-to-10-digit positive whole number (TRL-5.7).
+        /// A preset is a 1-to-10-digit positive whole number.
         /// </summary>
         internal static bool IsValidPresetId(long id) =>
-            id >= 1 && id <= 9_999_999_999L;
+            id >= 1 && id <= Api.ApiLimits.MaxId;
 
         /// <summary>
         /// HasSameIntent returns false for null, so Equals(null) is false before other is

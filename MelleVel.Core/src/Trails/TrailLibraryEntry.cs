@@ -4,7 +4,7 @@ using MelleVel.Core.Api;
 namespace MelleVel.Core.Trails
 {
     /// <summary>
-    /// One trail we have on disk, as shown in the Library view (TRL-3.4): the
+    /// One trail we have on disk, as shown in the Library view: the
     /// manifest we understood, when we put it there, and whether the server
     /// still lists it.
     /// </summary>
@@ -39,7 +39,7 @@ namespace MelleVel.Core.Trails
         /// <summary>
         /// Whether the server's catalog still lists this trail. False means
         /// "kept on this PC" — we can apply it and we show it, but the
-        /// catalog no longer offers it (TRL-3.4).
+        /// catalog no longer offers it.
         /// </summary>
         public bool AvailableOnline { get; }
 
