@@ -165,11 +165,11 @@ namespace MelleVel.Core.Scheme
                             }
                             int p = (ty * size + tx) * 4;
                             double w = (i == 0 ? 1 - fx : fx) * (j == 0 ? 1 - fy : fy);
-                            double remapped = source.Pixels[p + 3] * w;
-                            alphaSum += remapped;
-                            premultipliedBlueSum += source.Pixels[p] * remapped;
-                            premultipliedGreenSum += source.Pixels[p + 1] * remapped;
-                            premultipliedRedSum += source.Pixels[p + 2] * remapped;
+                            double weightedAlpha = source.Pixels[p + 3] * w;
+                            alphaSum += weightedAlpha;
+                            premultipliedBlueSum += source.Pixels[p] * weightedAlpha;
+                            premultipliedGreenSum += source.Pixels[p + 1] * weightedAlpha;
+                            premultipliedRedSum += source.Pixels[p + 2] * weightedAlpha;
                         }
                     }
                     int o = (y * size + x) * 4;
@@ -226,18 +226,18 @@ namespace MelleVel.Core.Scheme
                 if (!info.Exists || info.Length > 4096) return null;
                 using (JsonDocument document = JsonDocument.Parse(File.ReadAllBytes(path)))
                 {
-                    JsonElement doc = document.RootElement;
+                    JsonElement root = document.RootElement;
                     // Records of any other schema are treated as having no edit.
-                    if (doc.GetProperty("schema").GetInt32() != 1) return null;
-                    double angle = doc.GetProperty("angle").GetDouble();
-                    bool flipX = doc.GetProperty("flipX").GetBoolean();
-                    bool flipY = doc.GetProperty("flipY").GetBoolean();
+                    if (root.GetProperty("schema").GetInt32() != 1) return null;
+                    double angle = root.GetProperty("angle").GetDouble();
+                    bool flipX = root.GetProperty("flipX").GetBoolean();
+                    bool flipY = root.GetProperty("flipY").GetBoolean();
                     return new CursorEdit(
                         angle,
                         flipX,
                         flipY,
-                        doc.GetProperty("hotspotX").GetDouble(),
-                        doc.GetProperty("hotspotY").GetDouble());
+                        root.GetProperty("hotspotX").GetDouble(),
+                        root.GetProperty("hotspotY").GetDouble());
                 }
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException

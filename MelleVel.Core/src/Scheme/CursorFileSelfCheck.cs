@@ -55,23 +55,23 @@ namespace MelleVel.Core.Scheme
 
         public static string Describe(FileCheckReport report)
         {
-            CursorFileCheck a = report.Actual;
-            string role = CursorRoles.ApiKey(report.Role) + " at " + report.RequestedSize + " px: ";
+            CursorFileCheck actual = report.Actual;
+            string prefix = CursorRoles.ApiKey(report.Role) + " at " + report.RequestedSize + " px: ";
 
             // The checks run in the same order as in Run, so the message names the first condition
             // that failed.
-            if (!a.Loaded)
+            if (!actual.Loaded)
             {
-                return role + "Windows could not load the file" +
-                       (string.IsNullOrEmpty(a.Error) ? "" : " (" + a.Error + ")");
+                return prefix + "Windows could not load the file" +
+                       (string.IsNullOrEmpty(actual.Error) ? "" : " (" + actual.Error + ")");
             }
 
-            if (a.Width != report.RequestedSize || a.Height != report.RequestedSize)
+            if (actual.Width != report.RequestedSize || actual.Height != report.RequestedSize)
             {
-                return role + "loaded as " + a.Width + "x" + a.Height;
+                return prefix + "loaded as " + actual.Width + "x" + actual.Height;
             }
 
-            return role + "hotspot (" + a.HotspotX + "," + a.HotspotY + "), expected (" +
+            return prefix + "hotspot (" + actual.HotspotX + "," + actual.HotspotY + "), expected (" +
                    report.ExpectedHotspotX + "," + report.ExpectedHotspotY + ") ±" + report.Tolerance;
         }
 

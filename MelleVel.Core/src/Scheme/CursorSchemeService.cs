@@ -49,7 +49,7 @@ namespace MelleVel.Core.Scheme
         private const string OwedReloadDone =
             "The cursor settings were already written back by an earlier action; Windows has now reloaded them.";
 
-        private readonly SchemeServiceDependencies _d;
+        private readonly SchemeServiceDependencies _dependencies;
 
         /// <summary>Wires the service. The dependencies are required: the
         /// service never reaches out to defaults the caller did not choose.</summary>
@@ -57,10 +57,10 @@ namespace MelleVel.Core.Scheme
         {
             // Null members are refused here, so later code calls them without checks. Probe,
             // RandomSuffix and ExpandEnvironment may stay null.
-            _d = dependencies ?? throw new ArgumentNullException(nameof(dependencies));
-            if (_d.Registry == null || _d.Reloader == null || _d.Verifier == null
-                || _d.Builder == null || _d.Png == null || _d.Paths == null
-                || _d.Clock == null || _d.Library == null || _d.MutationLock == null)
+            _dependencies = dependencies ?? throw new ArgumentNullException(nameof(dependencies));
+            if (_dependencies.Registry == null || _dependencies.Reloader == null || _dependencies.Verifier == null
+                || _dependencies.Builder == null || _dependencies.Png == null || _dependencies.Paths == null
+                || _dependencies.Clock == null || _dependencies.Library == null || _dependencies.MutationLock == null)
                 throw new ArgumentException(
                     "Registry, Reloader, Verifier, Builder, Png, Paths, Clock, Library and MutationLock are required.",
                     nameof(dependencies));
@@ -119,7 +119,7 @@ namespace MelleVel.Core.Scheme
                 return ApplyFailure(ApplyStatus.InvalidRequest, problem);
 
             SchemeStoragePaths storage;
-            if (!SchemeStoragePaths.TryCreate(_d.Paths, _d.ExpandEnvironment, out storage, out problem))
+            if (!SchemeStoragePaths.TryCreate(_dependencies.Paths, _dependencies.ExpandEnvironment, out storage, out problem))
                 return ApplyFailure(ApplyStatus.StorageError, problem);
 
             var options = new CursorBuildOptions
@@ -148,7 +148,7 @@ namespace MelleVel.Core.Scheme
             SchemeStoragePaths storage, CursorBuildOptions options,
             Dictionary<CursorRole, byte[]> cursors, IReadOnlyDictionary<CursorRole, GridHotspot> hotspots)
         {
-            var now = _d.Clock.UtcNow;
+            var now = _dependencies.Clock.UtcNow;
             string applyId;
             try
             {
@@ -205,7 +205,7 @@ namespace MelleVel.Core.Scheme
                     writer.Set(value.SubKey, value.Written);
                 }
                 stage = "asking Windows to reload the cursors";
-                _d.Reloader.ReloadSystemCursors();
+                _dependencies.Reloader.ReloadSystemCursors();
                 ReloadMarker.Clear();
             }
             catch (Exception ex) when (SchemeErrors.IsRecoverable(ex))
@@ -257,7 +257,7 @@ namespace MelleVel.Core.Scheme
             CursorKeyState state;
             try
             {
-                state = CursorKeyState.Read(_d.Registry);
+                state = CursorKeyState.Read(_dependencies.Registry);
             }
             catch (Exception ex) when (SchemeErrors.IsRecoverable(ex))
             {
@@ -286,7 +286,7 @@ namespace MelleVel.Core.Scheme
             var planner = new JournalPlanner(state,
                 loaded == JournalLoadStatus.Ok ? journal : null,
                 storage.Matcher,
-                role => (defaults ?? (defaults = WindowsDefaultScheme.Read(_d.MachineRegistry))).ValueFor(role));
+                role => (defaults ?? (defaults = WindowsDefaultScheme.Read(_dependencies.MachineRegistry))).ValueFor(role));
 
             string recordProblem;
             try
@@ -345,11 +345,11 @@ namespace MelleVel.Core.Scheme
                 return true;
             try
             {
-                var snapshots = new OriginalSchemeSnapshotStore(_d.Paths);
+                var snapshots = new OriginalSchemeSnapshotStore(_dependencies.Paths);
                 // WriteOnce behind Exists keeps the first capture: later applies never overwrite
                 // it.
                 if (!snapshots.Exists)
-                    snapshots.WriteOnce(OriginalSchemeSnapshot.Capture(_d.Registry, _d.Clock));
+                    snapshots.WriteOnce(OriginalSchemeSnapshot.Capture(_dependencies.Registry, _dependencies.Clock));
                 return true;
             }
             catch (Exception ex) when (SchemeErrors.IsRecoverable(ex))
@@ -362,12 +362,12 @@ namespace MelleVel.Core.Scheme
         private IReadOnlyList<EffectiveCursorInfo> ProbeQuietly(IEnumerable<CursorRole> roles)
         {
             var effective = new List<EffectiveCursorInfo>();
-            if (_d.Probe == null) return effective;
+            if (_dependencies.Probe == null) return effective;
             foreach (var role in roles)
             {
                 try
                 {
-                    var info = _d.Probe.Probe(role);
+                    var info = _dependencies.Probe.Probe(role);
                     if (info != null) effective.Add(info);
                 }
                 catch (Exception ex) when (SchemeErrors.IsRecoverable(ex))
@@ -382,7 +382,7 @@ namespace MelleVel.Core.Scheme
             CursorKeyState state;
             try
             {
-                state = CursorKeyState.Read(_d.Registry);
+                state = CursorKeyState.Read(_dependencies.Registry);
             }
             catch (Exception ex) when (SchemeErrors.IsRecoverable(ex))
             {
@@ -428,13 +428,13 @@ namespace MelleVel.Core.Scheme
                 try
                 {
                     byte[] png;
-                    if (!_d.Library.TryReadImage(entry, role, out png))
+                    if (!_dependencies.Library.TryReadImage(entry, role, out png))
                     {
                         problem = what + " is missing from the library or no longer matches its SHA-256; download the pair again.";
                         return false;
                     }
                     // The decoder is given a limit of 1024.
-                    image = _d.Png.Decode(png, Api.ApiLimits.MaxImageDimension);
+                    image = _dependencies.Png.Decode(png, Api.ApiLimits.MaxImageDimension);
                 }
                 catch (Exception ex) when (SchemeErrors.IsRecoverable(ex))
                 {
@@ -466,9 +466,9 @@ namespace MelleVel.Core.Scheme
                     // for this pair and role is loaded, and that may also be null, meaning the
                     // plain image and the library hotspot.
                     if (edits == null || !edits.TryGetValue(role, out edit))
-                        edit = new CursorEditStore(_d.Paths).Load(entry, role);
+                        edit = new CursorEditStore(_dependencies.Paths).Load(entry, role);
                     var hotspot = edit?.ResolveHotspot(cursor.Hotspot) ?? cursor.Hotspot;
-                    built = _d.Builder.BuildCur(edit?.Render(image) ?? image, hotspot, options);
+                    built = _dependencies.Builder.BuildCur(edit?.Render(image) ?? image, hotspot, options);
                     // The hotspot is kept per role so the self-check tests the same hotspot the
                     // builder used.
                     hotspots[role] = hotspot;
@@ -551,7 +551,7 @@ namespace MelleVel.Core.Scheme
             // Sorting by role keeps the report order, and so the first failed check, the same from
             // run to run.
             foreach (var file in files.OrderBy(f => f.Key))
-                reports.AddRange(CursorFileSelfCheck.Run(_d.Verifier, file.Key, file.Value,
+                reports.AddRange(CursorFileSelfCheck.Run(_dependencies.Verifier, file.Key, file.Value,
                     hotspots[file.Key], options, VerifySizes));
             return reports;
         }
@@ -560,7 +560,7 @@ namespace MelleVel.Core.Scheme
         {
             // An injected suffix makes the id predictable for callers that supply one. Otherwise a
             // random one is used.
-            string suffix = _d.RandomSuffix != null ? _d.RandomSuffix() : ApplyIds.RandomSuffix();
+            string suffix = _dependencies.RandomSuffix != null ? _dependencies.RandomSuffix() : ApplyIds.RandomSuffix();
             return ApplyIds.Create(now, suffix);
         }
 
@@ -570,7 +570,7 @@ namespace MelleVel.Core.Scheme
         {
             DataRootMatcher matcher;
             string storageProblem;
-            if (!SchemeStoragePaths.TryCreateMatcher(_d.Paths, _d.ExpandEnvironment, out matcher, out storageProblem))
+            if (!SchemeStoragePaths.TryCreateMatcher(_dependencies.Paths, _dependencies.ExpandEnvironment, out matcher, out storageProblem))
                 return RestoreFailure(storageProblem + " Nothing was changed.", Array.Empty<RestoredValue>(), null);
 
             bool owedBefore = ReloadMarker.IsPending;
@@ -584,7 +584,7 @@ namespace MelleVel.Core.Scheme
             CursorKeyState state;
             try
             {
-                state = CursorKeyState.Read(_d.Registry);
+                state = CursorKeyState.Read(_dependencies.Registry);
             }
             catch (Exception ex) when (SchemeErrors.IsRecoverable(ex))
             {
@@ -598,7 +598,7 @@ namespace MelleVel.Core.Scheme
             // The Windows default is read only when a value needs it.
             WindowsDefaultScheme defaults = null;
             Func<WindowsDefaultScheme> lazyDefaults =
-                () => defaults ?? (defaults = WindowsDefaultScheme.Read(_d.MachineRegistry));
+                () => defaults ?? (defaults = WindowsDefaultScheme.Read(_dependencies.MachineRegistry));
             try
             {
                 foreach (var role in CursorRoles.SchemeOrder)
@@ -847,7 +847,7 @@ namespace MelleVel.Core.Scheme
             CursorKeyState state;
             try
             {
-                state = CursorKeyState.Read(_d.Registry);
+                state = CursorKeyState.Read(_dependencies.Registry);
             }
             catch (Exception ex) when (SchemeErrors.IsRecoverable(ex))
             {
@@ -870,7 +870,7 @@ namespace MelleVel.Core.Scheme
         private RestoreResult RestoreWindowsDefaultCore()
         {
             // The Windows Aero scheme, read once: every role resets to it.
-            var defaults = WindowsDefaultScheme.Read(_d.MachineRegistry);
+            var defaults = WindowsDefaultScheme.Read(_dependencies.MachineRegistry);
 
             AppliedJournalStore store;
             AppliedJournal journal;
@@ -901,7 +901,7 @@ namespace MelleVel.Core.Scheme
                 stage = "removing the MelleVel scheme";
                 // The current registry is checked rather than the journal, so the scheme is
                 // removed even without a journal.
-                if (_d.Registry.ReadValue("Control Panel\\Cursors\\Schemes", "MelleVel") != null)
+                if (_dependencies.Registry.ReadValue("Control Panel\\Cursors\\Schemes", "MelleVel") != null)
                 {
                     writer.Delete("Control Panel\\Cursors\\Schemes", "MelleVel");
                     values.Add(Handled("Control Panel\\Cursors\\Schemes", "MelleVel", "deleted"));
@@ -919,7 +919,7 @@ namespace MelleVel.Core.Scheme
                 // Set just before the reload, so a failed reload is not retried by the handler;
                 // the marker stays set for the next run.
                 reloadAttempted = true;
-                _d.Reloader.ReloadSystemCursors();
+                _dependencies.Reloader.ReloadSystemCursors();
                 ReloadMarker.Clear();
             }
             catch (Exception ex) when (SchemeErrors.IsRecoverable(ex))
@@ -962,10 +962,10 @@ namespace MelleVel.Core.Scheme
                         Status = RestoreStatus.NothingToRestore,
                         Message = "Nothing to restore: no cursors applied by this app are recorded."
                     };
-                string failure1 = Reload("by an earlier action");
-                return failure1 == null
+                string reloadFailure = Reload("by an earlier action");
+                return reloadFailure == null
                     ? new RestoreResult { Status = RestoreStatus.Restored, Message = OwedReloadDone }
-                    : RestoreFailure(failure1 + " Try again.", Array.Empty<RestoredValue>(), null);
+                    : RestoreFailure(reloadFailure + " Try again.", Array.Empty<RestoredValue>(), null);
             }
             // A corrupt journal is never replayed. Only the Windows default reset is offered,
             // since it needs no record.
@@ -991,11 +991,11 @@ namespace MelleVel.Core.Scheme
                 failure = DeleteCreatedSchemesKey(writer, values);
             if (writer.Changes > 0 || owedBefore)
             {
-                string failure2 = Reload(writer.Changes > 0
+                string reloadFailure = Reload(writer.Changes > 0
                     ? "the previous cursors were written back"
                     : "by an earlier action");
                 // A write failure is reported ahead of a reload failure.
-                failure = failure ?? failure2;
+                failure = failure ?? reloadFailure;
             }
 
             if (failure != null)
@@ -1068,7 +1068,7 @@ namespace MelleVel.Core.Scheme
             RegValue current;
             try
             {
-                current = _d.Registry.ReadValue(value.SubKey, value.Name);
+                current = _dependencies.Registry.ReadValue(value.SubKey, value.Name);
             }
             catch (Exception ex) when (SchemeErrors.IsRecoverable(ex))
             {
@@ -1135,13 +1135,13 @@ namespace MelleVel.Core.Scheme
             var marker = ReloadMarker;
             try
             {
-                _d.Reloader.ReloadSystemCursors();
+                _dependencies.Reloader.ReloadSystemCursors();
             }
             catch (Exception ex) when (SchemeErrors.IsRecoverable(ex))
             {
                 // On a failed reload the marker records the debt, so the next action, or status,
                 // knows Windows has not picked up what was written.
-                marker.TrySet(_d.Clock.UtcNow, "reload");
+                marker.TrySet(_dependencies.Clock.UtcNow, "reload");
                 return "The registry was updated (" + whatHappened
                     + ") but Windows could not be asked to reload the cursors: " + ex.Message
                     + ". Run the same action again to retry the reload.";
@@ -1162,7 +1162,7 @@ namespace MelleVel.Core.Scheme
             CursorKeyState state;
             try
             {
-                state = CursorKeyState.Read(_d.Registry);
+                state = CursorKeyState.Read(_dependencies.Registry);
             }
             catch (Exception ex) when (SchemeErrors.IsRecoverable(ex))
             {
@@ -1252,7 +1252,7 @@ namespace MelleVel.Core.Scheme
             // read those roles back and report files that are missing, so a
             // deleted folder is shown rather than hidden.
             var roles = new List<RoleStatus>();
-            if (SchemeStoragePaths.TryCreateMatcher(_d.Paths, _d.ExpandEnvironment, out var matcher, out var storageProblem))
+            if (SchemeStoragePaths.TryCreateMatcher(_dependencies.Paths, _dependencies.ExpandEnvironment, out var matcher, out var storageProblem))
             {
                 foreach (var role in CursorRoles.SchemeOrder)
                 {
@@ -1272,10 +1272,10 @@ namespace MelleVel.Core.Scheme
                 journalProblem = JoinProblems(journalProblem, storageProblem);
             }
             // Without a journal, no roles in the folder means NotApplied rather than Replaced.
-            var state2 = roles.Count == 0 ? SchemeState.NotApplied : Classify(roles);
+            var schemeState = roles.Count == 0 ? SchemeState.NotApplied : Classify(roles);
             return new SchemeStatus
             {
-                State = state2,
+                State = schemeState,
                 Roles = roles,
                 JournalProblem = journalProblem,
                 CanRestorePrevious = false
@@ -1308,13 +1308,13 @@ namespace MelleVel.Core.Scheme
         private Func<string, string> Expand
         {
             // Without an injected expander, the process environment is used.
-            get { return _d.ExpandEnvironment ?? new Func<string, string>(Environment.ExpandEnvironmentVariables); }
+            get { return _dependencies.ExpandEnvironment ?? new Func<string, string>(Environment.ExpandEnvironmentVariables); }
         }
 
         private ReloadPendingMarker ReloadMarker
         {
             // A new marker is created on each access.
-            get { return new ReloadPendingMarker(_d.Paths); }
+            get { return new ReloadPendingMarker(_dependencies.Paths); }
         }
 
         private IDisposable EnterMutation(out string problem)
@@ -1322,7 +1322,7 @@ namespace MelleVel.Core.Scheme
             IDisposable mutation;
             try
             {
-                mutation = _d.MutationLock.TryAcquire(MutationLockTimeout);
+                mutation = _dependencies.MutationLock.TryAcquire(MutationLockTimeout);
             }
             catch (Exception ex) when (SchemeErrors.IsRecoverable(ex))
             {
@@ -1364,7 +1364,7 @@ namespace MelleVel.Core.Scheme
             // The marker is set before each write, so a crash between the write and the reload
             // still leaves a record that a reload is owed.
             var marker = ReloadMarker;
-            return new GuardedRegistryWriter(_d.Registry, () => marker.TrySet(_d.Clock.UtcNow, operation));
+            return new GuardedRegistryWriter(_dependencies.Registry, () => marker.TrySet(_dependencies.Clock.UtcNow, operation));
         }
 
         private JournalLoadStatus LoadJournal(out AppliedJournalStore store, out AppliedJournal journal,
@@ -1375,7 +1375,7 @@ namespace MelleVel.Core.Scheme
             {
                 // A store that cannot even be created is reported as Corrupt with a null store.
                 // Callers treat that as unusable, not as empty.
-                store = new AppliedJournalStore(_d.Paths);
+                store = new AppliedJournalStore(_dependencies.Paths);
             }
             catch (Exception ex) when (SchemeErrors.IsRecoverable(ex))
             {

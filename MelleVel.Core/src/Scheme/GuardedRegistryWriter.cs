@@ -55,15 +55,15 @@ internal sealed class GuardedRegistryWriter
     {
         if (value is null)
             throw new ArgumentNullException(nameof(value));
-        var describe = $"Refusing to rewrite user scheme '{value.Name}': ";
+        var refusal = $"Refusing to rewrite user scheme '{value.Name}': ";
         if (!RegValues.IsText(value))
-            throw new InvalidOperationException(describe + "it is not a string value.");
+            throw new InvalidOperationException(refusal + "it is not a string value.");
         // Rewrite is allowed only over a value that already exists, with the same kind and
         // comma-separated slot count, so it cannot create a scheme or reshape one.
         var current = _registry.ReadValue("Control Panel\\Cursors\\Schemes", value.Name ?? "");
         if (current is null || current.Kind != value.Kind
             || PartCount(current.Text) != PartCount(value.Text))
-            throw new InvalidOperationException(describe + "it no longer exists or the rewrite would change its kind or slot count.");
+            throw new InvalidOperationException(refusal + "it no longer exists or the rewrite would change its kind or slot count.");
         BeforeChange();
         _registry.SetValue("Control Panel\\Cursors\\Schemes", RegValues.Clone(value));
         Changes++;
