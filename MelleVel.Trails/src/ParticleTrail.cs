@@ -24,8 +24,8 @@ internal sealed class ParticleTrail : ITrailInputEffect, ITrailLifecycle
     private readonly string _effect;
     private readonly Random _random;
     private readonly double _scale;
-    private readonly Dictionary<string, double> _n = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, string> _o = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, double> _numbers = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, string> _options = new(StringComparer.Ordinal);
     private readonly uint[] _palette;
     private readonly uint _outline;
     private readonly List<Particle> _particles = new();
@@ -44,10 +44,10 @@ internal sealed class ParticleTrail : ITrailInputEffect, ITrailLifecycle
         _scale = scale;
         // A number is clamped to its range and an option must be one of its values, else the default.
         foreach (var (key, min, max, fallback) in TrailSpecs.Numbers[_effect])
-            _n[key] = preset.Numbers.TryGetValue(key, out double v) && !double.IsNaN(v) ? Math.Max(min, Math.Min(max, v)) : fallback;
+            _numbers[key] = preset.Numbers.TryGetValue(key, out double v) && !double.IsNaN(v) ? Math.Max(min, Math.Min(max, v)) : fallback;
         if (TrailSpecs.Options.TryGetValue(_effect, out var options))
             foreach (var (key, values) in options)
-                _o[key] = preset.Options.TryGetValue(key, out string? v) && Array.IndexOf(values, v) >= 0 ? v! : values[0];
+                _options[key] = preset.Options.TryGetValue(key, out string? v) && Array.IndexOf(values, v) >= 0 ? v! : values[0];
         _palette = preset.Colors.Where(c => c >> 24 != 0).ToArray();
         // The shadow/outline colour is AARRGGBB without '#', as the editor stores it.
         _outline = preset.Options.TryGetValue("outline_color", out string? text) && text.Length == 8
@@ -137,7 +137,7 @@ internal sealed class ParticleTrail : ITrailInputEffect, ITrailLifecycle
         _bounds = PixelRect.Empty;
     }
 
-    private double N(string key) => _n[key];
+    private double N(string key) => _numbers[key];
     private double Rnd() => _random.NextDouble();
 
     private void Age(double dt)
@@ -207,8 +207,8 @@ internal sealed class ParticleTrail : ITrailInputEffect, ITrailLifecycle
                 for (int k = 0; k < count; k++)
                 {
                     double px = x + (Rnd() - 0.5) * 4 * side, py = y + (Rnd() - 0.5) * 4 * side;
-                    if (_o["pattern_type"] == "grid") { px = (Math.Floor(px / side) + 0.5) * side; py = (Math.Floor(py / side) + 0.5) * side; }
-                    else if (_o["pattern_type"] == "wave")
+                    if (_options["pattern_type"] == "grid") { px = (Math.Floor(px / side) + 0.5) * side; py = (Math.Floor(py / side) + 0.5) * side; }
+                    else if (_options["pattern_type"] == "wave")
                     {
                         double wave = Math.Sin(_step * 0.5) * 2 * side, along = (Rnd() - 0.5) * side;
                         px = x - _dirY * wave + _dirX * along; py = y + _dirX * wave + _dirY * along;
@@ -222,8 +222,8 @@ internal sealed class ParticleTrail : ITrailInputEffect, ITrailLifecycle
             {
                 double offset = N("trail_offset") * _scale * 0.7, travel = N("particle_velocity") * _scale;
                 double dirX = 0, dirY = 0;
-                switch (_o["direction"]) { case "down": dirY = 1; break; case "left": dirX = -1; break; case "right": dirX = 1; break; default: dirY = -1; break; }
-                if (_o["animation_effect"] == "burstscatter") { double a = Rnd() * 2 * Math.PI; dirX = Math.Cos(a); dirY = Math.Sin(a); }
+                switch (_options["direction"]) { case "down": dirY = 1; break; case "left": dirX = -1; break; case "right": dirX = 1; break; default: dirY = -1; break; }
+                if (_options["animation_effect"] == "burstscatter") { double a = Rnd() * 2 * Math.PI; dirX = Math.Cos(a); dirY = Math.Sin(a); }
                 uint color = PickColor(_step);
                 Add(new Particle { X = x + offset, Y = y + offset, VX = dirX * travel, VY = dirY * travel, Life = N("particle_lifespan") / 100, Size = N("particle_size") * _scale / 2, Phase = Rnd() * 2 * Math.PI, Color = color }, 200);
                 return;
@@ -263,13 +263,13 @@ internal sealed class ParticleTrail : ITrailInputEffect, ITrailLifecycle
     }
 
     private uint RingColor() =>
-        _o["color_mode"] == "palette" && _palette.Length > 0 ? _palette[_rings++ % _palette.Length] : TrailPaint.Hue(_time * 120);
+        _options["color_mode"] == "palette" && _palette.Length > 0 ? _palette[_rings++ % _palette.Length] : TrailPaint.Hue(_time * 120);
 
     /// <summary>The "type" option: one colour (the palette's first), a rainbow, or a random palette colour.</summary>
     private uint PickColor(long index)
     {
         double r = Rnd();
-        return _o["type"] switch
+        return _options["type"] switch
         {
             "color" => _palette.Length > 0 ? _palette[0] : 0xFFFFFFFFu,
             "rgb" => TrailPaint.Hue(index * 15 + _time * 90),
@@ -337,7 +337,7 @@ internal sealed class ParticleTrail : ITrailInputEffect, ITrailLifecycle
             case "spring":
                 for (int i = _chain.Length - 1; i >= 0 && _chainAlpha > 0; i--)
                 {
-                    uint color = _o["type"] == "rgb" ? TrailPaint.Hue(i * 360.0 / _chain.Length + _lastMove * 90) : _chain[i].Color;
+                    uint color = _options["type"] == "rgb" ? TrailPaint.Hue(i * 360.0 / _chain.Length + _lastMove * 90) : _chain[i].Color;
                     PaintDot(_chain[i].X, _chain[i].Y, N("particle_size") * _scale / 2, 1, color, _chainAlpha);
                 }
                 break;
@@ -367,14 +367,14 @@ internal sealed class ParticleTrail : ITrailInputEffect, ITrailLifecycle
         double u = p.Age / p.Life, ease = u, x, y, r = p.Size, alpha = 1 - u, soft = 1;
         double len = Math.Sqrt(p.VX * p.VX + p.VY * p.VY), nx = len > 0 ? -p.VY / len : 0, ny = len > 0 ? p.VX / len : 0;
         uint color = p.Color;
-        switch (_o["animation_effect"])
+        switch (_options["animation_effect"])
         {
             case "spring": ease = 1 - Math.Cos(u * 3 * Math.PI) * (1 - u); break;
             case "burstscatter": ease = 1 - (1 - u) * (1 - u); break;
             case "melt": ease = u * 0.3; break;
         }
         x = p.X + p.VX * ease; y = p.Y + p.VY * ease;
-        switch (_o["animation_effect"])
+        switch (_options["animation_effect"])
         {
             case "spiral": x += Math.Cos(p.Phase + u * 4 * Math.PI) * r * (1 - u); y += Math.Sin(p.Phase + u * 4 * Math.PI) * r * (1 - u); break;
             case "pulse": r *= 1 + 0.35 * Math.Sin(u * 6 * Math.PI); break;

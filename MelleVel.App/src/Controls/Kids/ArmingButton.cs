@@ -23,7 +23,7 @@ internal sealed class ArmingButton : Button
 
     public static readonly DependencyProperty ArmingDurationProperty =
         DependencyProperty.Register(nameof(ArmingDuration), typeof(Duration), typeof(ArmingButton),
-            new FrameworkPropertyMetadata(new Duration(TimeSpan.FromMilliseconds(800))));
+            new FrameworkPropertyMetadata(new Duration(TimeSpan.FromMilliseconds(Logic.MotionSpec.ArmingMs))));
 
     // 0 → 1 per arming; it climbs over ArmingDuration, or jumps straight to 1
     // when motion is instant.

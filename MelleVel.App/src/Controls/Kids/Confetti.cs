@@ -18,7 +18,7 @@ internal sealed class Confetti : Canvas
         nameof(MascotBounds), typeof(Rect), typeof(Confetti), new FrameworkPropertyMetadata(new Rect(0, 0, 200, 200)));
 
     public static readonly DependencyProperty PieceSizeProperty = DependencyProperty.Register(
-        nameof(PieceSize), typeof(double), typeof(Confetti), new FrameworkPropertyMetadata(20d));
+        nameof(PieceSize), typeof(double), typeof(Confetti), new FrameworkPropertyMetadata(ConfettiLayout.DefaultPieceSize));
 
     public static readonly DependencyProperty PlayOnLoadProperty = DependencyProperty.Register(
         nameof(PlayOnLoad), typeof(bool), typeof(Confetti), new FrameworkPropertyMetadata(false));
@@ -59,7 +59,7 @@ internal sealed class Confetti : Canvas
         // same pieces.
         return ConfettiLayout.Around(
             new LayoutRect(bounds.X, bounds.Y, Math.Max(1, bounds.Width), Math.Max(1, bounds.Height)),
-            PieceSize, 20260919);
+            PieceSize, ConfettiLayout.DefaultSeed);
     }
 
     private Image CreatePiece(ConfettiPiece piece)
@@ -95,20 +95,20 @@ internal sealed class Confetti : Canvas
             var image = CreatePiece(piece);
             Children.Add(image);
             var rotate = new RotateTransform();
-            // Each piece starts 12 above its place and falls 64, so it ends 52 below it; ShowStill
+            // Each piece starts 12 above its place and falls 76, so it ends 64 below it; ShowStill
             // uses the same -12 + 76 * fraction path scaled linearly.
-            var translate = new TranslateTransform(0, -12);
+            var translate = new TranslateTransform(0, MotionSpec.ConfettiFromY);
             image.RenderTransform = new TransformGroup { Children = { rotate, translate } };
             image.RenderTransformOrigin = new Point(0.5, 0.5);
-            var fall = new DoubleAnimationUsingKeyFrames { Duration = Ms(1200) };
-            fall.KeyFrames.Add(new SplineDoubleKeyFrame(64, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(1200)), KidsMotion.Spline(MotionEasing.Fall)));
-            var tumble = new DoubleAnimationUsingKeyFrames { Duration = Ms(1200) };
-            tumble.KeyFrames.Add(new SplineDoubleKeyFrame(piece.EndRotation, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(1200)), KidsMotion.Spline(MotionEasing.Fall)));
-            var fade = new DoubleAnimationUsingKeyFrames { Duration = Ms(1200) };
+            var fall = new DoubleAnimationUsingKeyFrames { Duration = Ms(MotionSpec.SuccessMs) };
+            fall.KeyFrames.Add(new SplineDoubleKeyFrame(MotionSpec.ConfettiToY, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(MotionSpec.SuccessMs)), KidsMotion.Spline(MotionEasing.Fall)));
+            var tumble = new DoubleAnimationUsingKeyFrames { Duration = Ms(MotionSpec.SuccessMs) };
+            tumble.KeyFrames.Add(new SplineDoubleKeyFrame(piece.EndRotation, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(MotionSpec.SuccessMs)), KidsMotion.Spline(MotionEasing.Fall)));
+            var fade = new DoubleAnimationUsingKeyFrames { Duration = Ms(MotionSpec.SuccessMs) };
             // Opacity holds at 1 for 800 ms and then fades to 0 by 1200 ms, the end of the fall.
             fade.KeyFrames.Add(new DiscreteDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.Zero)));
-            fade.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(800))));
-            fade.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(1200))));
+            fade.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(MotionSpec.ConfettiFadeStartMs))));
+            fade.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(MotionSpec.SuccessMs))));
             // Each piece removes itself as its fade ends, so the canvas is empty after a burst.
             fade.Completed += (s, e) => Children.Remove(image);
             translate.BeginAnimation(TranslateTransform.YProperty, fall);
@@ -121,7 +121,7 @@ internal sealed class Confetti : Canvas
     {
         Children.Clear();
         // Progress is clamped to 0..1; for example 0.5 puts pieces at half their end rotation and
-        // 26 above their place, since -12 + 38 = 26.
+        // 26 below their place, since -12 + 38 = 26.
         var fraction = Math.Max(0.0, Math.Min(1.0, progress));
         foreach (var piece in Layout())
         {
@@ -129,7 +129,7 @@ internal sealed class Confetti : Canvas
             var combo = new TransformGroup();
             combo.Children.Add(new RotateTransform(piece.EndRotation * fraction));
             // This is a linear frozen position and does not follow the Fall easing that Play uses.
-            combo.Children.Add(new TranslateTransform(0, -12 + 76 * fraction));
+            combo.Children.Add(new TranslateTransform(0, MotionSpec.ConfettiFromY + 76 * fraction));
             image.RenderTransform = combo;
             image.RenderTransformOrigin = new Point(0.5, 0.5);
             Children.Add(image);

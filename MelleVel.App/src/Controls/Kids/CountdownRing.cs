@@ -16,7 +16,7 @@ internal sealed class CountdownRing : FrameworkElement
 {
     public static readonly DependencyProperty DurationProperty = DependencyProperty.Register(
         nameof(Duration), typeof(TimeSpan), typeof(CountdownRing),
-        new FrameworkPropertyMetadata(TimeSpan.FromMilliseconds(10000)));
+        new FrameworkPropertyMetadata(TimeSpan.FromMilliseconds(MotionSpec.UndoRingMs)));
 
     public static readonly DependencyProperty FractionProperty = DependencyProperty.Register(
         nameof(Fraction), typeof(double), typeof(CountdownRing),

@@ -133,23 +133,23 @@ namespace MelleVel.App.Controls.Kids
         {
             if (element == null) throw new ArgumentNullException(nameof(element));
             TransformParts parts = TransformsOf(element);
-            double y = up ? -2d : 0d;
+            double y = up ? MotionSpec.HoverLiftY : 0d;
             DropShadowEffect shadow = ShadowOf(element);
-            double depth = up ? 8d : 6d;
+            double depth = up ? MotionSpec.ShadowDepthHover : MotionSpec.ShadowDepthRest;
             // With animation off or reduced, the lift is dropped entirely: the element rests at Y
             // 0 and the shadow depth at 6, whatever "up" is.
             if (!MotionSettings.Animate)
             {
                 SetNow(parts.Translate, TranslateTransform.YProperty, 0d);
-                if (shadow != null) SetNow(shadow, DropShadowEffect.ShadowDepthProperty, 6d);
+                if (shadow != null) SetNow(shadow, DropShadowEffect.ShadowDepthProperty, MotionSpec.ShadowDepthRest);
                 return;
             }
             // SnapshotAndReplace continues from the current animated value, so a quick hover out
             // and back does not jump to the start.
             parts.Translate.BeginAnimation(TranslateTransform.YProperty,
-                To(y, 140, MotionEasing.Standard), HandoffBehavior.SnapshotAndReplace);
+                To(y, MotionSpec.HoverLiftMs, MotionEasing.Standard), HandoffBehavior.SnapshotAndReplace);
             shadow?.BeginAnimation(DropShadowEffect.ShadowDepthProperty,
-                To(depth, 140, MotionEasing.Standard), HandoffBehavior.SnapshotAndReplace);
+                To(depth, MotionSpec.HoverLiftMs, MotionEasing.Standard), HandoffBehavior.SnapshotAndReplace);
         }
 
         public static void PressDown(UIElement element)
@@ -220,7 +220,7 @@ namespace MelleVel.App.Controls.Kids
             int ms = MotionSettings.Current.DurationMs(MotionInteraction.ToastEnter);
             if (MotionSettings.Animate)
                 parts.Translate.BeginAnimation(TranslateTransform.XProperty,
-                    FromTo(16d, 0d, ms, MotionEasing.Enter));
+                    FromTo(MotionSpec.ToastOffsetX, 0d, ms, MotionEasing.Enter));
             // Under reduced motion only the opacity fades in; the X slide runs only with full
             // animation.
             element.BeginAnimation(UIElement.OpacityProperty, Fade(0d, 1d, ms, MotionEasing.Enter));
@@ -240,7 +240,7 @@ namespace MelleVel.App.Controls.Kids
             }
             int ms = MotionSettings.Current.DurationMs(MotionInteraction.ToastExit);
             if (MotionSettings.Animate)
-                parts.Translate.BeginAnimation(TranslateTransform.XProperty, To(16d, ms, MotionEasing.Exit));
+                parts.Translate.BeginAnimation(TranslateTransform.XProperty, To(MotionSpec.ToastOffsetX, ms, MotionEasing.Exit));
             var fade = To(0d, ms, MotionEasing.Exit);
             // The callback is tied to the opacity fade only, so it runs after the fade completes;
             // if the fade is replaced first, the callback may never run.
@@ -276,7 +276,7 @@ namespace MelleVel.App.Controls.Kids
             bool hover = state == KidsPreviewState.Hover;
             // Wiggle also lifts by 2 in hover preview, matching the resting pose of a live hover
             // with only wiggle enabled.
-            SetNow(parts.Translate, TranslateTransform.YProperty, hover && (GetLiftOnHover(element) || GetWiggleOnHover(element)) ? -2d : 0d);
+            SetNow(parts.Translate, TranslateTransform.YProperty, hover && (GetLiftOnHover(element) || GetWiggleOnHover(element)) ? MotionSpec.HoverLiftY : 0d);
             SetNow(parts.Rotate, RotateTransform.AngleProperty, hover && GetWiggleOnHover(element) ? -1.5d : 0d);
         }
 

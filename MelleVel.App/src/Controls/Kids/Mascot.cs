@@ -251,7 +251,7 @@ internal sealed class Mascot : FrameworkElement
 
         var parts = KidsMotion.TransformsOf(this);
         // Loops play three times and then stop instead of running forever.
-        var repeat = new RepeatBehavior(3);
+        var repeat = new RepeatBehavior(Logic.MotionSpec.ThinkingMaxCycles);
         if (Motion == MascotMotion.Thinking)
         {
             var lift = KidsMotion.Frames(Logic.MotionSpec.ThinkingY);

@@ -104,19 +104,19 @@ internal static class MotionSettings
 
     private static MotionPolicy Read()
     {
-        bool windows;
+        bool clientAreaAnimation;
         bool highContrast;
         try
         {
-            windows = SystemParameters.ClientAreaAnimation;
+            clientAreaAnimation = SystemParameters.ClientAreaAnimation;
             highContrast = SystemParameters.HighContrast;
         }
         catch (Exception ex) when (ex is InvalidOperationException or Win32Exception)
         {
-            windows = false;
+            clientAreaAnimation = false;
             highContrast = false;
         }
 
-        return MotionPolicy.From(windows, highContrast, _forceReduced);
+        return MotionPolicy.From(clientAreaAnimation, highContrast, _forceReduced);
     }
 }

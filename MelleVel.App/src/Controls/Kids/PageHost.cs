@@ -101,10 +101,10 @@ internal sealed class PageHost : Grid
             // brings the new page in from 8 to 0.
             outParts.Translate.BeginAnimation(
                 TranslateTransform.XProperty,
-                KidsMotion.FromTo(0, -8 * sign, duration, MotionEasing.Standard));
+                KidsMotion.FromTo(0, -MotionSpec.PageOffsetX * sign, duration, MotionEasing.Standard));
             inParts.Translate.BeginAnimation(
                 TranslateTransform.XProperty,
-                KidsMotion.FromTo(8 * sign, 0, duration, MotionEasing.Standard));
+                KidsMotion.FromTo(MotionSpec.PageOffsetX * sign, 0, duration, MotionEasing.Standard));
         }
 
         // With the instant preference the old page is removed at once, even if a slide has just

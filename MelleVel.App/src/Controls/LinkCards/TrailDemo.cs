@@ -48,7 +48,7 @@ namespace MelleVel.App.Controls.LinkCards
         /// stay comparable across Restart.
         /// </summary>
         private readonly Stopwatch _pointerClock = Stopwatch.StartNew();
-        private readonly List<PointerParticle> _pointer = new List<PointerParticle>();
+        private readonly List<PointerParticle> _pointerParticles = new List<PointerParticle>();
         private Point? _lastPointer;
         // How often the trail follows the pointer. Shorter, and particles bunch up as the user
         // reverses; longer and the gem line looks cut off by a fast mouse.
@@ -118,7 +118,7 @@ namespace MelleVel.App.Controls.LinkCards
         public void TryPointerLeft()
         {
             // A leave with no pointer stars would otherwise restart a story that is still playing.
-            if (_pointer.Count == 0) return;
+            if (_pointerParticles.Count == 0) return;
             Restart();
         }
 
@@ -139,11 +139,11 @@ namespace MelleVel.App.Controls.LinkCards
             _clock.Reset();   // the line is the pointer's now; the passing line fades out behind it
             // With no fading, only the newest star is kept, so an unmoving line does not build up.
             if (!MotionSettings.Current.AllowsLoops || MotionSettings.Instant)
-                _pointer.Clear();
+                _pointerParticles.Clear();
             // The count is read before Add. The third star at (40.7, 10.2) gets 2 + 50 = 52, and
             // 52 % 3 = 1, the pink heart.
-            _pointer.Add(new PointerParticle(p, _pointerClock.Elapsed.TotalMilliseconds, _pointer.Count + (int)(p.X + p.Y)));
-            while (_pointer.Count > PointerMaxParticles) _pointer.RemoveAt(0);
+            _pointerParticles.Add(new PointerParticle(p, _pointerClock.Elapsed.TotalMilliseconds, _pointerParticles.Count + (int)(p.X + p.Y)));
+            while (_pointerParticles.Count > PointerMaxParticles) _pointerParticles.RemoveAt(0);
             // The new star is 0 ms old, so "trailing" is true and the frame loop starts.
             UpdateRendering();
             InvalidateVisual();
@@ -161,12 +161,12 @@ namespace MelleVel.App.Controls.LinkCards
             double left = w * 0.10, right = w * 0.62, top = h * 0.12, bottom = h * 0.76;
             Brush gem = Resource<Brush>("Kids.Brush.Primary") ?? Brushes.SlateBlue;
 
-            if (_pointer.Count > 0)
+            if (_pointerParticles.Count > 0)
             {
                 // The cursor's own line: one star per recorded position, faded and gone in 600 ms.
                 double now = _pointerClock.Elapsed.TotalMilliseconds;
                 bool instant = !MotionSettings.Current.AllowsLoops || MotionSettings.Instant;
-                foreach (PointerParticle p in _pointer)
+                foreach (PointerParticle p in _pointerParticles)
                 {
                     double age = now - p.BornMs;
                     // At 300 ms a star is at 0.5, and at 600 ms or more it is skipped. The same
@@ -238,7 +238,7 @@ namespace MelleVel.App.Controls.LinkCards
 
         private void Restart()
         {
-            _pointer.Clear();
+            _pointerParticles.Clear();
             _lastPointer = null;
             _clock.Restart();
             UpdateRendering();
@@ -265,7 +265,7 @@ namespace MelleVel.App.Controls.LinkCards
             // Without a window the control counts as active.
             bool active = _window == null || _window.IsActive;
             bool playing = _clock.IsRunning && !TrailDemoTimeline.IsFinished(_clock.Elapsed.TotalMilliseconds);
-            bool trailing = _pointer.Count > 0 && _pointerClock.Elapsed.TotalMilliseconds - _pointer[_pointer.Count - 1].BornMs < 600;
+            bool trailing = _pointerParticles.Count > 0 && _pointerClock.Elapsed.TotalMilliseconds - _pointerParticles[_pointerParticles.Count - 1].BornMs < 600;
             SetRendering(IsVisible && active && (playing || trailing) && MotionSettings.Current.AllowsLoops && !MotionSettings.Instant);
         }
 

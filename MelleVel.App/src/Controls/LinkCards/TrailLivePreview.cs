@@ -251,7 +251,7 @@ namespace MelleVel.App.Controls.LinkCards
             try
             {
                 // The SAME catalog and precedence the live cursor builds from.
-                effect = new TrailEngine((ISpriteAtlasProvider)null).Create(preset, Seed, _scale * PreviewZoom);
+                effect = new TrailEngine().Create(preset, Seed, _scale * PreviewZoom);
             }
             catch (NotSupportedException)
             {
@@ -321,7 +321,7 @@ namespace MelleVel.App.Controls.LinkCards
             if (_timer == null)
             {
                 _timer = new DispatcherTimer(DispatcherPriority.Render);
-                _timer.Interval = TrailPreviewLoop.FrameInterval(60);
+                _timer.Interval = TrailPreviewLoop.FrameInterval(TrailPreviewLoop.MaxFramesPerSecond);
                 _timer.Tick += (s, e) => OnFrame();
             }
 
@@ -370,11 +370,11 @@ namespace MelleVel.App.Controls.LinkCards
             // Reduced motion / instant: a FIXED delta, replayed from zero so the image is the
             // same frame on every machine and every run: a fresh effect, not the one that was
             // animating.
-            _driver = new TrailFrameDriver(new TrailEngine((ISpriteAtlasProvider)null).Create(Preset, Seed, _scale * PreviewZoom), _surface);
+            _driver = new TrailFrameDriver(new TrailEngine().Create(Preset, Seed, _scale * PreviewZoom), _surface);
             _surface.ClearAll();
             double frame = 1.0 / 60;
             // About 84 steps of 1/60 s, covering the first 1.4 s of the path.
-            for (double t = 0.0; t < 1.4; t += frame)
+            for (double t = 0.0; t < TrailPreviewLoop.StaticFrameSeconds; t += frame)
                 Step(t + frame, frame);
 
             // The whole surface is published, because the replay may have touched any part of it.
@@ -391,8 +391,7 @@ namespace MelleVel.App.Controls.LinkCards
             // when animation resumes.
             _lastSeconds += 1.0 / 60;
 
-            PixelRect dirty = Step(_lastSeconds, 1.0 / 60);
-            Publish(dirty);
+            Publish(Step(_lastSeconds, 1.0 / 60));
         }
 
         /// <summary>
