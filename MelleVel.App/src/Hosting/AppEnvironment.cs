@@ -132,9 +132,9 @@ namespace MelleVel.App.Hosting
         {
             // DoNotVerify returns the path even if the folder does not exist yet. An empty result
             // is turned into null.
-            string environment = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
+            string folder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
 
-            return string.IsNullOrEmpty(environment) ? null : environment;
+            return string.IsNullOrEmpty(folder) ? null : folder;
         }
     }
 }

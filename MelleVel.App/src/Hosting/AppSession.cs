@@ -76,7 +76,7 @@ internal sealed class AppSession : IDisposable, ICardHost
 
         // The owner is looked up at each use, so dialogs follow a reopened home and get null once
         // it is closed.
-        _dialogs = new DialogService(() => (System.Windows.Window?)_home);
+        _dialogs = new DialogService(() => _home);
 
         _handoff = new LinkHandoff(work => DispatcherWork.Post(app.Dispatcher, work));
     }

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Interop;
 using MelleVel.App.Logic;
-using WinPixelRect = MelleVel.App.Logic.ScreenRect;
 
 namespace MelleVel.App.Hosting
 {
@@ -133,7 +132,7 @@ namespace MelleVel.App.Hosting
             Move(hwnd, Compute(_area.Work, bounds.Value.Width, bounds.Value.Height));
         }
 
-        private WinPixelRect Compute(WinPixelRect work, int width, int height)
+        private ScreenRect Compute(ScreenRect work, int width, int height)
         {
             switch (_anchor)
             {
@@ -149,13 +148,13 @@ namespace MelleVel.App.Hosting
                     // The 16 DIP margin is scaled to pixels like the window size; at a scale of 2
                     // it is 32 px.
                     return CardPlacement.BottomRight(work, width, height,
-                        CardPlacement.ToPixels(16d, _area.Scale));
+                        CardPlacement.ToPixels(CardPlacement.ToastInsetDip, _area.Scale));
                 default:
                     return CardPlacement.Center(work, width, height);
             }
         }
 
-        private void Move(IntPtr hwnd, WinPixelRect target)
+        private void Move(IntPtr hwnd, ScreenRect target)
         {
             _placing = true;
             try

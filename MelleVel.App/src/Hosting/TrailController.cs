@@ -368,7 +368,7 @@ internal sealed class TrailController : ITrailControl, IDisposable
 
         // IsOn is taken to imply a desired preset id; the null-forgiving access throws otherwise.
         long id = snapshot.Desired.PresetId!.Value;
-        string label = id.ToString(CultureInfo.InvariantCulture);
+        string presetId = id.ToString(CultureInfo.InvariantCulture);
         string? name = _library.TryGet(id, out TrailLibraryEntry entry)
             ? entry.Manifest.Name
             : null;
@@ -378,7 +378,7 @@ internal sealed class TrailController : ITrailControl, IDisposable
         if (preset != null)
             name = UiTranslationCatalog.Preset(
                 UiLanguages.ResolveSetting(_services.Settings.Language, CultureInfo.CurrentUICulture.Name),
-                label,
+                presetId,
                 preset.NameFor("en"),
                 preset.NameFor("uk"));
 
@@ -386,7 +386,7 @@ internal sealed class TrailController : ITrailControl, IDisposable
         bool paused = pausedByDesired || snapshot.Status.IsPaused;
         // A user pause is reported ahead of whatever reason the helper gives.
         TrailPauseReason reason = pausedByDesired ? TrailPauseReason.User : snapshot.Status.PausedReason;
-        return TrailUiState.Running(label, name, paused, reason);
+        return TrailUiState.Running(presetId, name, paused, reason);
     }
 
     private static bool SameState(TrailUiState a, TrailUiState b) =>

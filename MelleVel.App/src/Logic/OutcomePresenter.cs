@@ -14,7 +14,7 @@ namespace MelleVel.App.Logic
         /// <summary>
         /// Cap on detail text length, passed to DisplayText.CleanMultiline.
         /// </summary>
-        const int MaxDetailsLength = 2000;
+        internal const int MaxDetailsLength = 2000;
 
         public static MessageContent ForApply(ApplyResult result, UiStrings s)
         {

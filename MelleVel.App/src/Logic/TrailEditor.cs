@@ -55,7 +55,7 @@ internal sealed class TrailEditor
         var options = _original.Options.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
         foreach (var o in Options) if (options.ContainsKey(o.Key) || o.Value != o.Spec.Default) options[o.Key] = o.Value;
         // Checked before parsing, so an over-long palette fails even when every entry is valid.
-        if (Colors.Count > 16) throw new FormatException("A palette supports up to 16 colors.");
+        if (Colors.Count > TrailLimits.MaxColors) throw new FormatException("A palette supports up to 16 colors.");
         // Throws FormatException on the first bad entry; every palette colour ends up fully
         // opaque.
         var parsed = Colors.Select(ParseColor).Select(c => c | 0xFF000000U).ToList();

@@ -422,15 +422,14 @@ internal sealed class CardSession : IDisposable
 
         if (entry is null)
         {
-            var acquiredResult = acquired;
             // Offline covers both no usable copy from the API and a download that timed out;
             // either way the offline page offers the Library instead of a retry.
-            var offline = acquiredResult is not null &&
-                          (acquiredResult.ApiStatus == ApiStatus.Offline ||
-                           acquiredResult.DownloadStatus == PairDownloadStatus.NetworkError);
-            var body = acquiredResult is null
+            var offline = acquired is not null &&
+                          (acquired.ApiStatus == ApiStatus.Offline ||
+                           acquired.DownloadStatus == PairDownloadStatus.NetworkError);
+            var body = acquired is null
                 ? s.KidsErrorNothingChanged
-                : OutcomePresenter.ForFetchFailure(acquiredResult, s).Body + Technical(acquiredResult.Message);
+                : OutcomePresenter.ForFetchFailure(acquired, s).Body + Technical(acquired.Message);
             ShowFetchProblem(offline ? ProblemKind.Offline : ProblemKind.Error,
                 offline ? s.KidsOfflineDetails : body, request, sequence);
             return;
@@ -736,15 +735,15 @@ internal sealed class CardSession : IDisposable
         var succeeded = outcome.Result?.Succeeded == true && outcome.Error is null;
         // FinishApply can return a request that was deferred while applying; it is started on the
         // same window and this card's result page is skipped.
-        var ended = _flow.FinishApply(sequence, succeeded);
+        var deferred = _flow.FinishApply(sequence, succeeded);
         // Busy is cleared even when a deferred request takes over, so the window is never left
         // locked.
         if (_card is not null) _card.IsBusy = false;
         page.IsApplying = false;
 
-        if (ended is not null)
+        if (deferred is not null)
         {
-            Start(ended, _flow.Stage);
+            Start(deferred, _flow.Stage);
             return;
         }
 
@@ -853,12 +852,12 @@ internal sealed class CardSession : IDisposable
     {
         // FinishUndo may hand back a deferred request; it starts on this window and the toast
         // still reports a successful undo.
-        var ended = _flow.FinishUndo(sequence, ok);
+        var deferred = _flow.FinishUndo(sequence, ok);
         if (_card is not null) _card.IsBusy = false;
 
-        if (ended is not null)
+        if (deferred is not null)
         {
-            Start(ended, _flow.Stage);
+            Start(deferred, _flow.Stage);
             if (ok) ShowToast(toast, redo);
             return;
         }
@@ -1021,13 +1020,13 @@ internal sealed class CardSession : IDisposable
             }
         }).ConfigureAwait(true);
 
-        var ended = _flow.FinishApply(sequence, failure is null);
+        var deferred = _flow.FinishApply(sequence, failure is null);
         if (_card is not null) _card.IsBusy = false;
         page.IsApplying = false;
 
-        if (ended is not null)
+        if (deferred is not null)
         {
-            Start(ended, _flow.Stage);
+            Start(deferred, _flow.Stage);
             return;
         }
         if (failure is not null)
@@ -1139,8 +1138,8 @@ internal sealed class CardSession : IDisposable
                 // The Func runs only when the restore left something to undo; an empty plan skips
                 // straight to the trail step, and a failed reapply throws before the trail is
                 // touched so the card path reports it.
-                var ok = !undo.Plan.IsEmpty && await RunUndoAsync(undo).ConfigureAwait(true) == false;
-                if (ok) throw new InvalidOperationException("Undo of restore failed.");
+                var failed = !undo.Plan.IsEmpty && await RunUndoAsync(undo).ConfigureAwait(true) == false;
+                if (failed) throw new InvalidOperationException("Undo of restore failed.");
                 // The trail goes back after the cursors, so a cursor undo that throws leaves the
                 // trail where the restore put it.
                 if (trailWasOn) await RevertTrailAsync(trailBefore).ConfigureAwait(true);
@@ -1470,7 +1469,7 @@ internal sealed class CardSession : IDisposable
     private static string AppInfoVersion() => AppInfo.VersionText;
 
     private static string Technical(string? message) =>
-        string.IsNullOrWhiteSpace(message) ? "" : "\n\n" + DisplayText.CleanMultiline(message, 2000);
+        string.IsNullOrWhiteSpace(message) ? "" : "\n\n" + DisplayText.CleanMultiline(message, OutcomePresenter.MaxDetailsLength);
 
     private static bool Contains(IReadOnlyList<CursorRole> roles, CursorRole role)
     {

@@ -383,7 +383,7 @@ namespace MelleVel.App.Presentation
                 // leave 10 words per page. The budget never drops below 4 words.
                 int buttonWords = InfoDisclosure.CountWords(SecondaryLabel)
                     + InfoDisclosure.CountWords(IsBlocked ? BlockedReason : S.KidsYes);
-                const int targetWords = 12;
+                const int targetWords = InfoDisclosure.MaxWords;
                 const int minimumReadableWords = 4;
                 int remaining = targetWords - buttonWords;
                 return remaining < minimumReadableWords

@@ -95,7 +95,7 @@ namespace MelleVel.App.Presentation
             // When the actual-size image cannot be composed, the view shows none and the card
             // still opens.
             try { return PreviewImages.ActualSize(_master, _hotspot, _frameSize, _artScale, _dpiScale); }
-            catch (ArgumentException) { return null; }   // вырожденный кадр не роняет открытие окна
+            catch (ArgumentException) { return null; }
         }
     }
 }

@@ -1,9 +1,8 @@
 using MelleVel.App.Logic;
+using MelleVel.Core.Library;
 using System;
 using System.Globalization;
 using System.Windows.Media;
-using CslEntry = MelleVel.Core.Library.LibraryEntry;
-using CslRole = MelleVel.CursorRole;
 
 namespace MelleVel.App.Presentation;
 
@@ -20,7 +19,7 @@ internal sealed class LibraryItemViewModel : ObservableObject
     private CursorPreviewViewModel? _handPreview;
     private string _statusText = "";
 
-    public LibraryItemViewModel(CslEntry entry, bool isApplied)
+    public LibraryItemViewModel(LibraryEntry entry, bool isApplied)
     {
         // A null entry throws here, so every other member can read Entry without a null check.
         Entry = entry ?? throw new ArgumentNullException(nameof(entry));
@@ -44,14 +43,14 @@ internal sealed class LibraryItemViewModel : ObservableObject
         PageUri = SiteLinks.TryGetPageUrl(entry.PageUrl, out Uri? page) ? page : null;
     }
 
-    public CslEntry Entry { get; }
+    public LibraryEntry Entry { get; }
     public long Id => Entry.Id;
     public string Name { get; }
     public string Collection { get; }
     public bool HasCollection => Collection.Length > 0;
     public bool IsOffline => !Entry.AvailableOnline;
-    public bool HasArrow => Entry.Cursors.ContainsKey(CslRole.Arrow);
-    public bool HasHand => Entry.Cursors.ContainsKey(CslRole.Hand);
+    public bool HasArrow => Entry.Cursors.ContainsKey(CursorRole.Arrow);
+    public bool HasHand => Entry.Cursors.ContainsKey(CursorRole.Hand);
     public bool HasBothRoles => HasArrow && HasHand;
     public Uri? PageUri { get; }
     public bool HasPage => PageUri != null;
@@ -120,8 +119,8 @@ internal sealed class LibraryItemViewModel : ObservableObject
     /// This is null when the entry has no Arrow cursor, so callers must handle a missing hash.
     /// </summary>
     public string? ArrowSha =>
-        Entry.Cursors.TryGetValue(CslRole.Arrow, out var c) ? c.Sha256 : null;
+        Entry.Cursors.TryGetValue(CursorRole.Arrow, out var c) ? c.Sha256 : null;
 
     public string? HandSha =>
-        Entry.Cursors.TryGetValue(CslRole.Hand, out var c) ? c.Sha256 : null;
+        Entry.Cursors.TryGetValue(CursorRole.Hand, out var c) ? c.Sha256 : null;
 }

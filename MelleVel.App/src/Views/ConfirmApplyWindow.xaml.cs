@@ -39,7 +39,7 @@ internal sealed partial class ConfirmApplyWindow : CardWindow
     public CardViewModel ViewModel { get; }
 
     /// <summary>Places the card over its owner.</summary>
-    /// <param name="owner">The supplementary sheet it covers, or null.</param>
+    /// <param name="owner">The home window it covers, or null.</param>
     /// <param name="onPointerMonitor">True for <see cref="KidsWindowAnchor.PointerMonitorCenter"/>, false for <see cref="KidsWindowAnchor.CardCenter"/>.</param>
     public void PlaceOver(Window? owner, bool onPointerMonitor)
         => KidsWindowPlacement.Attach(

@@ -261,12 +261,12 @@ internal partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 _grownUps.ShowPage(_viewModel.Page, forward, moveFocus);
                 return;
             }
-            var view2 = new GrownUpsView(_viewModel, _trails, _trailStore, _queue, _screenshot);
-            _grownUps = view2;
-            Host.Navigate(view2, PageDirection.Forward);
+            var grownUpsView = new GrownUpsView(_viewModel, _trails, _trailStore, _queue, _screenshot);
+            _grownUps = grownUpsView;
+            Host.Navigate(grownUpsView, PageDirection.Forward);
             if (moveFocus)
             {
-                Dispatcher.BeginInvoke(view2.FocusCurrentPage, System.Windows.Threading.DispatcherPriority.Loaded);
+                Dispatcher.BeginInvoke(grownUpsView.FocusCurrentPage, System.Windows.Threading.DispatcherPriority.Loaded);
             }
             return;
         }

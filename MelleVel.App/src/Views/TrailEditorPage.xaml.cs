@@ -303,7 +303,7 @@ internal sealed partial class TrailEditorPage
             row.Children.Add(remove);
             Palette.Children.Add(row);
         }
-        AddColorButton.IsEnabled = _editor.Colors.Count < 16;
+        AddColorButton.IsEnabled = _editor.Colors.Count < TrailLimits.MaxColors;
     }
 
     private static string Hex(uint color) => "#" + (color & 0xffffffu).ToString("X6", CultureInfo.InvariantCulture);
@@ -330,7 +330,7 @@ internal sealed partial class TrailEditorPage
 
     private void AddColor(object sender, RoutedEventArgs e)
     {
-        if (_editor is null || _editor.Colors.Count >= 16 || !PickColor(0xffff69b4u, out var chosen))
+        if (_editor is null || _editor.Colors.Count >= TrailLimits.MaxColors || !PickColor(0xffff69b4u, out var chosen))
         {
             return;
         }
